@@ -1,0 +1,17 @@
+using System.Data.Common;
+using Dapper;
+using SirketAnaliz.Core.Ortak;
+
+namespace SirketAnaliz.Adapters.Baglanti;
+
+/// <summary>
+/// Veritabanı keşif sonucu.
+/// </summary>
+public sealed record KesifSonuc(
+    bool                      Başarılı,
+    IReadOnlyList<VeritabaniAday> Veritabanlari,
+    string                    OnerilenVeritabani,
+    string                    OnerilenStrateji,
+    string                    OnerilenKalip,
+    IReadOnlyList<int>        YillikYillar,
+    string                    Mesaj);

@@ -1,0 +1,10 @@
+using Microsoft.Data.SqlClient;
+using Dapper;
+using SirketAnaliz.Core.Ortak;
+
+namespace SirketAnaliz.Adapters.Baglanti;
+
+/// <summary>
+/// Veritabanı keşif aday DTO.
+/// </summary>
+public sealed record VeritabaniAday(string Ad, bool ErpMi, string? ErpAdı);

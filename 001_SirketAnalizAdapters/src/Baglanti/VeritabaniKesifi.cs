@@ -1,0 +1,5 @@
+using Microsoft.Data.SqlClient;
+using Dapper;
+using SirketAnaliz.Core.Ortak;
+
+namespace SirketAnaliz.Adapters.Baglanti;

@@ -1,0 +1,4 @@
+namespace SirketAnaliz.Adapters.Melsania;
+
+/// <summary>Birim tespitinin doğrulama durumu.</summary>
+public enum BirimDurum { Dogrulandi, TekBirim, Dogrulanamadi }

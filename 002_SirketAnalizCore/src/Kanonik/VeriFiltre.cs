@@ -1,0 +1,10 @@
+namespace SirketAnaliz.Core.Kanonik;
+
+/// <summary>
+/// Record equality compares MağazaIdleri by list reference, not by contents; it may be null.
+/// </summary>
+public sealed record VeriFiltre(
+    DateTime BaşlangıÇ,
+    DateTime Bitiş,
+    IReadOnlyList<int>? MağazaIdleri,
+    bool KdvDahil);

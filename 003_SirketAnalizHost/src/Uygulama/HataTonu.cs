@@ -1,0 +1,7 @@
+using System.Data.Common;
+using Microsoft.Data.SqlClient;
+
+namespace SirketAnaliz.Host.Uygulama;
+
+/// <summary>Hata mesajının tonu.</summary>
+public enum HataTonu { Bilgi, Uyari, Hata }
