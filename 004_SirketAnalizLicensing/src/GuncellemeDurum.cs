@@ -1,5 +1,3 @@
-using SirketAnaliz.Core.Lisans;
-
 namespace SirketAnaliz.Licensing;
 
 /// <summary>

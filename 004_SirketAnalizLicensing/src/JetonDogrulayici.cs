@@ -156,9 +156,9 @@ public sealed class JetonDogrulayici
             // Every listed claim is required; a missing or malformed field throws before the extra
             // check runs.
             var claim = new JetonClaim(
-                Issuer: iss,
-                Audience: aud,
-                TokenType: tip,
+                Iss: iss,
+                Aud: aud,
+                Typ: tip,
                 Sub: Metin(kök, "sub"),
                 LicenseId: Tam(kök, "license_id"),
                 MachineId: Metin(kök, "machine_id"),
@@ -168,9 +168,9 @@ public sealed class JetonDogrulayici
                 SubscriptionValidUntil: DateOnly.ParseExact(Metin(kök, "subscription_valid_until"), "yyyy-MM-dd", CultureInfo.InvariantCulture),
                 MaxMobileDevices: checked((int)Tam(kök, "max_mobile_devices")),
                 GraceDays: checked((int)Tam(kök, "grace_days")),
-                Iat: iat,
-                Nbf: nbf,
-                Exp: exp,
+                IssuedAt: iat,
+                NotBefore: nbf,
+                Expires: exp,
                 Jti: Metin(kök, "jti"));
 
             // The extra binding check runs only after every shared check has passed.

@@ -38,11 +38,11 @@ public static class BaglantiKesif
         }
         catch (Exception ex)
         {
-            // A listing failure returns Basarili false with no candidates, while an empty list
+            // A listing failure returns Başarılı false with no candidates, while an empty list
             // still counts as success.
             return new KesifSonuc(
-                Basarili: false, Adaylar: Array.Empty<VeritabaniAday>(),
-                OnerilenDb: null, Strateji: "tek_veritabani", Kalip: null, Yillar: Array.Empty<int>(),
+                Başarılı: false, Veritabanlari: Array.Empty<VeritabaniAday>(),
+                OnerilenVeritabani: null, OnerilenStrateji: "tek_veritabani", OnerilenKalip: null, YillikYillar: Array.Empty<int>(),
                 Mesaj: "Veritabanı listesi alınamadı: " + ex.Message);
         }
 

@@ -1,8 +1,6 @@
 using System.Data.Common;
 using Dapper;
-using SirketAnaliz.Core.Matematik;
 using SirketAnaliz.Core.Ortak;
-using SirketAnaliz.Core.SQL;
 
 namespace SirketAnaliz.Adapters.Melsania;
 

@@ -27,10 +27,10 @@ public sealed record BirimProbeSonuc(
     /// Ürün miktarlarının çarpılacağı katsayıyı döndürür:
     /// <c>Σ SiTokSatirlar.TxMiktar1*BirimCarpan</c>.
     ///
-    /// Çarpan: <see cref="BirimDurum.DolumluDogrulandi"/> → <c>birimCarpan</c>; aksi (kolon yok /
+    /// Çarpan: <see cref="BirimDurum.Dogrulandi"/> → <c>birimCarpan</c>; aksi (kolon yok /
     /// kalıntı / dolum ölçümlenmemiş) → 1.0 → çarpımsız eski davranış. <c>birimCarpan</c>
     /// &lt;=0 ise yine 1.0 (sıfırla çarpıp tüm miktarı kaybetmemek için savunma).
     /// </summary>
     public decimal CarpanKatsayisiUygula(decimal birimCarpan)
-        => Durum != BirimDurum.DolumluDogrulandi || birimCarpan <= 0 ? 1m : birimCarpan;
+        => Durum != BirimDurum.Dogrulandi || birimCarpan <= 0 ? 1m : birimCarpan;
 }

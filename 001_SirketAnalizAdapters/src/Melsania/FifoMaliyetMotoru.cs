@@ -64,7 +64,7 @@ internal static class FifoMaliyetMotoru
             var urunId = s.UrunId;
             var tip = HareketTipi.Çöz(s.HareketTipId);
             // İade tipindeki ya da negatif miktarlı satır iade sayılır.
-            bool iade = tip == BelgeTipi.SatisIadesi || s.Miktar < 0;
+            bool iade = tip == BelgeTipi.SatışİAdesi || s.Miktar < 0;
 
             if (partiList.TryGetValue(urunId, out var alargaListe))
             {
@@ -109,16 +109,16 @@ internal static class FifoMaliyetMotoru
                     // The return is costed per original unit: with unit cost 1.5, multiplier 12
                     // and quantity 2, cost is 1.5 × 24 / 2 = 18.
                     maliyetNet = mutlakMiktar > 0 ? son.BirimNet * teslimMik / mutlakMiktar : 0;
-                    kaynak = MaliyetKaynak.Tuketildi;
+                    kaynak = MaliyetKaynak.Fifo;
                 }
                 else
                 {
-                    maliyetNet = 0; kaynak = MaliyetKaynak.Bulunamadi;
+                    maliyetNet = 0; kaynak = MaliyetKaynak.Yok;
                 }
             }
             else if (bakiyeKutu is not { Count: > 0 } || teslimMik <= 0)
             {
-                maliyetNet = 0; kaynak = MaliyetKaynak.Bulunamadi;
+                maliyetNet = 0; kaynak = MaliyetKaynak.Yok;
             }
             else
             {
@@ -144,12 +144,12 @@ internal static class FifoMaliyetMotoru
                     maliyetNet = mutlakMiktar > 0 ? toplamMal / mutlakMiktar : 0;
                     // If nothing at all was consumed, the result counts as not found rather than
                     // partial.
-                    kaynak = toplamMik > 0 ? MaliyetKaynak.TukenmisKismiEslesme : MaliyetKaynak.Bulunamadi;
+                    kaynak = toplamMik > 0 ? MaliyetKaynak.KismiFifo : MaliyetKaynak.Yok;
                 }
                 else
                 {
                     maliyetNet = mutlakMiktar > 0 ? toplamMal / mutlakMiktar : 0;
-                    kaynak = MaliyetKaynak.Tuketildi;
+                    kaynak = MaliyetKaynak.Fifo;
                 }
             }
 

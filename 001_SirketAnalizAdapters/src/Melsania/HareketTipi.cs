@@ -28,12 +28,12 @@ internal static class HareketTipi
     /// </summary>
     public static BelgeTipi Çöz(int hareketTipId) => hareketTipId switch
     {
-        2 or 8 or 36 or 75 => BelgeTipi.Satis,
-        4 or 10 or 37 => BelgeTipi.SatisIadesi,
-        1 or 7 => BelgeTipi.Alis,
-        87 => BelgeTipi.Uretim,
+        2 or 8 or 36 or 75 => BelgeTipi.Satış,
+        4 or 10 or 37 => BelgeTipi.SatışİAdesi,
+        1 or 7 => BelgeTipi.Alış,
+        87 => BelgeTipi.Üretim,
         20 => BelgeTipi.Transfer,
-        31 or 32 => BelgeTipi.Sayim,
-        _ => BelgeTipi.Bilinmiyor,
+        31 or 32 => BelgeTipi.Sayım,
+        _ => BelgeTipi.Diğer,
     };
 }

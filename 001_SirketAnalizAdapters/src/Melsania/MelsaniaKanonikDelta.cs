@@ -152,7 +152,7 @@ public sealed class MelsaniaKanonikDelta : IKanonikDelta
                 liste.Add(new SatisSatiri(h.ID, h.STOKID, h.DEPOID, h.BELGETARIHI, belge, h.MIKTAR, h.BIRIMFIYATI,
                     new KdvliTutar(net, h.TOPLAMTUTAR),
                     maliyetBulundu ? mal : 0m, h.INDIRIMTUTARI,
-                    maliyetBulundu ? MaliyetKaynak.UrunOrtalama : MaliyetKaynak.Bilinmiyor));
+                    maliyetBulundu ? MaliyetKaynak.Alis : MaliyetKaynak.Yok));
             }
         }
         return liste;

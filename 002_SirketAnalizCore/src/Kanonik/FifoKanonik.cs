@@ -97,9 +97,9 @@ public static class FifoKanonik
                         // Dividing by the full quantity spreads the shortfall as zero cost: 10
                         // sold, 6 at 5 available, gives 30 / 10 = 3.
                         maliyet = toplam / miktarAbs; // karşılanamayan kısım maliyetsiz kalır
-                        // Asan means no units were covered at all; FifoVeAsan means partial
+                        // Yok means no units were covered at all; KismiFifo means partial
                         // coverage.
-                        kaynak = tüketilen > 0 ? MaliyetKaynak.FifoVeAsan : MaliyetKaynak.Asan;
+                        kaynak = tüketilen > 0 ? MaliyetKaynak.KismiFifo : MaliyetKaynak.Yok;
                     }
                     else
                     {

@@ -1,5 +1,40 @@
 namespace SirketAnaliz.Core.Kanonik;
 
+/// <summary>Ürün kartı.</summary>
+/// <param name="HedefKarYuzde">Ürünün hedef kâr yüzdesi (KARYUZDE); yoksa null.</param>
+/// <param name="Tartılı">Tartılı (kg ile satılan) ürün.</param>
+public sealed record Urun(
+    int Id, string Kod, string Ad, string? GrupAd, string? KategoriAd, string? MarkaAd,
+    decimal? HedefKarYuzde, bool Tartılı);
+
+/// <summary>Kasiyer (belgeyi oluşturan kullanıcı).</summary>
+public sealed record Kasiyer(int Id, string Ad);
+
+/// <summary>Fiş düzeyi satış belgesi.</summary>
+public sealed record Satis(
+    long Id, int MağazaId, System.DateTime Tarih, int? KasiyerId,
+    BelgeTipi BelgeTipi, KdvliTutar ToplamTutar);
+
+/// <summary>Bir satış (veya iade) satırı, maliyeti ile birlikte.</summary>
+/// <param name="BirimMaliyet">Satır biriminde birim maliyet (KDV hariç).</param>
+/// <param name="MaliyetKaynagi">Fifo ve Alis güvenilir maliyettir; KismiFifo ve Yok değildir.</param>
+public sealed record SatisSatiri(
+    long SatisId, int UrunId, int MağazaId, System.DateTime Tarih,
+    BelgeTipi BelgeTipi, decimal Miktar, decimal BirimFiyat, KdvliTutar SatırTutar,
+    decimal BirimMaliyet, decimal İndirimTutar, MaliyetKaynak MaliyetKaynagi)
+{
+    /// <summary>Satırın toplam maliyeti (birim maliyet × miktar, KDV hariç).</summary>
+    public decimal MaliyetTutar => BirimMaliyet * Miktar;
+
+    public bool MaliyetGuvenilir => MaliyetKaynagi is MaliyetKaynak.Fifo or MaliyetKaynak.Alis;
+
+    /// <summary>Güvenilir maliyetli satışta maliyetin KDV hariç satır tutarını aştığı kısım; yoksa 0.</summary>
+    public decimal ZararTutar => BelgeTipi == BelgeTipi.Satış && MaliyetGuvenilir && SatırTutar.HariÇ < MaliyetTutar
+        ? MaliyetTutar - SatırTutar.HariÇ : 0m;
+
+    public bool ZararlıSatış => ZararTutar > 0;
+}
+
 /// <summary>Bir stok hareketi satırı (LOGO STI).</summary>
 /// <param name="UrunId">ITEMREF.</param>
 /// <param name="MağazaId">BRANCH / üretim deposu.</param>

@@ -6,5 +6,5 @@ namespace SirketAnaliz.Core.Kanonik;
 public sealed record VeriFiltre(
     DateTime BaşlangıÇ,
     DateTime Bitiş,
-    IReadOnlyList<int>? MağazaIdleri,
-    bool KdvDahil);
+    IReadOnlyList<int>? MağazaIdleri = null,
+    bool KdvDahil = false);

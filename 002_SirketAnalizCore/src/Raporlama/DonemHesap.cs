@@ -1,7 +1,5 @@
 namespace SirketAnaliz.Core.Raporlama;
 
-public enum DonemSecim { Son3Ay, Son6Ay, Son12Ay, Ozel }
-
 /// <summary>
 /// REST/Dashboard dönem seçimi: son N tam ay (içinde bulunulan ay hariç — kısmi ay
 /// dışarıda kalır). Başlangıç ve bitiş tarihi birlikte verilirse seçim yok sayılır.

@@ -3,56 +3,6 @@ using System.Collections.Generic;
 namespace SirketAnaliz.Core.Raporlama;
 
 /// <summary>
-/// Bir raporun dönem modu: tek bir tarih aralığına mı yoksa iki ayrı
-/// döneme mi (karşılaştırma) sahip olduğunu belirtir. UI bu değeri
-/// okuyarak doğru dönem seçicisini gösterir; el ile <c>baslangic</c>/
-/// <c>bitis</c> parametrelerini toplamaz.
-/// </summary>
-public enum DonemModu
-{
-    /// <summary>Tek <c>Baslangic</c>/<c>Bitis</c> aralığı (varsayılan).</summary>
-    Aralik,
-
-    /// <summary>
-    /// İki ayrı dönem: <c>BaslangicA</c>/<c>BitisA</c> (önceki) ve
-    /// <c>BaslangicB</c>/<c>BitisB</c> (sonraki). UI çift dönem seçicisi gösterir.
-    /// </summary>
-    Karsilastirma,
-}
-
-/// <summary>Bir raporun kullanıcıdan alacağı parametre tipi.</summary>
-public enum ParametreTipi
-{
-    /// <summary>Serbest metin (örn. cari kodu, vergi no).</summary>
-    Metin,
-
-    /// <summary>Tam sayı (örn. en çok satanlar için top N).</summary>
-    Sayi,
-
-    /// <summary>Gerçek sayı (eşik değerleri).</summary>
-    ReelSayi,
-
-    /// <summary>Tarih (yyyy-MM-dd ISO formatı).</summary>
-    Tarih,
-
-    /// <summary>
-    /// Dönem (<c>baslangic;bitis</c> formatı). Hızlı ayar butonları
-    /// (Bu Ay, Geçen Ay, Bu Yıl, vb.) ile aralık hızlıca doldurulabilir.
-    /// </summary>
-    DonemAraligi,
-
-    /// <summary>
-    /// Evet/Hayır değeri. Value = "true" veya "false".
-    /// </summary>
-    Bool,
-
-    /// <summary>
-    /// Çoklu metin (textarea). Değer satır sonlarıyla ayrılmış değerlerdir.
-    /// </summary>
-    Liste,
-}
-
-/// <summary>
 /// Bir raporun parametre tanımı. UI bu listeyi okuyarak input alanları
 /// oluşturur; runner <c>IDictionary&lt;string, string?&gt;</c> olarak alır.
 /// </summary>
@@ -89,58 +39,6 @@ public sealed record RaporMetadata(
     DonemModu DonemModu = DonemModu.Aralik);
 
 /// <summary>
-/// Stil/biçimlendirme için kolon yerleşim — UI'nın anlamsal öneri olarak
-/// kullandığı enum. Sayısal değer yerine semantic intent.
-/// </summary>
-public enum KolonYer
-{
-    /// <summary>Yerleşimi UI seçer (varsayılan).</summary>
-    Otomatik = 0,
-
-    /// <summary>Liste merkezi, dar—badge gibi.</summary>
-    Merkez,
-
-    /// <summary>Metin sola dayalı, geniş okurluk.</summary>
-    Sol,
-
-    /// <summary>Sayı sağa dayalı, tasarımsal para/adet formatı.</summary>
-    SagAdet,
-
-    /// <summary>Sayı sağa dayalı, para (TL varsa renk pozitif/negatif).</summary>
-    SagPara,
-
-    /// <summary>Tarih/zaman merkezi.</summary>
-    Tarih,
-}
-
-/// <summary>
-/// Stil/biçimlendirme için semantik renk — UI CSS token olarak kullanır.
-/// </summary>
-public enum KolonRenk
-{
-    /// <summary>Renk önerisi yok (varsayılan).</summary>
-    Yok = 0,
-
-    /// <summary>Yeşil (kâr, artış, onay).</summary>
-    Olumlu,
-
-    /// <summary>Kırmızı (zarar, düşüş, kritik).</summary>
-    Olumsuz,
-
-    /// <summary>Sarı/amber (dikkat).</summary>
-    Uyari,
-
-    /// <summary>Cyan/mavi (mevcut).</summary>
-    Bilgi,
-
-    /// <summary>Mor/violet (özel vurgu).</summary>
-    Ozel,
-
-    /// <summary>Zemin renk emphasis için.</summary>
-    Belirtec,
-}
-
-/// <summary>
 /// Bir tablonun sütun tanımı — stil/biçimlendirme bilgisi içerir.
 /// </summary>
 /// <param name="Anahtar">IDataReader sütun adı.</param>
@@ -153,7 +51,7 @@ public enum KolonRenk
 public sealed record RaporKolon(
     string Anahtar,
     string Başlık,
-    KolonTipi Tip,
+    KolonTipi Tip = KolonTipi.Metin,
     bool SağaYasla = false,
     KolonYer Yer = KolonYer.Otomatik,
     KolonRenk Renk = KolonRenk.Yok,

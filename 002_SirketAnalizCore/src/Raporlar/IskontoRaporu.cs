@@ -64,20 +64,20 @@ public sealed class IskontoRaporu : IRapor
 
         var özet = new List<OzetKart>
         {
-            new("Toplam satır iskontosu", TrBicim.Para(Math.Round(toplam, 2)), İşaret: İşaret.Nötr),
-            new("İskontolu ürün", TrBicim.Sayı(grup.Count), İşaret: İşaret.Nötr),
+            new("Toplam satır iskontosu", TrBicim.Para(Math.Round(toplam, 2)), Isaret: İşaret.Nötr),
+            new("İskontolu ürün", TrBicim.Sayı(grup.Count), Isaret: İşaret.Nötr),
         };
         // Any total under ₺1, including a negative one, adds the near-zero warning card.
         if (toplam < 1)
             özet.Add(new OzetKart("Bulgu", "Bu işletmede satır iskontosu ≈ ₺0 (gerçek veri; uydurma yok)",
-                HataSeviyesi: "uyari"));
-        özet.Add(new OzetKart("Kapsam", "Satır iskontosu; belge-düzeyi iskonto sonraki faz", İşaret: İşaret.Nötr));
+                Vurgu: "uyari"));
+        özet.Add(new OzetKart("Kapsam", "Satır iskontosu; belge-düzeyi iskonto sonraki faz", Isaret: İşaret.Nötr));
 
         return new RaporSonuc(new[]
         {
             new RaporKolon("kod", "Stok Kodu"), new RaporKolon("ad", "Ürün"),
-            new RaporKolon("iskonto", "İskonto", Tip: KolonTipi.Para, Hizala: true),
-            new RaporKolon("adet", "Adet", Tip: KolonTipi.Sayı, Hizala: true),
+            new RaporKolon("iskonto", "İskonto", Tip: KolonTipi.Para, SağaYasla: true),
+            new RaporKolon("adet", "Adet", Tip: KolonTipi.Sayı, SağaYasla: true),
             new RaporKolon("magaza", "Mağazalar"),
         }, satirlar, özet, new GrafikSpec(GrafikTipi.Çubuk, "urun", "iskonto", grafik));
     }

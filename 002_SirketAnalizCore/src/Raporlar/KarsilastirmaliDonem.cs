@@ -19,7 +19,7 @@ public sealed class KarsilastirmaliDonem : IRapor
         {
             new RaporParametre("donem", "Dönem 1", ParametreTipi.DönemAralığı),
             new RaporParametre("donem2", "Dönem 2", ParametreTipi.İkinciDönem,
-                Zorunlu: false, Bilgi: "Boş bırakılırsa geçen yılın aynı aralığı."),
+                Zorunlu: false, Yardım: "Boş bırakılırsa geçen yılın aynı aralığı."),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("kdv", "KDV", ParametreTipi.KdvAnahtarı, Zorunlu: false),
         }, DonemModu.CiftAralik);
@@ -81,7 +81,7 @@ public sealed class KarsilastirmaliDonem : IRapor
             new OzetKart("Dönem 1 net ciro", TrBicim.Para(Math.Round(d1.ciro, 2))),
             new OzetKart("Dönem 2 net ciro", TrBicim.Para(Math.Round(d2.ciro, 2))),
             new OzetKart("Değişim", TrBicim.Yüzde(Math.Round(gc(d1.ciro, d2.ciro), 1)),
-                HataSeviyesi: d1.ciro >= d2.ciro ? "iyi" : "hata"),
+                Vurgu: d1.ciro >= d2.ciro ? "iyi" : "hata"),
             new OzetKart("Dönem 1 belge", TrBicim.Sayı(d1.belge)),
             new OzetKart("Tutar", kdv ? "KDV dahil" : "KDV hariç"),
         };
@@ -89,9 +89,9 @@ public sealed class KarsilastirmaliDonem : IRapor
         return new RaporSonuc(new[]
         {
             new RaporKolon("grup", "Grup"),
-            new RaporKolon("d1", "Dönem 1", Tip: KolonTipi.Para, Hizala: true),
-            new RaporKolon("d2", "Dönem 2", Tip: KolonTipi.Para, Hizala: true),
-            new RaporKolon("degisim", "Değişim", Tip: KolonTipi.Yüzde, Hizala: true),
+            new RaporKolon("d1", "Dönem 1", Tip: KolonTipi.Para, SağaYasla: true),
+            new RaporKolon("d2", "Dönem 2", Tip: KolonTipi.Para, SağaYasla: true),
+            new RaporKolon("degisim", "Değişim", Tip: KolonTipi.Yüzde, SağaYasla: true),
         }, satirlar, özet, new GrafikSpec(GrafikTipi.Çubuk, "grup", "degisim", grafik));
     }
 }

@@ -19,16 +19,16 @@ public sealed class MarjHedefAlti : IRapor
     public RaporMetadata Metadata { get; } = new(
         Id: "3",
         Ad: "Kâr marjı hedef altı",
-        Alan: "Kâr/Zarar",
+        Kategori: "Kâr/Zarar",
         Tier: RaporTier.Para,
-        Açıklama: "Gerçek marjı hedef kâr yüzdesinin altında kalan ürünler — eriyen kâr.",
+        Özet: "Gerçek marjı hedef kâr yüzdesinin altında kalan ürünler — eriyen kâr.",
         Parametreler: new[]
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı,
                 Zorunlu: true),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza),
             new RaporParametre("kdv", "KDV", ParametreTipi.KdvAnahtarı,
-                Varsayılan: "Maliyet KDV hariç türetilir; karşılaştırma her zaman KDV hariç (tutarlılık için)."),
+                Yardım: "Maliyet KDV hariç türetilir; karşılaştırma her zaman KDV hariç (tutarlılık için)."),
         });
 
     public RaporSonuc Çalıştır(IKanonikVeri veri,
@@ -125,8 +125,8 @@ public sealed class MarjHedefAlti : IRapor
                 new("hedef", "Hedef Marj", KolonTipi.Yüzde, true),
                 new("kayip", "Eksik Kâr", KolonTipi.Para, true),
             ],
-            Satirlar: satırDegerler,
-            Ozet: özet,
+            Satırlar: satırDegerler,
+            Özet: özet,
             Grafik: new GrafikSpec(GrafikTipi.Çubuk, "urun", "kayip", grafik));
     }
 }

@@ -14,14 +14,14 @@ public sealed class OluStok : IRapor
     public RaporMetadata Metadata { get; } = new(
         Id: "15",
         Ad: "Yavaş hareket / ölü stok",
-        Alan: "Stok", Tier: RaporTier.Para,
-        Açıklama: "Elde stoğu olan ama dönemde satılmayan ürünler — bağlı sermaye.",
+        Kategori: "Stok", Tier: RaporTier.Para,
+        Özet: "Elde stoğu olan ama dönemde satılmayan ürünler — bağlı sermaye.",
         Parametreler:
         [
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, true),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza),
             new RaporParametre("esik", "Az-satış eşiği (adet)", ParametreTipi.Eşik,
-                Varsayılan: "Bu adedin altı 'ölü' sayılır (0 = hiç satılmamış; varsayılan 0)."),
+                Yardım: "Bu adedin altı 'ölü' sayılır (0 = hiç satılmamış; varsayılan 0)."),
         ]);
 
     public RaporSonuc Çalıştır(IKanonikVeri veri,
@@ -78,8 +78,8 @@ public sealed class OluStok : IRapor
                 new("stok", "Eldeki Stok", KolonTipi.Sayı, true),
                 new("satadet", "Dönem Satış", KolonTipi.Sayı, true),
             ],
-            Satirlar: satırlarDeğer,
-            Ozet:
+            Satırlar: satırlarDeğer,
+            Özet:
             [
                 new("Ölü/yavaş ürün", TrBicim.Sayı(satırlar.Count)),
                 new("Eşik", eşik == 0m ? "hiç satılmamış" : $"< {eşik:0.##} adet"),

@@ -12,19 +12,19 @@ public sealed class SatinalmaFazlaAlim : IRapor
     public RaporMetadata Metadata { get; } = new(
         Id: "11",
         Ad: "Satınalma fazla alım",
-        Sekme: "Satınalma",
+        Kategori: "Satınalma",
         Tier: RaporTier.Para,
-        Ciftcilik: "Satışına göre aşırı alınan ürünler — depoda çürüyen sermaye.",
+        Özet: "Satışına göre aşırı alınan ürünler — depoda çürüyen sermaye.",
         Parametreler: new[]
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, Zorunlu: true),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("kat", "Fazla alım katı", ParametreTipi.Eşik, Zorunlu: false,
-                Aciklama: "Alış ≥ satış × kat ise sinyal (varsayılan 2)."),
+                Yardım: "Alış ≥ satış × kat ise sinyal (varsayılan 2)."),
             new RaporParametre("minadet", "Min. alış adedi", ParametreTipi.Eşik, Zorunlu: false,
-                Aciklama: "Bu adedin altındaki alımlar gürültü (varsayılan 5)."),
+                Yardım: "Bu adedin altındaki alımlar gürültü (varsayılan 5)."),
         },
-        Donem: DonemModu.Aralik);
+        DonemModu: DonemModu.Aralik);
 
     /// <summary>Rapor 11 yürütmesi — UrunAyOzeti'nden alış &gt; satış × kat filtreleri.</summary>
     public RaporSonuc Çalıştır(IKanonikVeri veri, IReadOnlyDictionary<string, object?> p)
@@ -83,10 +83,10 @@ public sealed class SatinalmaFazlaAlim : IRapor
         {
             new RaporKolon("kod", "Stok Kodu", KolonTipi.Metin),
             new RaporKolon("ad", "Ürün", KolonTipi.Metin),
-            new RaporKolon("alis", "Alış Adedi", KolonTipi.Sayı, Mono: true),
-            new RaporKolon("satis", "Satış Adedi", KolonTipi.Sayı, Mono: true),
-            new RaporKolon("fazla", "Fazla", KolonTipi.Sayı, Mono: true),
-            new RaporKolon("bagli", "Bağlı Para (KDV hariç)", KolonTipi.Para, Mono: true),
+            new RaporKolon("alis", "Alış Adedi", KolonTipi.Sayı),
+            new RaporKolon("satis", "Satış Adedi", KolonTipi.Sayı),
+            new RaporKolon("fazla", "Fazla", KolonTipi.Sayı),
+            new RaporKolon("bagli", "Bağlı Para (KDV hariç)", KolonTipi.Para),
         };
         // The total card sums unrounded amounts, so it may differ slightly from the sum of the
         // rounded rows.

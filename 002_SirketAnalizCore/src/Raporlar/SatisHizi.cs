@@ -12,17 +12,17 @@ public sealed class SatisHizi : IRapor
     public RaporMetadata Metadata { get; } = new(
         Id: "1",
         Ad: "Satış hızı / valör",
-        Sekme: "Stok",
+        Kategori: "Stok",
         Tier: RaporTier.Hijyen,
-        Ciftcilik: "Ürün günlük satış hızı ve eldeki stokun kaç gün gideceği.",
+        Özet: "Ürün günlük satış hızı ve eldeki stokun kaç gün gideceği.",
         Parametreler: new[]
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, Zorunlu: true),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("esik", "Min. satış adedi", ParametreTipi.Eşik, Zorunlu: false,
-                Aciklama: "Bu adedin altındaki ürünler listelenmez (varsayılan 1)."),
+                Yardım: "Bu adedin altındaki ürünler listelenmez (varsayılan 1)."),
         },
-        Donem: DonemModu.Aralik);
+        DonemModu: DonemModu.Aralik);
 
     /// <summary>Rapor 1 yürütmesi. Hesap adet bazlıdır; para tutarı kullanılmaz.</summary>
     public RaporSonuc Çalıştır(IKanonikVeri veri, IReadOnlyDictionary<string, object?> p)
@@ -79,10 +79,10 @@ public sealed class SatisHizi : IRapor
         {
             new RaporKolon("kod", "Stok Kodu", KolonTipi.Metin),
             new RaporKolon("ad", "Ürün", KolonTipi.Metin),
-            new RaporKolon("adet", "Dönem Adet", KolonTipi.Sayı, Mono: true),
-            new RaporKolon("hiz", "Günlük Hız", KolonTipi.Metin, Mono: true),
-            new RaporKolon("stok", "Eldeki Stok", KolonTipi.Sayı, Mono: true),
-            new RaporKolon("kalma", "Stokta Kalma", KolonTipi.Metin, Mono: true),
+            new RaporKolon("adet", "Dönem Adet", KolonTipi.Sayı),
+            new RaporKolon("hiz", "Günlük Hız", KolonTipi.Metin),
+            new RaporKolon("stok", "Eldeki Stok", KolonTipi.Sayı),
+            new RaporKolon("kalma", "Stokta Kalma", KolonTipi.Metin),
         };
         return new RaporSonuc(kolon, satır, new[]
         {

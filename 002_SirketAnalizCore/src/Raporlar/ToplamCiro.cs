@@ -13,15 +13,15 @@ public sealed class ToplamCiro : IRapor
     public RaporMetadata Metadata { get; } = new(
         Id: "14",
         Ad: "Toplam ciro",
-        Aile: "Ciro",
+        Kategori: "Ciro",
         Tier: RaporTier.Hijyen,
-        Aciklama: "Dönem ve mağaza bazında net ciro — satış iadesi düşülür, iptal hariç.",
+        Özet: "Dönem ve mağaza bazında net ciro — satış iadesi düşülür, iptal hariç.",
         Parametreler:
         [
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, Zorunlu: true),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("kdv", "KDV dahil tutarla göster", ParametreTipi.KdvAnahtarı,
-                Zorunlu: false, Ipucu: "Varsayılan KDV hariç; açılırsa KDV dahil ciro."),
+                Zorunlu: false, Yardım: "Varsayılan KDV hariç; açılırsa KDV dahil ciro."),
         ],
         DonemModu: DonemModu.Aralik);
 
@@ -75,10 +75,10 @@ public sealed class ToplamCiro : IRapor
             new[]
             {
                 new RaporKolon("magaza", "Mağaza", KolonTipi.Metin),
-                new RaporKolon("satis",  "Satış",       KolonTipi.Para, Toplanır: true),
-                new RaporKolon("iade",   "İade (−)",    KolonTipi.Para, Toplanır: true),
-                new RaporKolon("net",    "NET CİRO",    KolonTipi.Para, Toplanır: true),
-                new RaporKolon("belge",  "Belge",       KolonTipi.Sayı,  Toplanır: true),
+                new RaporKolon("satis",  "Satış",       KolonTipi.Para),
+                new RaporKolon("iade",   "İade (−)",    KolonTipi.Para),
+                new RaporKolon("net",    "NET CİRO",    KolonTipi.Para),
+                new RaporKolon("belge",  "Belge",       KolonTipi.Sayı),
             },
             tablo,
             new[]

@@ -17,16 +17,16 @@ public sealed class ZararinaSatilan : IRapor
     public RaporMetadata Metadata { get; } = new(
         Id: "2",
         Ad: "Zararına satılan ürünler",
-        Aile: "Kâr/Zarar",
+        Kategori: "Kâr/Zarar",
         Tier: RaporTier.Para,
-        Aciklama: "Satış fiyatı maliyetin altında kalan kalemler — doğrudan kanayan para.",
+        Özet: "Satış fiyatı maliyetin altında kalan kalemler — doğrudan kanayan para.",
         Parametreler:
         [
             new RaporParametre("donem",  "Dönem",  ParametreTipi.DönemAralığı, Zorunlu: true),
             new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza,       Zorunlu: false),
             new RaporParametre("kdv", "KDV dahil tutarla karşılaştır", ParametreTipi.KdvAnahtarı,
                 Zorunlu: false,
-                Ipucu: "Maliyet KDV hariç alış-türevli; karşılaştırma her zaman KDV hariç yapılır (tutarlılık için)."),
+                Yardım: "Maliyet KDV hariç alış-türevli; karşılaştırma her zaman KDV hariç yapılır (tutarlılık için)."),
         ],
         DonemModu: DonemModu.Aralik);
 
@@ -100,15 +100,15 @@ public sealed class ZararinaSatilan : IRapor
 
         // The top 10 is taken from the per-product totals, so one product with many small loss
         // lines can outrank a single large line.
-        var tablo = RaporYardimci.IlkNGrafik(ürünBazlı, adet: 10,
-            kategoriAnahtari: "urun",  kategoriDeger: g => g.Ad,
-            valAnahtari: "zarar",      valDeger: g => g.Zarar);
+        var tablo = RaporYardimci.IlkNGrafik(ürünBazlı, n: 10,
+            xAnahtar: "urun",  x: g => g.Ad,
+            yAnahtar: "zarar",      y: g => g.Zarar);
 
         var kartlar = new List<OzetKart>
         {
             new("Toplam zarar", TrBicim.Para(toplamZarar), "hata", toplamZarar, "TL", İşaret.Kayıp),
-            new("Zararlı kalem",  TrBicim.Sayı(kalemler.Count), Deger: kalemler.Count, Birim: "adet"),
-            new("Maliyetsiz ürün", TrBicim.Sayı(maliyetsiz), Deger: maliyetsiz, Birim: "adet"),
+            new("Zararlı kalem",  TrBicim.Sayı(kalemler.Count), Rakam: kalemler.Count, Birim: "adet"),
+            new("Maliyetsiz ürün", TrBicim.Sayı(maliyetsiz), Rakam: maliyetsiz, Birim: "adet"),
             new("Maliyet", "alış faturası · KDV hariç · ağırlıklı ort."),
         };
         if (kirp) kartlar.Add(new OzetKart("Tabloda gösterilen", $"en yüksek {TabloLimit} (toplam {TrBicim.Sayı(kalemler.Count)} kalem)"));
@@ -121,15 +121,15 @@ public sealed class ZararinaSatilan : IRapor
                 new RaporKolon("kod",    "Stok Kodu", KolonTipi.Metin, Yer: KolonYer.Alt),
                 new RaporKolon("ad",     "Ürün",      KolonTipi.Metin, Yer: KolonYer.Başlık),
                 new RaporKolon("grup",   "Grup",      KolonTipi.Metin, Yer: KolonYer.Alt),
-                new RaporKolon("miktar", "Miktar",      KolonTipi.Sayı, Toplanır: true, Yer: KolonYer.Alt),
-                new RaporKolon("satis",  "Satış Tutarı", KolonTipi.Para, Toplanır: true, Yer: KolonYer.Alt),
-                new RaporKolon("maliyet", "Maliyet",     KolonTipi.Para, Toplanır: true, Yer: KolonYer.Alt),
-                new RaporKolon("zarar",  "ZARAR",       KolonTipi.Para, Toplanır: true, Yer: KolonYer.Sağ, Renk: KolonRenk.Kayıp),
+                new RaporKolon("miktar", "Miktar",      KolonTipi.Sayı, Yer: KolonYer.Alt),
+                new RaporKolon("satis",  "Satış Tutarı", KolonTipi.Para, Yer: KolonYer.Alt),
+                new RaporKolon("maliyet", "Maliyet",     KolonTipi.Para, Yer: KolonYer.Alt),
+                new RaporKolon("zarar",  "ZARAR",       KolonTipi.Para, Yer: KolonYer.Sağ, Renk: KolonRenk.Kayıp),
             },
             tabloSatirlari, kartlar,
             Grafik: new GrafikSpec(GrafikTipi.Çubuk, "urun", "zarar", tablo),
-            Baslik: new HeroSpec(toplamZarar, İşaret.Kayıp,
-                AltEtiket: $"{kalemler.Count} kalem · toplam kayıp", Birim: "TL"),
+            Hero: new HeroSpec(toplamZarar, İşaret.Kayıp,
+                Alt: $"{kalemler.Count} kalem · toplam kayıp", Birim: "TL"),
             null,
             DogrulamaDurumu.Onaylı(Metadata.Id),
             maliyetsiz > 0 ? new[] { $"{maliyetsiz} ürün alış faturası olmadığı için hesaba katılmadı." } : null);
