@@ -17,7 +17,7 @@ namespace SirketAnaliz.Host.Uygulama;
 /// <item>Snapshot alımı <b>atomik</b>: önce <c>.yazim.tmp</c>'ye yaz, <see cref="AtomikDosya.Taşı"/>
 /// ile tek seferde terfi ettir — crash ortasında bozuk snapshot kalmaz, eski snapshot korunur.
 /// Yarım kalan <c>.yazim.tmp</c> dosyaları açılışta ve sonraki alımda silinir.</item>
-/// <item>Snapshot şema sürümü: şema farklıysa (<see cref="SnapshotDurum.YenidenAlinmaliMi"/>)
+/// <item>Snapshot şema sürümü: şema farklıysa (<see cref="SnapshotDurum.Bozuk"/>)
 /// kullanıcı yeniden almaya yönlenir.</item>
 /// <item>Disk dolarsa / güncelleme bekliyorsa snapshot alımı güvenle reddedilir.</item>
 /// </list>
@@ -111,15 +111,15 @@ public sealed class SnapshotYonetici
         }
         return new SnapshotDurum(
             Var: var,
-            YenidenAlinmaliMi: şemaUyumsuz,
+            Bozuk: şemaUyumsuz,
             BoyutBayt: boyut,
             Meta: meta,
-            GünÖnce: yas,
+            GünYaşı: yas,
             Eskimiş: bayat,
-            AlimAktif: ilerleme != null,
-            AlimMesaj: ilerleme?.Mesaj,
-            AlimYüzde: ilerleme?.Yüzde,
-            SonHata: ilerleme?.Hata ?? _sonDiskEngel);
+            Calisiyor: ilerleme != null,
+            IlerlemeMesaj: ilerleme?.Mesaj,
+            IlerlemeYuzde: ilerleme?.Yüzde,
+            Hata: ilerleme?.Hata ?? _sonDiskEngel);
     }
 
     /// <summary>Mevcut snapshot yılları (azalan). Sadece bu bağlantının dosyaları.</summary>

@@ -389,7 +389,7 @@ public sealed class TazelemeServisi
     {
         var durum = _snapshot.Durum(yıl);
         if (!durum.Var || durum.Bozuk)
-            return new TazelemeDurum(HostVar: false, Bozuk: durum.Bozuk,
+            return new TazelemeDurum(SnapshotVar: false, SnapshotBozuk: durum.Bozuk,
                 AktifKademe: AktifKademe, null, null, null, null, null, null);
         var dosya = _snapshot.DosyaYolu(yıl);
         DateTime? sonTazelemeUtc = null, watermark = null, sonKademeBUtc = null;
@@ -424,13 +424,13 @@ public sealed class TazelemeServisi
             : null;
 
         return new TazelemeDurum(
-            HostVar: true, Bozuk: false, AktifKademe: AktifKademe,
+            SnapshotVar: true, SnapshotBozuk: false, AktifKademe: AktifKademe,
             SonTazelemeUtc: etkinSon,
             SonKademe: sonKademe,
-            Watermark: watermark,
+            WatermarkUtc: watermark,
             SonKademeBUtc: sonKademeBUtc,
             SonHata: sonHata,
-            YaşDakika: gerçeklikYaşı);
+            DakikaYaşı: gerçeklikYaşı);
     }
 
     private static DateTime? ParseUtc(string? s)

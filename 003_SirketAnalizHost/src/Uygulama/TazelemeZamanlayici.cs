@@ -1,5 +1,4 @@
-using SirketAnaliz.Core.Analiz;
-using SirketAnaliz.Core.Sozlesmeler;
+using Microsoft.Extensions.Hosting;
 
 namespace SirketAnaliz.Host.Uygulama;
 
@@ -158,7 +157,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
             for (int geçmiş = _sonGorulanYil; geçmiş < yıl; geçmiş++)
             {
                 _gunluk?.Bilgi("tazeleme", $"Yıl dönümü: {geçmiş} için son tam tazeleme (yıl={yıl}).");
-                _snapshot.Al(geçmiş, kaynak.Value.veri);
+                _snapshot.Al(geçmiş, kaynak.Value.Tam);
             }
         }
         // Written only after the rollover loop has run; an early return above leaves the stored
@@ -198,7 +197,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
                 {
                     _gunluk?.Bilgi("tazeleme",
                         $"Snapshot okunamıyor (eski şema/bozuk, yıl={yıl}) → otomatik yeniden çekiliyor.");
-                    _snapshot.Al(yıl, kb.Value.veri);
+                    _snapshot.Al(yıl, kb.Value.Tam);
                 }
             }
             return;
@@ -248,7 +247,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
                 _gunluk?.Bilgi("tazeleme",
                     $"Kademe C tetiklendi (yıl={yıl}, yaş={yaş.TotalHours:F1}sa, " +
                     $"sebep={(geceSaati ? "gece" : "yaş-aşımı")}).");
-                _snapshot.Al(yıl, kaynakC.Value.veri);
+                _snapshot.Al(yıl, kaynakC.Value.Tam);
             }
             // Returns even when the ERP was unreachable, so the queue is only worked on ticks
             // where tier C is not due.
@@ -289,7 +288,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
         _kuyrukSonDeneme = DateTime.UtcNow;
         _gunluk?.Bilgi("kuyruk", $"Geçmiş yıl alımı başladı: {hedef}.");
 
-        bool başlatıldı = _snapshot.Al(hedef, kaynak.Value.veri);
+        bool başlatıldı = _snapshot.Al(hedef, kaynak.Value.Tam);
         // A false result leaves the entry in the queue; the next processing round sees it again
         // and closes it when the existing run has finished.
         if (!başlatıldı) return; // zaten çalışıyor; bir sonraki tikte bitmesini bekle

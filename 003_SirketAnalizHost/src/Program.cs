@@ -1,0 +1,96 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SirketAnaliz.Adapters.Baglanti;
+using SirketAnaliz.Host.Noise;
+using SirketAnaliz.Host.Uygulama;
+using SirketAnaliz.Licensing;
+
+namespace SirketAnaliz.Host;
+
+/// <summary>
+/// Başlangıç. Argümansız: servis (arka plan işleri Ctrl+C'ye kadar). Komutlar <c>--ad=değer</c>
+/// biçimindedir: <c>--kurulum</c> (kurulum sihirbazı).
+/// </summary>
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        var a = Argümanlar(args);
+        if (a.ContainsKey("kurulum")) return await Kurulum(a);
+
+        var kurucu = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
+        Hizmetler(kurucu.Services);
+        using var host = kurucu.Build();
+        var günlük = host.Services.GetRequiredService<Gunluk>();
+        günlük.Bilgi("baslangic", "Servis başladı.");
+        await host.RunAsync();
+        günlük.Bilgi("baslangic", "Servis durdu.");
+        return 0;
+    }
+
+    /// <summary>Servisin sınıfları: hepsi tekil, zamanlayıcı arka plan hizmeti.</summary>
+    public static void Hizmetler(IServiceCollection s)
+    {
+        s.AddSingleton<UygulamaKlasor>();
+        s.AddSingleton(sp => GizliDepoFabrika.Oluştur(sp.GetRequiredService<UygulamaKlasor>().Sırlar));
+        s.AddSingleton<AyarDeposu>();
+        s.AddSingleton<Gunluk>();
+        s.AddSingleton<IslemDurumu>();
+        s.AddSingleton<VeriOnbellek>();
+        s.AddSingleton<SnapshotYonetici>();
+        s.AddSingleton<KanonikVeriSaglayici>();
+        s.AddSingleton<SnapshotKuyruk>();
+        s.AddSingleton<TazelemeServisi>();
+        s.AddSingleton<PinServisi>();
+        s.AddSingleton<MakineAnahtarciligi>();
+        s.AddSingleton<DukkanAnahtarcisi>();
+        s.AddSingleton(sp => new GuvenlikDb(sp.GetRequiredService<UygulamaKlasor>().Kök));
+        s.AddHostedService<TazelemeZamanlayici>();
+    }
+
+    /// <summary>"--ad=değer" ve "--ad" biçimindeki argümanlar; değersiz olanın değeri boş.</summary>
+    private static Dictionary<string, string> Argümanlar(string[] args) =>
+        args.Where(x => x.StartsWith("--"))
+            .Select(x => x[2..].Split('=', 2))
+            .ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
+
+    /// <summary>
+    /// Kurulum sihirbazı: sunucu, kullanıcı ve şifre (argümandan ya da sorarak); keşif ve bağlantı
+    /// testi; başarılıysa ayarlar ve şifre kaydedilir, değilse hiçbir şey yazılmaz.
+    /// </summary>
+    private static async Task<int> Kurulum(Dictionary<string, string> a)
+    {
+        string Sor(string ad, string soru)
+        {
+            if (a.TryGetValue(ad, out var d) && d.Length > 0) return d;
+            Console.Write(soru + ": ");
+            return Console.ReadLine()?.Trim() ?? "";
+        }
+        var bilgi = new SqlBaglantiBilgi(Sor("sunucu", "SQL Server"), "master",
+            Sor("kullanici", "Kullanıcı"), Sor("sifre", "Şifre"),
+            Sifrele: !a.TryGetValue("sifrele", out var ş) || ş != "false");
+
+        var keşif = await BaglantiKesif.Kesfet(bilgi);
+        Console.WriteLine(keşif.Mesaj);
+        string? db = a.GetValueOrDefault("veritabani") ?? keşif.OnerilenVeritabani;
+        var test = await SqlBaglanti.TestEt(bilgi with { Veritabani = db ?? "master" });
+        Console.WriteLine(test.Başarılı ? $"{test.Mesaj} ({test.SunucuSürümü})" : test.Mesaj);
+        if (!test.Başarılı || db is null) return 1;
+
+        var klasör = new UygulamaKlasor();
+        var ayar = new AyarDeposu(klasör, GizliDepoFabrika.Oluştur(klasör.Sırlar));
+        var g = ayar.Güncel;
+        g.Sql = new SqlAyar
+        {
+            Sunucu = bilgi.Sunucu, Veritabani = db, Kullanici = bilgi.Kullanici,
+            Sifrele = bilgi.Sifrele, SertifikayaGuven = bilgi.SertifikayaGuven,
+        };
+        g.YilStratejisi = keşif.OnerilenStrateji;
+        g.YilDbKalibi = keşif.OnerilenKalip;
+        g.KurulumTamam = true;
+        ayar.Kaydet();
+        ayar.SqlSifreYaz(bilgi.Sifre);
+        Console.WriteLine($"Kaydedildi: {klasör.AyarDosyası} ({g.YilStratejisi}).");
+        return 0;
+    }
+}
