@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SirketAnaliz.Adapters.Baglanti;
+using SirketAnaliz.Core.Raporlama;
+using SirketAnaliz.Core.Raporlar;
 using SirketAnaliz.Host.Noise;
 using SirketAnaliz.Host.Uygulama;
 using SirketAnaliz.Licensing;
@@ -41,6 +43,18 @@ public static class Program
         s.AddSingleton<KanonikVeriSaglayici>();
         s.AddSingleton<SnapshotKuyruk>();
         s.AddSingleton<TazelemeServisi>();
+        s.AddSingleton(_ =>
+        {
+            var kayıt = new RaporRegistry();
+            foreach (var r in new IRapor[]
+            {
+                new SatisHizi(), new ZararinaSatilan(), new MarjHedefAlti(), new KarsilastirmaliDonem(),
+                new IskontoRaporu(), new KasiyerAnalizi(), new KasapFire(), new SatinalmaFazlaAlim(),
+                new MagazaKorlugu(), new ToplamCiro(), new OluStok(),
+            })
+                kayıt.Kaydet(r);
+            return kayıt;
+        });
         s.AddSingleton<PinServisi>();
         s.AddSingleton<MakineAnahtarciligi>();
         s.AddSingleton<DukkanAnahtarcisi>();

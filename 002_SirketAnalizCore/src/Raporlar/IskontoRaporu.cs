@@ -18,7 +18,7 @@ public sealed class IskontoRaporu : IRapor
         new[]
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
         }, DonemModu.Aralik);
 
     public RaporSonuc Çalıştır(IKanonikVeri veri, IReadOnlyDictionary<string, object?> p)

@@ -18,9 +18,11 @@ public sealed class KarsilastirmaliDonem : IRapor
         new[]
         {
             new RaporParametre("donem", "Dönem 1", ParametreTipi.DönemAralığı),
-            new RaporParametre("donem2", "Dönem 2", ParametreTipi.İkinciDönem,
+            new RaporParametre("bas2", "Dönem 2 başlangıç", ParametreTipi.İkinciDönem,
                 Zorunlu: false, Yardım: "Boş bırakılırsa geçen yılın aynı aralığı."),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
+            new RaporParametre("bit2", "Dönem 2 bitiş", ParametreTipi.İkinciDönem,
+                Zorunlu: false, Yardım: "Boş bırakılırsa geçen yılın aynı aralığı."),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("kdv", "KDV", ParametreTipi.KdvAnahtarı, Zorunlu: false),
         }, DonemModu.CiftAralik);
 

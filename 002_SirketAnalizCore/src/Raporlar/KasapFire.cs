@@ -14,7 +14,7 @@ public sealed class KasapFire : IRapor
     public RaporMetadata Metadata { get; } = new("10", "Kasap analizi (fire)", "Üretim/Fire", RaporTier.Para,
         "Reyona giren ile çıkan/satılan farkı — gizli fire.", [
             new("donem", "Dönem", ParametreTipi.DönemAralığı, true),
-            new("magaza", "Mağaza", ParametreTipi.Mağaza),
+            new("magazalar", "Mağaza", ParametreTipi.Mağaza),
         ], DonemModu.Aralik);
 
     public RaporSonuc Çalıştır(IKanonikVeri veri, IReadOnlyDictionary<string, object?> p)

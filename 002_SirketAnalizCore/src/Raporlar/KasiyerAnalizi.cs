@@ -9,7 +9,7 @@ public sealed class KasiyerAnalizi : IRapor
 {
     public RaporMetadata Metadata { get; } = new("9", "Kasiyer analizi", "Operasyon", RaporTier.Para,
         "Kasiyer başına ciro, işlem ve iade — kaçak/zafiyet sinyali.",
-        [new("donem", "Dönem", ParametreTipi.DönemAralığı, true), new("magaza", "Mağaza", ParametreTipi.Mağaza),
+        [new("donem", "Dönem", ParametreTipi.DönemAralığı, true), new("magazalar", "Mağaza", ParametreTipi.Mağaza),
          new("kdv", "KDV", ParametreTipi.KdvAnahtarı)], DonemModu.Aralik);
 
     public RaporSonuc Çalıştır(IKanonikVeri veri, IReadOnlyDictionary<string, object?> p)

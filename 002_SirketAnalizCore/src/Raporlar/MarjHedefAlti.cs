@@ -26,7 +26,7 @@ public sealed class MarjHedefAlti : IRapor
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı,
                 Zorunlu: true),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza),
             new RaporParametre("kdv", "KDV", ParametreTipi.KdvAnahtarı,
                 Yardım: "Maliyet KDV hariç türetilir; karşılaştırma her zaman KDV hariç (tutarlılık için)."),
         });

@@ -19,7 +19,7 @@ public sealed class OluStok : IRapor
         Parametreler:
         [
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, true),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza),
             new RaporParametre("esik", "Az-satış eşiği (adet)", ParametreTipi.Eşik,
                 Yardım: "Bu adedin altı 'ölü' sayılır (0 = hiç satılmamış; varsayılan 0)."),
         ]);

@@ -18,7 +18,7 @@ public sealed class SatinalmaFazlaAlim : IRapor
         Parametreler: new[]
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, Zorunlu: true),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("kat", "Fazla alım katı", ParametreTipi.Eşik, Zorunlu: false,
                 Yardım: "Alış ≥ satış × kat ise sinyal (varsayılan 2)."),
             new RaporParametre("minadet", "Min. alış adedi", ParametreTipi.Eşik, Zorunlu: false,

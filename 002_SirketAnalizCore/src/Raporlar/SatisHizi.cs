@@ -18,7 +18,7 @@ public sealed class SatisHizi : IRapor
         Parametreler: new[]
         {
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, Zorunlu: true),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("esik", "Min. satış adedi", ParametreTipi.Eşik, Zorunlu: false,
                 Yardım: "Bu adedin altındaki ürünler listelenmez (varsayılan 1)."),
         },

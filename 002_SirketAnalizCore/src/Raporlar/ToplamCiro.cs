@@ -19,7 +19,7 @@ public sealed class ToplamCiro : IRapor
         Parametreler:
         [
             new RaporParametre("donem", "Dönem", ParametreTipi.DönemAralığı, Zorunlu: true),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza, Zorunlu: false),
             new RaporParametre("kdv", "KDV dahil tutarla göster", ParametreTipi.KdvAnahtarı,
                 Zorunlu: false, Yardım: "Varsayılan KDV hariç; açılırsa KDV dahil ciro."),
         ],

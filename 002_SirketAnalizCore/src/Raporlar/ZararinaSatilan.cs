@@ -23,7 +23,7 @@ public sealed class ZararinaSatilan : IRapor
         Parametreler:
         [
             new RaporParametre("donem",  "Dönem",  ParametreTipi.DönemAralığı, Zorunlu: true),
-            new RaporParametre("magaza", "Mağaza", ParametreTipi.Mağaza,       Zorunlu: false),
+            new RaporParametre("magazalar", "Mağaza", ParametreTipi.Mağaza,       Zorunlu: false),
             new RaporParametre("kdv", "KDV dahil tutarla karşılaştır", ParametreTipi.KdvAnahtarı,
                 Zorunlu: false,
                 Yardım: "Maliyet KDV hariç alış-türevli; karşılaştırma her zaman KDV hariç yapılır (tutarlılık için)."),
