@@ -17,6 +17,8 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
+        // QuestPDF lisans türü bir kez, başta (GeneratePdf bunsuz fırlatır).
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
         var a = Argümanlar(args);
         if (a.ContainsKey("kurulum")) return await Kurulum(a);
 

@@ -66,6 +66,21 @@ internal sealed record SqlTip(Tür Tür, byte Hassasiyet = 0, byte Ölçek = 0, 
         return tip;
     }
 
+    /// <summary>Bir RPC parametre değerinin tipi (SqlClient'ın gönderdiği CLR değerinden).</summary>
+    public static SqlTip? Değerden(object? v) => v switch
+    {
+        int => Int,
+        long => BigInt,
+        short => new SqlTip(Tür.SmallInt),
+        byte => new SqlTip(Tür.TinyInt),
+        bool => Bit,
+        double => Float,
+        decimal d => Ondalık(38, d.Scale),
+        System.DateTime => DateTime,
+        string => NVarChar,
+        _ => null,
+    };
+
     private bool Plp => Tür == Tür.NVarChar && (Uzunluk < 0 || Uzunluk > 4000);
     private int OndalıkBoy => Hassasiyet <= 9 ? 5 : Hassasiyet <= 19 ? 9 : Hassasiyet <= 28 ? 13 : 17;
 

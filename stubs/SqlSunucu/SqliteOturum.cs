@@ -128,7 +128,7 @@ internal sealed class SqliteOturum : IDisposable
                 var rc = v switch
                 {
                     null => sqlite3_bind_null(st, i),
-                    long l => sqlite3_bind_int64(st, i, l),
+                    long or int or short or byte or bool => sqlite3_bind_int64(st, i, Convert.ToInt64(v)),
                     double d => sqlite3_bind_double(st, i, d),
                     decimal m => sqlite3_bind_double(st, i, (double)m),
                     DateTime t => sqlite3_bind_text(st, i, SqlTip.TarihMetni(t)),
@@ -157,7 +157,8 @@ internal sealed class SqliteOturum : IDisposable
             if (adım != SQLITE_DONE) throw Hata(sqlite3_errmsg(db).utf8_to_string());
             if (n == 0) return new Sonuç(null, [], sqlite3_changes(db));
 
-            var çıkarılan = TipÇıkarıcı.SeçimTipleri(cümle, KolonBulucu(cümle));
+            var çıkarılan = TipÇıkarıcı.SeçimTipleri(cümle, KolonBulucu(cümle),
+                ad => parametreler.TryGetValue(ad.TrimStart('@'), out var v) ? SqlTip.Değerden(v) : null);
             if (çıkarılan?.Count != n) çıkarılan = null;
             var kolonlar = new List<(string, SqlTip)>(n);
             for (int i = 0; i < n; i++)
@@ -166,7 +167,7 @@ internal sealed class SqliteOturum : IDisposable
                     ?? SqlTip.Değerlerden(satırlar.Select(r => r[i]));
                 if (tip.Tür == Tür.NVarChar && tip.Uzunluk >= 0)
                 {
-                    var enUzun = satırlar.Max(r => (r[i] as string)?.Length ?? 0);
+                    var enUzun = satırlar.Select(r => (r[i] as string)?.Length ?? 0).DefaultIfEmpty(0).Max();
                     if (enUzun > tip.Uzunluk) tip = tip with { Uzunluk = enUzun > 4000 ? -1 : 4000 };
                 }
                 var ad = çıkarılan?[i].Adsız == true ? "" : sqlite3_column_name(st, i).utf8_to_string() ?? "";

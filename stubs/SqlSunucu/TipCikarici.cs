@@ -14,14 +14,18 @@ internal sealed class TipÇıkarıcı
 
     private readonly List<Sözcük> _t;
     private readonly KolonBulucu _kolon;
+    private readonly Func<string, SqlTip?> _parametre;
     private int _i;
     private readonly int _son;
 
-    private TipÇıkarıcı(List<Sözcük> t, KolonBulucu kolon, int baş, int son) { _t = t; _kolon = kolon; _i = baş; _son = son; }
+    private TipÇıkarıcı(List<Sözcük> t, KolonBulucu kolon, Func<string, SqlTip?> parametre, int baş, int son)
+    {
+        _t = t; _kolon = kolon; _parametre = parametre; _i = baş; _son = son;
+    }
 
     /// <summary>Dış SELECT'in her kolonu için (tip, adsız mı). Liste '*' içeriyorsa ya da SELECT yoksa null.
     /// Adsız: takma adı olmayan ve düz kolon başvurusu olmayan ifade (SQL Server böyle kolona ad vermez).</summary>
-    public static List<(SqlTip? Tip, bool Adsız)>? SeçimTipleri(List<Sözcük> t, KolonBulucu kolon, int baş = 0, int son = -1)
+    public static List<(SqlTip? Tip, bool Adsız)>? SeçimTipleri(List<Sözcük> t, KolonBulucu kolon, Func<string, SqlTip?> parametre, int baş = 0, int son = -1)
     {
         if (son < 0) son = t.Count;
         int i = baş;
@@ -40,7 +44,7 @@ internal sealed class TipÇıkarıcı
         {
             if (b - a == 0) return null;
             if (t[b - 1].İşaretMi("*")) return null;
-            var ç = new TipÇıkarıcı(t, kolon, a, b);
+            var ç = new TipÇıkarıcı(t, kolon, parametre, a, b);
             var tip = ç.İfade();
             bool düzKolon = ç._i == b && Enumerable.Range(a, b - a).All(k => (k - a) % 2 == 0 ? t[k].Tür == SözcükTürü.Ad : t[k].İşaretMi("."));
             sonuç.Add((tip, ç._i == b && !düzKolon));
@@ -67,7 +71,7 @@ internal sealed class TipÇıkarıcı
 
     private Sözcük? S(int k = 0) => _i + k < _son ? _t[_i + k] : null;
 
-    private SqlTip? Alt(int a, int b) => a < b ? new TipÇıkarıcı(_t, _kolon, a, b).İfade() : null;
+    private SqlTip? Alt(int a, int b) => a < b ? new TipÇıkarıcı(_t, _kolon, _parametre, a, b).İfade() : null;
 
     private SqlTip? İfade()
     {
@@ -111,13 +115,13 @@ internal sealed class TipÇıkarıcı
                 var ölçek = s.Değer.Length - s.Değer.IndexOf('.') - 1;
                 return SqlTip.Ondalık(Math.Max(basamak, ölçek), ölçek);
             case SözcükTürü.Metin: return SqlTip.NVarChar;
-            case SözcükTürü.Değişken: return s.AdMı("@@VERSION") || s.AdMı("@@SERVERNAME") ? SqlTip.NVarChar : SqlTip.Int;
-            case SözcükTürü.Parametre: return null;
+            case SözcükTürü.Değişken: return s.Değer.ToUpperInvariant() is "@@VERSION" or "@@SERVERNAME" ? SqlTip.NVarChar : SqlTip.Int;
+            case SözcükTürü.Parametre: return _parametre(s.Değer);
             case SözcükTürü.İşaret when s.Değer == "(":
             {
                 int kap = Math.Min(Sözcükleyici.Kapanış(_t, _i - 1), _son);
                 var tip = S()?.Anahtar("SELECT") == true
-                    ? SeçimTipleri(_t, _kolon, _i, kap) is [var ilk, ..] ? ilk.Tip : null
+                    ? SeçimTipleri(_t, _kolon, _parametre, _i, kap) is [var ilk, ..] ? ilk.Tip : null
                     : Alt(_i, kap);
                 _i = kap + 1;
                 return tip;
