@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SirketAnaliz.Adapters.Baglanti;
+using SirketAnaliz.Host.Eslesme;
 using SirketAnaliz.Host.Noise;
 using SirketAnaliz.Host.Uygulama;
 using SirketAnaliz.Licensing;
@@ -45,6 +46,17 @@ public static class Program
         s.AddSingleton<MakineAnahtarciligi>();
         s.AddSingleton<DukkanAnahtarcisi>();
         s.AddSingleton(sp => new GuvenlikDb(sp.GetRequiredService<UygulamaKlasor>().Kök));
+        // Aktarıcı: allowlist, eşleşme, lisans ve istemci (tek örnek hem hizmet hem arka plan hizmeti).
+        s.AddSingleton<YerelAllowlistDepo>();
+        s.AddSingleton<PairOturumYoneticisi>();
+        s.AddSingleton<ILisansApiIstemci>(sp =>
+            new LisansApiIstemci(new HttpClient(), sp.GetRequiredService<AyarDeposu>().Güncel.ApiTabanUrl));
+        s.AddSingleton<ILisansYonetici>(sp => new LisansYonetici(sp.GetRequiredService<IGizliDepo>(),
+            sp.GetRequiredService<ILisansApiIstemci>(),
+            popPubKeyB64: sp.GetRequiredService<MakineAnahtarciligi>().AcikAnahtarBase64,
+            noisePubKeyB64: sp.GetRequiredService<DukkanAnahtarcisi>().AcikAnahtarBase64Url));
+        s.AddSingleton<AktariciIstemciGuvenli>();
+        s.AddHostedService(sp => sp.GetRequiredService<AktariciIstemciGuvenli>());
         s.AddHostedService<TazelemeZamanlayici>();
     }
 
