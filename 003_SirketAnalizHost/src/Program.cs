@@ -4,19 +4,25 @@ using SirketAnaliz.Adapters.Baglanti;
 using SirketAnaliz.Host.Noise;
 using SirketAnaliz.Host.Uygulama;
 using SirketAnaliz.Licensing;
+using Velopack;
 
 namespace SirketAnaliz.Host;
 
 /// <summary>
 /// Başlangıç. Argümansız: servis (arka plan işleri Ctrl+C'ye kadar). Komutlar <c>--ad=değer</c>
-/// biçimindedir: <c>--kurulum</c> (kurulum sihirbazı).
+/// biçimindedir: <c>--kurulum</c> (kurulum sihirbazı), <c>--lisans=ANAHTAR</c> (lisans aktivasyonu).
 /// </summary>
 public static class Program
 {
+    /// <summary>Programın sürümü (derlemenin sürümü, üç hane): lisans sunucusuna ve güncellemeye gider.</summary>
+    private static readonly string Sürüm = typeof(Program).Assembly.GetName().Version!.ToString(3);
+
     public static async Task<int> Main(string[] args)
     {
+        VelopackApp.Build().Run();
         var a = Argümanlar(args);
         if (a.ContainsKey("kurulum")) return await Kurulum(a);
+        if (a.TryGetValue("lisans", out var lisansAnahtarı)) return await Lisans(lisansAnahtarı);
 
         var kurucu = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
         Hizmetler(kurucu.Services);
@@ -45,6 +51,16 @@ public static class Program
         s.AddSingleton<MakineAnahtarciligi>();
         s.AddSingleton<DukkanAnahtarcisi>();
         s.AddSingleton(sp => new GuvenlikDb(sp.GetRequiredService<UygulamaKlasor>().Kök));
+        s.AddSingleton<ILisansApiIstemci>(sp =>
+            new LisansApiIstemci(new HttpClient(), sp.GetRequiredService<AyarDeposu>().Güncel.ApiTabanUrl));
+        s.AddSingleton<ILisansYonetici>(sp => new LisansYonetici(
+            sp.GetRequiredService<IGizliDepo>(), sp.GetRequiredService<ILisansApiIstemci>(),
+            popPubKeyB64: sp.GetRequiredService<MakineAnahtarciligi>().AcikAnahtarBase64,
+            noisePubKeyB64: sp.GetRequiredService<DukkanAnahtarcisi>().AcikAnahtarBase64Url));
+        s.AddSingleton(sp => new TelemetryIstemci(new HttpClient(),
+            sp.GetRequiredService<AyarDeposu>().Güncel.ApiTabanUrl, sp.GetRequiredService<ILisansYonetici>().MasaustuJetonuOku));
+        s.AddSingleton<IGuncellemeServisi>(sp => new GuncellemeServisi(
+            sp.GetRequiredService<ILisansYonetici>(), Sürüm, sp.GetRequiredService<TelemetryIstemci>()));
         s.AddHostedService<TazelemeZamanlayici>();
     }
 
@@ -53,6 +69,20 @@ public static class Program
         args.Where(x => x.StartsWith("--"))
             .Select(x => x[2..].Split('=', 2))
             .ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
+
+    /// <summary>
+    /// Lisans aktivasyonu, servisin kayıtlarıyla: sonuç durumu, mesajı ve kodu yazılır; çıkış kodu
+    /// lisans etkinse 0, değilse 1.
+    /// </summary>
+    private static async Task<int> Lisans(string anahtar)
+    {
+        var s = new ServiceCollection();
+        Hizmetler(s);
+        using var sp = s.BuildServiceProvider();
+        var bilgi = await sp.GetRequiredService<ILisansYonetici>().Aktive(anahtar, Sürüm);
+        Console.WriteLine($"{bilgi.Durum}: {bilgi.Mesaj}" + (bilgi.HataKodu is null ? "" : $" ({bilgi.HataKodu})"));
+        return bilgi.Durum == LisansDurum.Aktif ? 0 : 1;
+    }
 
     /// <summary>
     /// Kurulum sihirbazı: sunucu, kullanıcı ve şifre (argümandan ya da sorarak); keşif ve bağlantı
