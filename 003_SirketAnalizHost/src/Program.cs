@@ -53,8 +53,8 @@ public static class Program
         s.AddSingleton(sp => new GuvenlikDb(sp.GetRequiredService<UygulamaKlasor>().Kök));
         s.AddSingleton<ILisansApiIstemci>(sp =>
             new LisansApiIstemci(new HttpClient(), sp.GetRequiredService<AyarDeposu>().Güncel.ApiTabanUrl));
-        s.AddSingleton<ILisansYonetici>(sp => new LisansYonetici(
-            sp.GetRequiredService<IGizliDepo>(), sp.GetRequiredService<ILisansApiIstemci>(),
+        s.AddSingleton<ILisansYonetici>(sp => new LisansYonetici(sp.GetRequiredService<IGizliDepo>(),
+            sp.GetRequiredService<ILisansApiIstemci>(),
             popPubKeyB64: sp.GetRequiredService<MakineAnahtarciligi>().AcikAnahtarBase64,
             noisePubKeyB64: sp.GetRequiredService<DukkanAnahtarcisi>().AcikAnahtarBase64Url));
         s.AddSingleton(sp => new TelemetryIstemci(new HttpClient(),
