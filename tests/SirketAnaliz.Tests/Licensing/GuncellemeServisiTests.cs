@@ -12,7 +12,8 @@ public class GuncellemeServisiTests
 {
     private static async Task<(LisansDuzenegi, GuncellemeServisi)> Kur(bool aktive, string sürüm = "1.0.5", string? telemetri = null)
     {
-        VelopackApp.Build().Run();  // Program.Main gibi: UpdateManager bu olmadan kurulamaz
+        // Program.Main gibi (süreçte bir kez): UpdateManager bu olmadan kurulamaz.
+        if (!Velopack.Locators.VelopackLocator.IsCurrentSet) VelopackApp.Build().Run();
         var d = await LisansDuzenegi.Kur();
         d.Cevap = d.Başarılı();
         if (aktive) await d.Yonetici.Aktive("ABC-123", "1.0.0");
