@@ -152,7 +152,8 @@ internal sealed record SqlTip(Tür Tür, byte Hassasiyet = 0, byte Ölçek = 0, 
         decimal d = v switch
         {
             long l => l,
-            double f => (decimal)f,
+            // En kısa geri dönüşlü yazım: REAL 123456789012.3456 aynen 123456789012.3456 olur.
+            double f => decimal.Parse(f.ToString("R", CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture),
             string s => decimal.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture),
             _ => Convert.ToDecimal(v, CultureInfo.InvariantCulture),
         };

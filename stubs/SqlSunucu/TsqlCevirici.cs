@@ -10,7 +10,7 @@ namespace SqlSunucu;
 /// '/' her zaman kesirli bölmedir (SQLite'ta ondalık kolonlar tamsayı olarak da saklanabildiğinden).</summary>
 internal static class TsqlÇevirici
 {
-    private static readonly HashSet<string> TabloİpuçlarI = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Tabloİpuçları = new(StringComparer.OrdinalIgnoreCase)
     { "NOLOCK", "READUNCOMMITTED", "READCOMMITTED", "ROWLOCK", "NOWAIT", "HOLDLOCK", "UPDLOCK", "READPAST", "TABLOCK", "INDEX", "PAGLOCK", "SERIALIZABLE", "REPEATABLEREAD" };
 
     private static readonly Dictionary<string, string> Katalog = new(StringComparer.OrdinalIgnoreCase)
@@ -54,7 +54,6 @@ internal static class TsqlÇevirici
                 if (S(i + 1)?.İşaretMi("(") == true) { n = S(i + 2)?.Değer ?? "0"; i = Sözcükleyici.Kapanış(t, i + 1); }
                 else n = S(++i)?.Değer ?? "0";
                 if (S(i + 1)?.Anahtar("PERCENT") == true) throw new TdsHata(102, "TOP ... PERCENT is not supported by this stand-in.", 15);
-                if (t[i].Tür == SözcükTürü.Parametre) n = t[i].Değer;
                 limitler.Push((derinlik, n));
                 seçimBaşı = false;
                 continue;
@@ -68,7 +67,7 @@ internal static class TsqlÇevirici
                     Yaz(görünüm); i += 2; continue;
                 }
             }
-            if (s.Anahtar("WITH") && S(i + 1)?.İşaretMi("(") == true && S(i + 2) is { } ip && TabloİpuçlarI.Contains(ip.Değer))
+            if (s.Anahtar("WITH") && S(i + 1)?.İşaretMi("(") == true && S(i + 2) is { } ip && Tabloİpuçları.Contains(ip.Değer))
             {
                 i = Sözcükleyici.Kapanış(t, i + 1); continue;
             }
