@@ -53,7 +53,7 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
         var adlar = c.Query<string>("SELECT name FROM sys.databases WHERE name IS NOT NULL", commandTimeout: 30).ToList();
         // The pattern is escaped literally, and only {YIL} becomes a four-digit capture. Example:
         // "MELSANIA{YIL}" matches "melsania2023" case-insensitively.
-        var kalıp = new Regex("^" + Regex.Escape(_yılKalıbı).Replace(@"\{YIL\}", @"(\d{4})") + "$", RegexOptions.IgnoreCase);
+        var kalıp = new Regex("^" + Regex.Escape(_yılKalıbı).Replace(@"\{YIL}", @"(\d{4})") + "$", RegexOptions.IgnoreCase);
         // The reversed comparer keeps the years newest first, and the set drops duplicate names
         // that differ only in case.
         var adaGöre = new SortedSet<int>(Comparer<int>.Create((a, b) => b.CompareTo(a)));
