@@ -1,6 +1,5 @@
 using Dapper;
 using SirketAnaliz.Core.Kanonik;
-using SirketAnaliz.Host.Uygulama.Anahtarlar;
 
 namespace SirketAnaliz.Host.Uygulama.Dogrulama;
 
@@ -9,7 +8,7 @@ public sealed class MagazaKorlugutuDogrulayici : IRaporDogrulayici {
     public DogrulamaSonuc Çalıştır(Microsoft.Data.SqlClient.SqlConnection c, int yıl, IKanonikVeri v, MelsaniaGercek g) {
         var (b, bitis) = DogrulamaOrtak.Yıl(yıl);
         var filtre = new VeriFiltre(b, new DateTime(yıl,12,31));
-        long tur = v.SatışSatırları(filtre).Where(s => s.BelgeTipi == BelgeTipi.Satis).Select(s => (s.UrunId, s.MağazaId)).Distinct().LongCount();
+        long tur = v.SatışSatırları(filtre).Where(s => s.BelgeTipi == BelgeTipi.Satış).Select(s => (s.UrunId, s.MağazaId)).Distinct().LongCount();
         long tamDir = Ham.DistinctÜrünMağaza(c, b, bitis);
         var tut = DogrulamaOrtak.TutSayı("", tur, tamDir);
         bool stokVar = Ham.TabloVar(c, "TBL_SUBE_STOK");
@@ -44,7 +43,7 @@ public sealed class SatinalmaFazlaDogrulayici : IRaporDogrulayici {
     public DogrulamaSonuc Çalıştır(Microsoft.Data.SqlClient.SqlConnection c, int yıl, IKanonikVeri v, MelsaniaGercek g) {
         var (b, bitis) = DogrulamaOrtak.Yıl(yıl); var filtre = new VeriFiltre(b, new DateTime(yıl,12,31));
         decimal kAlis = v.AlışKalemleri(filtre).Sum(a => a.Miktar);
-        decimal kSat = v.SatışSatırları(filtre).Where(s => s.BelgeTipi==BelgeTipi.Satis).Sum(s=>s.Miktar);
+        decimal kSat = v.SatışSatırları(filtre).Where(s => s.BelgeTipi==BelgeTipi.Satış).Sum(s=>s.Miktar);
         var (hAlis,_) = Ham.AlışAgg(c, b, bitis); var (hSat,_) = Ham.Detay(c, HamTip.Satış, b, bitis);
         var ta = DogrulamaOrtak.Tut("alış Σ miktar", kAlis, hAlis,"adet"); var ts = DogrulamaOrtak.Tut("satış Σ miktar", kSat, hSat,"adet");
         bool iç = ta.Geçti && ts.Geçti;

@@ -15,7 +15,7 @@ public sealed class KarsilastirmaliDonemDogrulayici : IRaporDogrulayici
 
     static decimal Kanonik(IReadOnlyList<Satis> bel)
         => bel.Where(x => x.BelgeTipi == BelgeTipi.Satış).Sum(x => x.ToplamTutar.HariÇ)
-         - bel.Where(x => x.BelgeTipi == BelgeTipi.İade).Sum(x => x.ToplamTutar.HariÇ);
+         - bel.Where(x => x.BelgeTipi == BelgeTipi.SatışİAdesi).Sum(x => x.ToplamTutar.HariÇ);
 
     public DogrulamaSonuc Çalıştır(SqlConnection c, int yıl, IKanonikVeri v, MelsaniaGercek g)
     {

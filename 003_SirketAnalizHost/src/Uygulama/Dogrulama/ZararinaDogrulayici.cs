@@ -46,7 +46,7 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
         // gate (i) only holds if that end date is inclusive of the whole day.
         var filtreSat = new VeriFiltre(bas, new DateTime(yıl, 12, 31), null, false);
         IReadOnlyList<SatisSatiri> tum = veri.SatışSatırları(filtreSat);
-        var satış = tum.Where(s => s.BelgeTipi == BelgeTipi.Satis).ToList();
+        var satış = tum.Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
         decimal satirNet = satış.Sum(s => s.SatırTutar.HariÇ);
 
         // (i) satış pipeline'ı DB net toplamını kuruşu kuruşuna tutmalı.
@@ -57,10 +57,10 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
             .Sum(s => s.MaliyetTutar) <= alisNet + 0.01m;
 
         // (iii) her kalem bir maliyet grubunda muhasebeleniyor
-        int maliyetsiz = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.Maliyetsiz);
+        int maliyetsiz = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.Yok);
         // Every line is expected to fall into exactly one of reliable, partial or costless; if a
         // line falls into two groups or none, the count check below fails.
-        int kisismi = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.KısmiMaliyetli);
+        int kisismi = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.KismiFifo);
         int guvenilir = satış.Count(s => s.MaliyetGuvenilir);
         bool kalemKapi = guvenilir + kisismi + maliyetsiz == satış.Count;
 
@@ -73,11 +73,11 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
               $"(satış fark ₺{Math.Abs(satNet - satirNet):N2}; FIFO mal ₺{satış.Where(s => s.MaliyetGuvenilir).Sum(s => s.MaliyetTutar):N0} vs " +
               $"alış net ₺{alisNet:N0})";
 
-        // FarkYüzde is null when DB sales are zero, because a percentage of zero is undefined.
+        // SapmaYüzde is null when DB sales are zero, because a percentage of zero is undefined.
         // Example: 1000.00 against 999.50 gives 0.05.
         var invariant = new KapiSonuc(inv, "DB-içi deterministik invaryantlar", invD,
-            Gerçek: satNet, Satır: satirNet,
-            FarkYüzde: satNet == 0 ? null : (double)(Math.Abs(satNet - satirNet) / Math.Abs(satNet)) * 100);
+            Beklenen: satNet, Bulunan: satirNet,
+            SapmaYüzde: satNet == 0 ? null : (double)(Math.Abs(satNet - satirNet) / Math.Abs(satNet)) * 100);
 
         // veri-yeterlilik
         int maliyetliUrun = satış.Select(s => s.UrunId).Distinct().Count();
@@ -113,7 +113,7 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
             mutabakat = new KapiSonuc(Geçti, "Melsania kâr ekranı mutabakatı",
                 Geçti ? $"FIFO brüt kâr Melsania'la tuttu (sapma %{sapma:N2})"
                       : $"sapma %{sapma:N2} > %5 — kapsam mı yöntem mi ayrıştır",
-                Gerçek: bKâr, Satır: Math.Round(bizim, 2), FarkYüzde: sapma);
+                Beklenen: bKâr, Bulunan: Math.Round(bizim, 2), SapmaYüzde: sapma);
         }
         else
         {
