@@ -1,17 +1,22 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using System.Globalization;
+using Microsoft.Data.SqlClient;
 using SirketAnaliz.Adapters.Baglanti;
+using SirketAnaliz.Adapters.Melsania;
 using SirketAnaliz.Core.Raporlama;
 using SirketAnaliz.Core.Raporlar;
 using SirketAnaliz.Host.Noise;
 using SirketAnaliz.Host.Uygulama;
+using SirketAnaliz.Host.Uygulama.Dogrulama;
 using SirketAnaliz.Licensing;
 
 namespace SirketAnaliz.Host;
 
 /// <summary>
 /// Başlangıç. Argümansız: servis (arka plan işleri Ctrl+C'ye kadar). Komutlar <c>--ad=değer</c>
-/// biçimindedir: <c>--kurulum</c> (kurulum sihirbazı).
+/// biçimindedir: <c>--kurulum</c> (kurulum sihirbazı), <c>--iptal-tani=YIL</c> (iptal izi tanısı),
+/// <c>--dogrula=YIL [--melsania-kar=TUTAR]</c> (rapor doğrulayıcıları).
 /// </summary>
 public static class Program
 {
@@ -19,6 +24,8 @@ public static class Program
     {
         var a = Argümanlar(args);
         if (a.ContainsKey("kurulum")) return await Kurulum(a);
+        if (a.TryGetValue("iptal-tani", out var iy)) return IptalTani.Çalıştır(int.Parse(iy));
+        if (a.TryGetValue("dogrula", out var dy)) return Dogrula(int.Parse(dy), a.GetValueOrDefault("melsania-kar"));
 
         var kurucu = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
         Hizmetler(kurucu.Services);
@@ -105,6 +112,49 @@ public static class Program
         ayar.Kaydet();
         ayar.SqlSifreYaz(bilgi.Sifre);
         Console.WriteLine($"Kaydedildi: {klasör.AyarDosyası} ({g.YilStratejisi}).");
+        return 0;
+    }
+
+    /// <summary>Raporların on üç doğrulayıcısı (Uygulama/Dogrulama), rapor numarası sırasıyla.</summary>
+    public static IRaporDogrulayici[] Dogrulayicilar() =>
+    [
+        new SatisHiziDogrulayici(), new ZararinaDogrulayici(), new MarjDogrulayici(), new KarsilastirmaliDonemDogrulayici(),
+        new EskiYilDogrulayici(), new IskontoDogrulayici(), new IptalKontrolDogrulayici(), new KasiyerDogrulayici(),
+        new KasapDogrulayici(), new SatinalmaFazlaDogrulayici(), new AlisFiyatiDogrulayici(),
+        new MagazaKorlugutuDogrulayici(), new OluStokDogrulayici(),
+    ];
+
+    /// <summary>
+    /// Doğrulama: her doğrulayıcı yılın ham verisini (açık bağlantı; yıllık-DB modunda o yılın DB'si)
+    /// canlı kanonik veriyle karşılaştırır; üç kapı ve genel durum yazılır. <c>--melsania-kar=</c>
+    /// (ondalık nokta) Melsania kâr toplamıdır. Çıkış: 0 bitti, 2 bağlantı yok, 1 SQL hatası.
+    /// </summary>
+    private static int Dogrula(int yıl, string? melsaniaKâr)
+    {
+        var klasör = new UygulamaKlasor();
+        var ayar = new AyarDeposu(klasör, GizliDepoFabrika.Oluştur(klasör.Sırlar));
+        if (!ayar.SqlBağlantısıVar) { Console.WriteLine("✖ Bağlantı yok — önce --kurulum."); return 2; }
+        var g = ayar.Güncel;
+        var bilgi = new SqlBaglantiBilgi(g.Sql.Sunucu, g.Sql.Veritabani, g.Sql.Kullanici, ayar.SqlSifreOku(),
+            g.Sql.Sifrele, g.Sql.SertifikayaGuven);
+        var veri = new MelsaniaKanonikVeri(bilgi, g.YilStratejisi, g.YilDbKalibi!);
+        var gerçek = new MelsaniaGercek(Kâr: string.IsNullOrEmpty(melsaniaKâr) ? null
+            : decimal.Parse(melsaniaKâr, CultureInfo.InvariantCulture));
+        string? yılDb = g.YilStratejisi == "yillik_veritabani"
+            ? (string.IsNullOrWhiteSpace(g.YilDbKalibi) ? "MELSANIA{YIL}" : g.YilDbKalibi).Replace("{YIL}", yıl.ToString()) : null;
+        try
+        {
+            using var c = new SqlConnection(SqlBaglanti.DizeKur(bilgi, yılDb));
+            c.Open();
+            foreach (var d in Dogrulayicilar())
+            {
+                var s = d.Çalıştır(c, yıl, veri, gerçek);
+                Console.WriteLine($"[{s.RaporId}] {s.Ad} ({s.Yıl}): {s.GenelDurum}");
+                foreach (var k in new[] { s.Kapı1, s.Kapı2, s.Kapı3 })
+                    Console.WriteLine($"    {(k.Geçti ? "✔" : "✖")} {k.Ad}: {k.Detay}");
+            }
+        }
+        catch (SqlException ex) { Console.WriteLine("✖ SQL hatası: " + ex.Message); return 1; }
         return 0;
     }
 }
