@@ -1,7 +1,7 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using System.Globalization;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using SirketAnaliz.Adapters.Baglanti;
 using SirketAnaliz.Adapters.Melsania;
 using SirketAnaliz.Core.Raporlama;
@@ -151,7 +151,7 @@ public static class Program
                 var s = d.Çalıştır(c, yıl, veri, gerçek);
                 Console.WriteLine($"[{s.RaporId}] {s.Ad} ({s.Yıl}): {s.GenelDurum}");
                 foreach (var k in new[] { s.Kapı1, s.Kapı2, s.Kapı3 })
-                    Console.WriteLine($"    {(k.Geçti ? "✔" : "✖")} {k.Ad}: {k.Detay}");
+                    Console.WriteLine($"    {(k.Geçti ? "✔" : "✖")} {(k.Detay.StartsWith(k.Ad) ? "" : k.Ad + ": ")}{k.Detay}");
             }
         }
         catch (SqlException ex) { Console.WriteLine("✖ SQL hatası: " + ex.Message); return 1; }
