@@ -28,8 +28,7 @@ public static class Program
     public static async Task<int> Main(string[] args)
     {
         VelopackApp.Build().Run();
-        // QuestPDF lisans türü bir kez, başta (GeneratePdf bunsuz fırlatır).
-        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        PdfAyarla();
         var a = Argümanlar(args);
         if (a.ContainsKey("kurulum")) return await Kurulum(a);
         if (a.TryGetValue("lisans", out var lisansAnahtarı)) return await Lisans(lisansAnahtarı);
@@ -44,6 +43,17 @@ public static class Program
         await host.RunAsync();
         günlük.Bilgi("baslangic", "Servis durdu.");
         return 0;
+    }
+
+    /// <summary>
+    /// QuestPDF bir kez, başta: lisans türü (GeneratePdf bunsuz fırlatır) ve makinenin yazı
+    /// tipleri; RaporDisari'nin yazı tipi zincirinde makinede olmayan aile atlanır.
+    /// </summary>
+    public static void PdfAyarla()
+    {
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;
     }
 
     /// <summary>Servisin sınıfları: hepsi tekil, zamanlayıcı arka plan hizmeti.</summary>

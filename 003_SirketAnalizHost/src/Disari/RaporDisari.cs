@@ -36,9 +36,9 @@ public static class RaporDisari
                 // flow onto further pages.
                 p.Size(PageSizes.A4.Landscape());
                 p.Margin(28);
-                // Lato ships inside QuestPDF and covers the Turkish characters, so every host renders
-                // the same font (QuestPDF stops on a family it has not registered).
-                p.DefaultTextStyle(t => t.FontSize(9).FontFamily("Lato"));
+                // Fallback font chain so the Turkish characters still render on hosts without the
+                // first font.
+                p.DefaultTextStyle(t => t.FontSize(9).FontFamily("Segoe UI", "Helvetica", "Arial", "DejaVu Sans"));
 
                 p.Header().Column(h =>
                 {

@@ -20,8 +20,8 @@ public sealed class RaporDisariTests : IClassFixture<SqlDuzenek>, IDisposable
     private readonly string _klasör = Directory.CreateTempSubdirectory("sa-disari-").FullName;
     private readonly ServiceProvider _sp;
 
-    // Program.Main gibi: QuestPDF lisans türü bir kez, başta.
-    static RaporDisariTests() => QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+    // Program.Main gibi: QuestPDF ayarları bir kez, başta.
+    static RaporDisariTests() => Program.PdfAyarla();
 
     public RaporDisariTests(SqlDuzenek sql)
     {
