@@ -44,6 +44,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
             DataSource = dosyaYolu,
             Mode = SqliteOpenMode.ReadWriteCreate,
             Cache = SqliteCacheMode.Private,
+            Pooling = false, // Dispose gerçekten kapatır: son kapanış WAL'ı ana dosyaya işler (snapshot yalnız ana dosyayla taşınır)
         }.ConnectionString);
 
         baglanti.Open();
@@ -78,6 +79,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
             DataSource = dosyaYolu,
             Mode = SqliteOpenMode.ReadOnly,
             Cache = SqliteCacheMode.Private,
+            Pooling = false, // yeni snapshot eskisinin yerine taşınınca eski dosyaya açık kalmış bağlantı okunmasın
         }.ConnectionString);
 
         baglanti.Open();
