@@ -32,14 +32,14 @@ public sealed class TazelemeZamanlayici : BackgroundService
     private readonly KanonikVeriSaglayici _saglayici;
     private readonly SnapshotKuyruk _kuyruk;
     private readonly Gunluk? _gunluk;
-    private int _ardArdaHataA; // exponential backoff
+    internal int _ardArdaHataA; // exponential backoff
     private int _sonGorulanYil;
     private bool _bozukTarandi;
 
     /// <summary>Son zamanlanmış tazelemelerin anı (UTC).</summary>
-    private DateTime _sonA = DateTime.MinValue;
-    private DateTime _sonB = DateTime.MinValue;
-    private DateTime _kuyrukSonDeneme = DateTime.MinValue;
+    internal DateTime _sonA = DateTime.MinValue;
+    internal DateTime _sonB = DateTime.MinValue;
+    internal DateTime _kuyrukSonDeneme = DateTime.MinValue;
     /// <summary>Bu process'te eski-şema/bozuk olduğu zaten denenmiş yıllar — her tikte yeniden
     /// denenmez (sonsuz yeniden-çekim döngüsü önlenir (A15)).</summary>
     private readonly HashSet<int> _bozukDenenen = new();
@@ -80,7 +80,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
     }
 
     /// <summary>Uygulama açılırken — snapshot 30+ dk eskiyse Kademe A tetikle.</summary>
-    private async Task AçılışKontrolu(CancellationToken durdur)
+    internal async Task AçılışKontrolu(CancellationToken durdur)
     {
         try
         {
@@ -137,7 +137,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
         catch (Exception ex) { _gunluk?.Uyari("tazeleme", $"Son görülen yıl yazılamadı: {ex.Message}"); }
     }
 
-    private void Tik()
+    internal void Tik()
     {
         // Checked before anything else, including the rollover, so nothing is saved or queued
         // while the ERP source is unavailable.
