@@ -83,17 +83,9 @@ public sealed class KanonikVeriOnbellek : IKanonikVeri
     public IReadOnlyList<AlisKalem> AlışKalemleri(VeriFiltre f)
         => _önbellek.Al(K("alis", f), SatışÖmür, () => _kaynak.AlışKalemleri(f));
 
-    // Özet çağrıları ay çözünürlüğünde anahtarlanır.
-    private string KAy(string ad, VeriFiltre f)
-    {
-        string mag = f.MağazaIdleri != null && f.MağazaIdleri.Count > 0
-            ? string.Join(",", f.MağazaIdleri.OrderBy(x => x)) : "*";
-        // Month keys are year*100+month, e.g. 15 Mar 2024 to 2 Jun 2024 gives "202403-202406", so
-        // any days inside the same months share one summary entry.
-        int başAy = f.BaşlangıÇ.Year * 100 + f.BaşlangıÇ.Month;
-        int sonAy = f.Bitiş.Year * 100 + f.Bitiş.Month;
-        return $"{_dbKimlik}|{ad}|{başAy}-{sonAy}|{mag}";
-    }
+    // Özet çağrıları da gün çözünürlüğünde anahtarlanır: özetler süzgecin günlerinden hesaplanır,
+    // aynı aylardaki başka bir gün aralığının özeti verilmez.
+    private string KAy(string ad, VeriFiltre f) => K(ad, f);
     public IReadOnlyList<MagazaAyOzet> MagazaAyOzeti(VeriFiltre f)
         => _önbellek.Al(KAy("ozetMA", f), SatışÖmür, () => _kaynak.MagazaAyOzeti(f));
     public IReadOnlyList<UrunMagazaAyOzet> UrunMagazaAyOzeti(VeriFiltre f)
