@@ -86,7 +86,9 @@ public sealed class HibritKanonikVeri : IKanonikVeri
 
 	public IReadOnlyList<SatisSatiri> SatışSatırları(VeriFiltre f) => CokYil(f, (k, p) => k.SatışSatırları(p));
 	public IReadOnlyList<AlisKalem> AlışKalemleri(VeriFiltre f) => CokYil(f, (k, p) => k.AlışKalemleri(p));
-	public IReadOnlyList<StokHareket> StokHareketleri(VeriFiltre f) => CokYil(f, (k, p) => k.StokHareketleri(p));
+	/// <summary>Snapshot stok hareketi tutmaz: canlı bağlantı varsa hareketler ondan okunur.</summary>
+	public IReadOnlyList<StokHareket> StokHareketleri(VeriFiltre f) =>
+		_canli.Value?.StokHareketleri(f) ?? CokYil(f, (k, p) => k.StokHareketleri(p));
     /// <summary>
     /// Stock state and cost map always come from the default year's source.
     /// </summary>

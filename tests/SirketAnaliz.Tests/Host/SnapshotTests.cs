@@ -74,8 +74,7 @@ public sealed class SnapshotTests : IDisposable
         Assert.Equal(Json(PanelServisi.Hesapla(canlı, f, "yıl")), Json(PanelServisi.Hesapla(snap, f, "yıl")));
         var kayıt = _o.Al<RaporRegistry>();
         var p = new Dictionary<string, object?> { ["bas"] = $"{Yıl}-01-01", ["bit"] = $"{Yıl}-12-31" };
-        // Rapor 10 (kasap fire) stok hareketi okur; snapshot stok hareketi tutmaz (SnapshotKanonikVeri).
-        foreach (var r in kayıt.Hepsi().Where(m => m.Id != "10").Select(m => kayıt.Bul(m.Id)!))
+        foreach (var r in kayıt.Hepsi().Select(m => kayıt.Bul(m.Id)!))
             Assert.Equal(Json(r.Çalıştır(canlı, p!)), Json(r.Çalıştır(snap, p!)));
 
         // Okuma gerçekten snapshot'tan: canlıdan silinen belge snapshot'ta durur.
