@@ -18,18 +18,8 @@ public class KurulumTests : IDisposable
         Directory.Delete(_kök, true);
     }
 
-    private static async Task<(int Kod, string Çıktı)> Kurulum(SqlDuzenek sql, string şifre)
-    {
-        var eski = Console.Out;
-        var yazı = new StringWriter();
-        Console.SetOut(yazı);
-        try
-        {
-            int kod = await Program.Main(["--kurulum", $"--sunucu=127.0.0.1,{sql.Sunucu.Port}", "--kullanici=sa", $"--sifre={şifre}", "--sifrele=false"]);
-            return (kod, yazı.ToString());
-        }
-        finally { Console.SetOut(eski); }
-    }
+    private static (int Kod, string Çıktı) Kurulum(SqlDuzenek sql, string şifre) =>
+        Komut.Çalıştır("--kurulum", $"--sunucu=127.0.0.1,{sql.Sunucu.Port}", "--kullanici=sa", $"--sifre={şifre}", "--sifrele=false");
 
     private static KanonikVeriSaglayici Saglayici()
     {
@@ -39,13 +29,13 @@ public class KurulumTests : IDisposable
     }
 
     [Fact]
-    public async Task Kurulum_kesfeder_test_eder_kaydeder_servis_veriyi_onbellekten_de_verir()
+    public void Kurulum_kesfeder_test_eder_kaydeder_servis_veriyi_onbellekten_de_verir()
     {
         Assert.Null(Saglayici().Olustur(out var neden));
         Assert.Equal("Veritabanı bağlantısı kurulmadı. Önce kurulum sihirbazını tamamlayın.", neden);
 
         using var sql = SqlDuzenek.Kur("MELSANIA2025", "MELSANIA2026");
-        var (kod, çıktı) = await Kurulum(sql, SqlDuzenek.Şifre);
+        var (kod, çıktı) = Kurulum(sql, SqlDuzenek.Şifre);
         Assert.Equal(0, kod);
         Assert.Contains("Bağlantı başarılı. Veritabanı: MELSANIA2026", çıktı);
         var ayar = UygulamaAyar.Yükle(Path.Combine(_kök, "ayar.json"));
@@ -68,10 +58,10 @@ public class KurulumTests : IDisposable
     }
 
     [Fact]
-    public async Task Yanlis_sifre_testin_hatasini_yazar_hicbir_sey_kaydetmez()
+    public void Yanlis_sifre_testin_hatasini_yazar_hicbir_sey_kaydetmez()
     {
         using var sql = new SqlDuzenek();
-        var (kod, çıktı) = await Kurulum(sql, "yanlis");
+        var (kod, çıktı) = Kurulum(sql, "yanlis");
         Assert.Equal(1, kod);
         Assert.Contains("SQL Server bağlantı hatası: Login failed", çıktı);
         Assert.False(File.Exists(Path.Combine(_kök, "ayar.json")));

@@ -25,14 +25,11 @@ public sealed class LisansKomutuTests : IDisposable
         Directory.Delete(_klasör, true);
     }
 
-    private static async Task<(int Kod, string Çıktı)> Çalıştır(string api, params string[] args)
+    private static (int Kod, string Çıktı) Çalıştır(string api, params string[] args)
     {
         Environment.SetEnvironmentVariable("SIRKETANALIZ_API", api);
-        var önceki = Console.Out;
-        var yazı = new StringWriter();
-        Console.SetOut(yazı);
-        try { return (await Program.Main(args), yazı.ToString().Trim()); }
-        finally { Console.SetOut(önceki); }
+        var (kod, çıktı) = Komut.Çalıştır(args);
+        return (kod, çıktı.Trim());
     }
 
     private static ServiceProvider Hizmetler()
@@ -47,7 +44,7 @@ public sealed class LisansKomutuTests : IDisposable
     {
         var (app, adres) = await Sunucu.BaslatAsync();
         await using var _ = app;
-        var (kod, çıktı) = await Çalıştır(adres, "--lisans=ABC-123");
+        var (kod, çıktı) = Çalıştır(adres, "--lisans=ABC-123");
 
         Assert.Equal((1, $"Kilitli: {LisansUclari.RetMesaji} ({LisansUclari.RetKodu})"), (kod, çıktı));
         using var sp = Hizmetler();
@@ -57,9 +54,9 @@ public sealed class LisansKomutuTests : IDisposable
     }
 
     [Fact]
-    public async Task Lisans_komutu_sunucuya_ulasamazsa_aktivasyon_gerekli_ve_network_yazar()
+    public void Lisans_komutu_sunucuya_ulasamazsa_aktivasyon_gerekli_ve_network_yazar()
     {
-        var (kod, çıktı) = await Çalıştır("http://127.0.0.1:9", "--lisans=ABC-123");
+        var (kod, çıktı) = Çalıştır("http://127.0.0.1:9", "--lisans=ABC-123");
         Assert.Equal((1, "AktivasyonGerekli: Lisans sunucusuna ulaşılamadı. İnternet bağlantınızı kontrol edin. (network)"), (kod, çıktı));
     }
 
@@ -68,7 +65,7 @@ public sealed class LisansKomutuTests : IDisposable
     {
         var (app, adres) = await Sunucu.BaslatAsync();
         await using var _ = app;
-        await Çalıştır(adres, "--lisans=ABC-123");  // VelopackApp Main'de ilk iş olarak çalışır
+        Çalıştır(adres, "--lisans=ABC-123");  // VelopackApp Main'de ilk iş olarak çalışır
         using var sp = Hizmetler();
         var servis = sp.GetRequiredService<IGuncellemeServisi>();
 

@@ -51,14 +51,7 @@ public class DogrulamaKomutlariTests : IDisposable
         Assert.Equal(0, Çalıştır("--kurulum", $"--sunucu=127.0.0.1,{_sunucu.Port}", "--kullanici=sa", "--sifre=Gizli123", "--sifrele=false").Kod);
     }
 
-    private static (int Kod, string Çıktı) Çalıştır(params string[] args)
-    {
-        // --iptal-tani kültürü tr-TR yapar; test iş parçacığına sızmasın.
-        var (önceki, kültür, yazı) = (Console.Out, CultureInfo.CurrentCulture, new StringWriter());
-        Console.SetOut(yazı);
-        try { return (Program.Main(args).GetAwaiter().GetResult(), yazı.ToString()); }
-        finally { Console.SetOut(önceki); CultureInfo.CurrentCulture = kültür; }
-    }
+    private static (int Kod, string Çıktı) Çalıştır(params string[] args) => Komut.Çalıştır(args);
 
     /// <summary><c>--dogrula</c> çıktısından rapor no → genel durum.</summary>
     private static Dictionary<string, string> Durumlar(string çıktı) =>
