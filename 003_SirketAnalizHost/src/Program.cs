@@ -125,7 +125,8 @@ public static class Program
 
     /// <summary>
     /// Kurulum sihirbazı: sunucu, kullanıcı ve şifre (argümandan ya da sorarak); keşif ve bağlantı
-    /// testi; başarılıysa ayarlar ve şifre kaydedilir, değilse hiçbir şey yazılmaz.
+    /// testi; başarılıysa ayarlar ve şifre kaydedilir, bu yılın snapshot'ı alınır ve geçmiş yıllar
+    /// kuyruğa girer (snapshot alınamazsa yazılır, çıkış yine 0); değilse hiçbir şey yazılmaz.
     /// </summary>
     private static async Task<int> Kurulum(Dictionary<string, string> a)
     {
@@ -160,6 +161,21 @@ public static class Program
         ayar.Kaydet();
         ayar.SqlSifreYaz(bilgi.Sifre);
         Console.WriteLine($"Kaydedildi: {klasör.AyarDosyası} ({g.YilStratejisi}).");
+
+        // Sihirbazın snapshot adımları, servisin kayıtlarıyla: bu yılın ilk snapshot'ı alınır
+        // (beklenir), ERP'nin öteki yılları kuyruğa girer; servisin zamanlayıcısı onları alır.
+        var s = new ServiceCollection();
+        Hizmetler(s);
+        using var sp = s.BuildServiceProvider();
+        var yön = sp.GetRequiredService<SnapshotYonetici>();
+        var canlı = sp.GetRequiredService<KanonikVeriSaglayici>().CanliVeDelta()!.Value.Tam;
+        int yıl = DateTime.Today.Year;
+        yön.Al(yıl, canlı);
+        while (yön.Durum(yıl).Calisiyor) await Task.Delay(200);
+        var d = yön.Durum(yıl);
+        Console.WriteLine(d.Var && !d.Bozuk ? $"Snapshot alındı ({yıl})."
+            : $"Snapshot alınamadı ({yıl}): {d.Hata ?? "ayrıntı günlükte"} — --kurulum'u yeniden çalıştırın.");
+        sp.GetRequiredService<SnapshotKuyruk>().EkleHepsi(canlı.MevcutYıllar(), yön);
         return 0;
     }
 

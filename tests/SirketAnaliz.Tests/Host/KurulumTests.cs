@@ -29,31 +29,37 @@ public class KurulumTests : IDisposable
     }
 
     [Fact]
-    public void Kurulum_kesfeder_test_eder_kaydeder_servis_veriyi_onbellekten_de_verir()
+    public void Kurulum_kesfeder_test_eder_kaydeder_bu_yilin_snapshotini_alir_gecmis_yillari_kuyruga_koyar()
     {
         Assert.Null(Saglayici().Olustur(out var neden));
         Assert.Equal("Veritabanı bağlantısı kurulmadı. Önce kurulum sihirbazını tamamlayın.", neden);
 
-        using var sql = SqlDuzenek.Kur("MELSANIA2025", "MELSANIA2026");
+        int yıl = DateTime.Today.Year, geçen = yıl - 1;
+        using var sql = SqlDuzenek.Kur($"MELSANIA{geçen}", $"MELSANIA{yıl}");
         var (kod, çıktı) = Kurulum(sql, SqlDuzenek.Şifre);
         Assert.Equal(0, kod);
-        Assert.Contains("Bağlantı başarılı. Veritabanı: MELSANIA2026", çıktı);
+        Assert.Contains($"Bağlantı başarılı. Veritabanı: MELSANIA{yıl}", çıktı);
+        Assert.Contains($"Snapshot alındı ({yıl}).", çıktı);
         var ayar = UygulamaAyar.Yükle(Path.Combine(_kök, "ayar.json"));
-        Assert.Equal(("MELSANIA2026", false, "yillik_veritabani", "MELSANIA{YIL}", true),
+        Assert.Equal(($"MELSANIA{yıl}", false, "yillik_veritabani", "MELSANIA{YIL}", true),
             (ayar.Sql.Veritabani, ayar.Sql.Sifrele, ayar.YilStratejisi, ayar.YilDbKalibi, ayar.KurulumTamam));
+        Assert.Single(Directory.GetFiles(Path.Combine(_kök, "snapshot"), $"*-{yıl}.db"));
+        Assert.Equal([geçen], new SnapshotKuyruk(new UygulamaKlasor()).Durum().Yillar);
 
         var sağlayıcı = Saglayici();
         var veri = sağlayıcı.Olustur(out _);
-        Assert.Equal("Melsania", sağlayıcı.Kaynak);
-        Assert.Equal([2026, 2025], veri.MevcutYıllar());
-        var filtre = new VeriFiltre(new(2025, 1, 1), new(2025, 12, 31));
+        Assert.Equal("Yerel snapshot · Melsania", sağlayıcı.Kaynak);
+        Assert.Equal([yıl, geçen], veri.MevcutYıllar());
+        var filtre = new VeriFiltre(new(geçen, 1, 1), new(geçen, 12, 31));
         Assert.Equal(3, veri.Satışlar(filtre).Count);
         var zaman = sağlayıcı.VeriZamanıUtc;
         Assert.NotNull(zaman);
 
-        // Ömrü içindeki ikinci okuma sunucuya gitmez: sunucu kapalıyken de aynı cevap gelir.
+        // Geçen yıl canlıdan okundu, ömrü içindeki ikinci okuma sunucuya gitmez; bu yıl snapshot'tan
+        // gelir: sunucu kapalıyken de ikisi cevap verir.
         sql.Sunucu.Dispose();
         Assert.Equal(3, veri.Satışlar(filtre).Count);
+        Assert.Equal(3, veri.Satışlar(new VeriFiltre(new(yıl, 1, 1), new(yıl, 12, 31))).Count);
         Assert.Equal(zaman, sağlayıcı.VeriZamanıUtc);
     }
 
