@@ -111,8 +111,8 @@ public static class BaglantiKesif
         return new YilDuzeni("tek_veritabani", null, erpDbler[0], Array.Empty<int>());
     }
 
-    // Tablo adları büyük harfe çevrilip imzalarla karşılaştırılır; herhangi bir hata halinde
-    // veritabanı tanınmamış sayılır.
+    // Tablo adları büyük harfe çevrilip imzalarla karşılaştırılır; iptal dışındaki herhangi bir
+    // hata halinde veritabanı tanınmamış sayılır.
     private static async Task<(bool Erp, string? Sablon)> ErpTani(SqlBaglantiBilgi b, string db, CancellationToken iptal)
     {
         try
@@ -130,7 +130,7 @@ public static class BaglantiKesif
                     return (true, ad);
             return (false, null);
         }
-        catch { return (false, null); }
+        catch when (!iptal.IsCancellationRequested) { return (false, null); }
     }
 
     /// <summary>

@@ -11,8 +11,9 @@ public static class SqlBaglanti
     public static SqlConnection KurIptalli(SqlBaglantiBilgi b, string? veritabaniEzme = null)
     {
         var conn = new SqlConnection(DizeKur(b, veritabaniEzme));
-        // Genel iptal sinyalinde bağlantı kapatılır.
-        IptalKaynak.Token.Register(() => { try { conn.Close(); } catch { } });
+        // Genel iptal sinyalinde bağlantı kapatılır; kayıt bağlantıyla birlikte bırakılır.
+        var kayıt = IptalKaynak.Token.Register(() => { try { conn.Close(); } catch { } });
+        conn.Disposed += (_, _) => kayıt.Dispose();
         return conn;
     }
 

@@ -47,9 +47,9 @@ public sealed class MelsaniaKanonikDelta : IKanonikDelta
     public DeltaSonuc DeğişenKayıtlar(int yıl, DateTime watermarkUtc)
     {
         var yBas = new DateTime(yıl, 1, 1);
-        // yBit is the last second of the year, but the query uses yBit.AddDays(1) with a strict
-        // "<", so the window runs to midnight of Jan 1 of the following year; for 2024 that is
-        // BELGETARIHI < 2025-01-01 00:00:59.
+        // yBit is the last second of the year, and the query uses yBit.AddSeconds(1) with a strict
+        // "<", so the window ends at midnight of Jan 1 of the following year; for 2024 that is
+        // BELGETARIHI < 2025-01-01 00:00:00.
         var yBit = new DateTime(yıl, 12, 31, 23, 59, 59);
         // MinValue (tam kurulum) → SqlDateTimeMin; aksi hâlde DATETIME parametresi taşar.
         var alt = watermarkUtc == DateTime.MinValue ? SqlDateTimeMin : watermarkUtc - OverlapPenceresi;
@@ -66,7 +66,7 @@ public sealed class MelsaniaKanonikDelta : IKanonikDelta
             "FROM TBL_FATURA_MAIN\r\n" +
             "WHERE BELGETARIHI >= @yBas AND BELGETARIHI < @yBit\r\n" +
             "  AND COALESCE(CHANGEDATE, CREATEDATE) > @cd",
-            new { yBas, yBit = yBit.AddDays(1), cd = ustSınır }, commandTimeout: 120).ToList();
+            new { yBas, yBit = yBit.AddSeconds(1), cd = ustSınır }, commandTimeout: 120).ToList();
 
         // With no changed documents the caller gets back its own watermark, except after a full
         // install (MinValue), where local DateTime.Now is returned so the next run does not start

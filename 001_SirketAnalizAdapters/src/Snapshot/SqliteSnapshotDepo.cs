@@ -48,23 +48,31 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
         }.ConnectionString);
 
         baglanti.Open();
-
-        // WAL + NORMAL: kilitlenmeyi ve sık görülen lock hatalarını azaltır
-        // (Dashboard açıkken ingestion yazıyorsa okuyucular yazarı bloklamaz).
-        using (var cmd = baglanti.CreateCommand())
+        // Pragma ya da şema hata verirse açılan bağlantı bırakılır.
+        try
         {
-            cmd.CommandText = """
-                PRAGMA journal_mode = WAL;
-                PRAGMA synchronous  = NORMAL;
-                PRAGMA foreign_keys = ON;
-                PRAGMA temp_store   = MEMORY;
-                """;
-            cmd.ExecuteNonQuery();
-        }
+            // WAL + NORMAL: kilitlenmeyi ve sık görülen lock hatalarını azaltır
+            // (Dashboard açıkken ingestion yazıyorsa okuyucular yazarı bloklamaz).
+            using (var cmd = baglanti.CreateCommand())
+            {
+                cmd.CommandText = """
+                    PRAGMA journal_mode = WAL;
+                    PRAGMA synchronous  = NORMAL;
+                    PRAGMA foreign_keys = ON;
+                    PRAGMA temp_store   = MEMORY;
+                    """;
+                cmd.ExecuteNonQuery();
+            }
 
-        // The schema is created on every open and is a no-op when the tables already exist, since
-        // every statement uses IF NOT EXISTS.
-        SemaKur(baglanti);
+            // The schema is created on every open and is a no-op when the tables already exist, since
+            // every statement uses IF NOT EXISTS.
+            SemaKur(baglanti);
+        }
+        catch
+        {
+            baglanti.Dispose();
+            throw;
+        }
 
         return new SqliteSnapshotDepo(baglanti);
     }

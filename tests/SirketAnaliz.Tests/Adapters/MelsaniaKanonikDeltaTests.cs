@@ -23,6 +23,7 @@ public class MelsaniaKanonikDeltaTests
             DELETE FROM TBL_FATURA_DETAY WHERE ID = 12;
             INSERT INTO TBL_FATURA_MAIN VALUES (13,'2025-04-02 11:00:00',2,12,2,110,10,'2025-04-02 11:00:00',NULL);
             INSERT INTO TBL_FATURA_DETAY VALUES (15,13,101,1,100,110,10,0,1);
+            INSERT INTO TBL_FATURA_MAIN VALUES (14,'2026-01-01 09:00:00',2,12,2,110,10,'2026-01-01 09:00:00',NULL);
             """);
 
         var d = delta.DeğişenKayıtlar(2025, new DateTime(2025, 3, 31));
