@@ -238,7 +238,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             if (veri is null) return new { hata = neden ?? "veri sağlayıcı hazır değil" };
 
             string? donem = yuk.TryGetProperty("donem", out var dm) ? dm.GetString() : null;
-            var AyiCb = new Dictionary<string, object?> { ["donem"] = donem, ["kdv"] = null };
+            var AyiCb = new Dictionary<string, object?> { ["donem"] = donem, ["bas"] = MetinAl(yuk, "bas"), ["bit"] = MetinAl(yuk, "bit"), ["kdv"] = null };
             var filtre = Parametre.Filtre(AyiCb);
             var donemSecim = DonemHesap.Ayrıştır(donem);
             string donemEtik = donemSecim == DonemSecim.Ozel
@@ -420,7 +420,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         if (hub is null || hub.State != HubConnectionState.Connected)
             throw new InvalidOperationException("Aktarıcı bağlı değil.");
 
-        var ozen = await _baglanti!.InvokeAsync<JsonElement>("EslesmeBaslat");
+        var ozen = await hub.InvokeAsync<JsonElement>("EslesmeBaslat");
         var ok = ozen.GetProperty("ok").GetBoolean();
         if (!ok)
         {
@@ -555,7 +555,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         JsonElement ozen;
         try
         {
-            ozen = await _baglanti!.InvokeAsync<JsonElement>(
+            ozen = await hub.InvokeAsync<JsonElement>(
                 "EslesmeOnayla", oturumId, onay.HHex, onay.PubTelefonB64Url, takmaAd, platform);
         }
         catch (Exception e)
@@ -607,7 +607,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
 
         try
         {
-            var ozen = await _baglanti!.InvokeAsync<JsonElement>("CihazCikar", cihazId);
+            var ozen = await hub.InvokeAsync<JsonElement>("CihazCikar", cihazId);
             return ozen.TryGetProperty("ok", out var o) && o.GetBoolean();
         }
         catch (Exception e)
@@ -633,7 +633,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             if (hub is null || hub.State != HubConnectionState.Connected) return;
             var jeton = _lisans.RelayJetonuOku();
             if (string.IsNullOrEmpty(jeton)) return;
-            await _baglanti!.InvokeAsync("JetonTazele", jeton);
+            await hub.InvokeAsync("JetonTazele", jeton);
         }
         catch (Exception e)
         {

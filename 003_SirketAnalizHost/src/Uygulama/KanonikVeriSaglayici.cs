@@ -83,7 +83,12 @@ public sealed class KanonikVeriSaglayici
 
         // Snapshot yöneticisi yoksa yalnız canlı kaynak; varsa yıl
         // snapshot'ı ile canlı kaynak hibrit olarak birleştirilir.
-        if (_snapshot == null) return CanliWrap(kimlik);
+        if (_snapshot == null)
+        {
+            var canlı = CanliWrap(kimlik);
+            if (canlı == null) hata = "SQL şifresi okunamadı. Kurulum sihirbazını yeniden çalıştırın.";
+            return canlı;
+        }
         // Year snapshot and live source are passed as factories, so each is opened when the hybrid
         // asks, not here; a later password or snapshot change takes effect without rebuilding.
         var hibrit = new HibritKanonikVeri(
@@ -115,7 +120,7 @@ public sealed class KanonikVeriSaglayici
     {
         string sifre = _ayar.SqlSifreOku();
         // A null or empty password yields no live source; in the live-only path Olustur then
-        // returns null with hata left null.
+        // returns null with a message in hata.
         if (string.IsNullOrEmpty(sifre)) return null;
         var bilgi = new SirketAnaliz.Adapters.Baglanti.SqlBaglantiBilgi(
             _ayar.Güncel.Sql.Sunucu, _ayar.Güncel.Sql.Veritabani,

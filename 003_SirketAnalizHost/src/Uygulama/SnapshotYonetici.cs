@@ -329,7 +329,7 @@ public sealed class SnapshotYonetici
         foreach (var y in new[] { "", "-wal", "-shm" })
         {
             var p = yol + y;
-            if (File.Exists(p)) { try { File.Delete(p); } catch { } }
+            if (File.Exists(p)) File.Delete(p);
         }
     }
 

@@ -161,11 +161,11 @@ public sealed class TazelemeServisi
                     yaz.SatislariUpsert(s);
                 if (sonuç.SatışSatırları is { } r)
                 {
-                    // When Satışlar is null, the rows to replace are scoped by the SatisId values
-                    // found in the rows themselves. An empty but non-null Satışlar list gives an
-                    // empty scope.
-                    var kap = sonuç.Satışlar?.Select(x => x.Id).Distinct().ToList()
-                              ?? r.Select(x => x.SatisId).Distinct().ToList();
+                    // When Satışlar is null or empty, the rows to replace are scoped by the SatisId
+                    // values found in the rows themselves.
+                    var kap = sonuç.Satışlar is { Count: > 0 } ks
+                              ? ks.Select(x => x.Id).Distinct().ToList()
+                              : r.Select(x => x.SatisId).Distinct().ToList();
                     yaz.SatisSatirlariDegistir(kap, r);
                 }
                 if (sonuç.AlışKalemleri is { Count: > 0 } a)

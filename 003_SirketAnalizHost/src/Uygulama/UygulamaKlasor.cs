@@ -52,10 +52,10 @@ public sealed class UygulamaKlasor
             // skipped.
             if (string.Equals(eski, yeniKök, StringComparison.OrdinalIgnoreCase)) return;
             if (!Directory.Exists(eski)) return;
-            // An existing but empty new root still blocks the move, because Directory.Move needs
-            // the target to be absent; the catch then swallows the error and the old folder stays
-            // where it is.
+            // An existing but empty new root is removed first, because Directory.Move needs the
+            // target to be absent.
             if (Directory.Exists(yeniKök) && Directory.EnumerateFileSystemEntries(yeniKök).Any()) return;
+            if (Directory.Exists(yeniKök)) Directory.Delete(yeniKök);
             Directory.Move(eski, yeniKök);
         }
         catch { }

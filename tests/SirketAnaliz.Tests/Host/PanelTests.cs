@@ -50,5 +50,8 @@ public class PanelTests(RaporDuzenegi d) : IClassFixture<RaporDuzenegi>
         Assert.Equal((60m, 6m, 0m), (p.GetProperty("ciro").GetDecimal(), p.GetProperty("ciroAdet").GetDecimal(), p.GetProperty("gorunurKayip").GetDecimal()));
         Assert.Equal(3m, p.GetProperty("kalemler")[2].GetProperty("adet").GetDecimal());
         Assert.NotNull(p.GetProperty("veriZamani").GetString());
+
+        var q = await o.Istek(new { komut = "panel", donem = "ozel", bas = "2025-01-01", bit = "2025-03-31" });
+        Assert.Equal(("2025-01-01 → 2025-03-31", 3040m), (q.GetProperty("donem").GetString(), q.GetProperty("ciro").GetDecimal()));
     }
 }

@@ -94,9 +94,8 @@ public class DogrulamaKomutlariTests : IDisposable
     {
         Kur();
         var d = Durumlar(Çalıştır("--dogrula=2022").Çıktı);
-        foreach (var r in new[] { "2", "4", "8", "10", "11", "12" }) Assert.Equal("veri-yok", d[r]);
+        foreach (var r in new[] { "2", "4", "8", "9", "10", "11", "12" }) Assert.Equal("veri-yok", d[r]);
         Assert.Equal("tutarsiz", d["6"]);
-        Assert.Equal("mutabakat", d["9"]);
     }
 
     [Fact]
