@@ -90,8 +90,9 @@ public sealed class GuncellemeServisi : IGuncellemeServisi
         {
             await TelemetriYutarak("download_failed", toV: hedef, err: e.Message);
             // Clearing the pending update makes the next call check the feed again before
-            // retrying.
+            // retrying; the returned state is no longer ready to download.
             _bekleyenGuncelleme = null;
+            return _sonDurum = _sonDurum with { IndirmeyeHazir = false };
         }
 
         // The returned state is the one from the last check; a finished download does not change
