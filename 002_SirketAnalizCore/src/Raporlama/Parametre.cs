@@ -65,9 +65,9 @@ public static class Parametre
         null => null,
         DateTime t => t,
         DateTimeOffset o => o.DateTime,
+        string s when DateTime.TryParse(s, out var b) => b,
         string s when DateTime.TryParse(s, CultureInfo.InvariantCulture,
                                         DateTimeStyles.None, out var a) => a,
-        string s when DateTime.TryParse(s, out var b) => b,
         _ => null,
     };
 

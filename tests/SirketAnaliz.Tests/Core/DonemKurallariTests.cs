@@ -1,3 +1,4 @@
+using System.Globalization;
 using SirketAnaliz.Core.Raporlama;
 
 namespace SirketAnaliz.Tests.Core;
@@ -39,6 +40,15 @@ public class DonemKurallariTests
 
         var tek = Parametre.Filtre(new Dictionary<string, object?> { ["donem"] = "son6", ["bas"] = "2020-03-01" });
         Assert.Equal((new DateTime(2020, 3, 1), DonemHesap.TamAylar(6, DateTime.Today).Bit), (tek.BaşlangıÇ, tek.Bitiş));
+    }
+
+    [Fact]
+    public void Yerel_kulturde_noktali_tarih_gun_ay_yil_okunur()
+    {
+        var önceki = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new("tr-TR");
+        try { Assert.Equal(new DateTime(2025, 3, 5), Parametre.Tarih("05.03.2025")); }
+        finally { CultureInfo.CurrentCulture = önceki; }
     }
 
     [Theory]
