@@ -4,19 +4,8 @@ using SirketAnaliz.Licensing;
 namespace SirketAnaliz.Tests.Host;
 
 [Collection("Ortam")]
-public class AyarVeDepoTests : IDisposable
+public class AyarVeDepoTests : GeciciKokTesti
 {
-    private readonly string _kök = Directory.CreateTempSubdirectory("ayar").FullName;
-
-    public AyarVeDepoTests() => Environment.SetEnvironmentVariable("SIRKETANALIZ_APPDATA", _kök);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("SIRKETANALIZ_APPDATA", null);
-        Environment.SetEnvironmentVariable("SIRKETANALIZ_API", null);
-        Directory.Delete(_kök, true);
-    }
-
     [Fact]
     public void Ayarlar_gidip_gelir_api_ortamdan_ezilir_baglanti_sifreyle_tamamlanir()
     {

@@ -6,18 +6,8 @@ using SirketAnaliz.Host.Uygulama;
 namespace SirketAnaliz.Tests.Host;
 
 [Collection("Ortam")]
-public class KurulumTests : IDisposable
+public class KurulumTests : GeciciKokTesti
 {
-    private readonly string _kök = Directory.CreateTempSubdirectory("kurulum").FullName;
-
-    public KurulumTests() => Environment.SetEnvironmentVariable("SIRKETANALIZ_APPDATA", _kök);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("SIRKETANALIZ_APPDATA", null);
-        Directory.Delete(_kök, true);
-    }
-
     private static (int Kod, string Çıktı) Kurulum(SqlDuzenek sql, string şifre) =>
         Komut.Çalıştır("--kurulum", $"--sunucu=127.0.0.1,{sql.Sunucu.Port}", "--kullanici=sa", $"--sifre={şifre}", "--sifrele=false");
 

@@ -12,19 +12,8 @@ namespace SirketAnaliz.Tests.Host;
 /// lisans sunucusu yerine stubs/Aktarici (her isteği reddeder) ya da kapalı bir port.
 /// </summary>
 [Collection("Ortam")]
-public sealed class LisansKomutuTests : IDisposable
+public sealed class LisansKomutuTests : GeciciKokTesti
 {
-    private readonly string _klasör = Directory.CreateTempSubdirectory("sa-host-").FullName;
-
-    public LisansKomutuTests() => Environment.SetEnvironmentVariable("SIRKETANALIZ_APPDATA", _klasör);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("SIRKETANALIZ_APPDATA", null);
-        Environment.SetEnvironmentVariable("SIRKETANALIZ_API", null);
-        Directory.Delete(_klasör, true);
-    }
-
     private static (int Kod, string Çıktı) Çalıştır(string api, params string[] args)
     {
         Environment.SetEnvironmentVariable("SIRKETANALIZ_API", api);
