@@ -6,9 +6,9 @@ namespace SirketAnaliz.Licensing;
 /// <summary>Kök klasör altında, anahtar adı başına bir dosya: &lt;kök&gt;/&lt;anahtar&gt;.bin.</summary>
 internal abstract class DosyaGizliDepo : IGizliDepo
 {
-    private readonly string kok;
+    private readonly string _kök;
 
-    protected DosyaGizliDepo(string kök) => kok = kök;
+    protected DosyaGizliDepo(string kök) => _kök = kök;
 
     /// <summary>Açık metni platforma özgü şifreler.</summary>
     protected abstract byte[] Koru(byte[] açık);
@@ -20,7 +20,7 @@ internal abstract class DosyaGizliDepo : IGizliDepo
     /// Each key name maps to one file, so a name must be usable as a file name; the same name
     /// always reaches the same file.
     /// </summary>
-    private string Yol(string ad) => Path.Combine(kok, ad + ".bin");
+    private string Yol(string ad) => Path.Combine(_kök, ad + ".bin");
 
     /// <summary>
     /// The encrypted bytes go through AtomikDosya rather than a direct write.
