@@ -1,4 +1,3 @@
-using SirketAnaliz.Core.Ortak;
 using Velopack;
 using Velopack.Sources;
 

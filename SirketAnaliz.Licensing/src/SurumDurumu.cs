@@ -1,15 +1,3 @@
-using Microsoft.Win32;
-using Semver;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.NetworkInformation;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using Velopack;
-using Velopack.Locators;
-
 namespace SirketAnaliz.Licensing;
 
 /// <summary>
