@@ -224,10 +224,3 @@ public sealed class JetonDogrulayici
         return Convert.FromBase64String(b64.PadRight(b64.Length + eksik, '='));
     }
 }
-
-public sealed class AğHatasıException : Exception
-{
-    public AğHatasıException(string mesaj) : base(mesaj)
-    {
-    }
-}

@@ -1,6 +1,6 @@
 namespace SirketAnaliz.Licensing;
 
-/// <summary>Jeton var ama gecersiz (imza/aud/typ) — yerel mola zorla (§22.2).</summary>
+/// <summary>Jeton var ama gecersiz (imza/aud/typ) — yerel mola zorla.</summary>
 public sealed class JetonGeçersizException : Exception
 {
     /// <summary>
