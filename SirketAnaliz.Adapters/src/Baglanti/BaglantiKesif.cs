@@ -51,8 +51,8 @@ public static class BaglantiKesif
         // that database as not ERP and does not stop discovery.
         foreach (var db in dbAdlari)
         {
-            var (erpMi, sablon) = await ErpTani(b, db, iptal).ConfigureAwait(false);
-            adaylar.Add(new VeritabaniAday(db, erpMi, sablon));
+            var (erpMi, erpAdı) = await ErpTani(b, db, iptal).ConfigureAwait(false);
+            adaylar.Add(new VeritabaniAday(db, erpMi, erpAdı));
         }
 
         var erpAdaylar = adaylar.Where(a => a.ErpMi).Select(a => a.Ad).ToList();
@@ -113,7 +113,7 @@ public static class BaglantiKesif
 
     // Tablo adları büyük harfe çevrilip imzalarla karşılaştırılır; iptal dışındaki herhangi bir
     // hata halinde veritabanı tanınmamış sayılır.
-    private static async Task<(bool Erp, string? Sablon)> ErpTani(SqlBaglantiBilgi b, string db, CancellationToken iptal)
+    private static async Task<(bool ErpMi, string? ErpAdı)> ErpTani(SqlBaglantiBilgi b, string db, CancellationToken iptal)
     {
         try
         {
@@ -121,12 +121,12 @@ public static class BaglantiKesif
             await cDb.OpenAsync(iptal).ConfigureAwait(false);
             // The upper-cased set makes the match against the upper-case signature names
             // case-insensitive.
-            var existing = (await cDb.QueryAsync<string>(
+            var mevcutTablolar = (await cDb.QueryAsync<string>(
                 new CommandDefinition("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE'",
                     cancellationToken: iptal)).ConfigureAwait(false))
                 .Select(t => t.ToUpperInvariant()).ToHashSet();
             foreach (var (ad, tablolar) in ErpImzalari)
-                if (tablolar.All(existing.Contains))
+                if (tablolar.All(mevcutTablolar.Contains))
                     return (true, ad);
             return (false, null);
         }

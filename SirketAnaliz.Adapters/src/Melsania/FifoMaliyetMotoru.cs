@@ -66,31 +66,31 @@ internal static class FifoMaliyetMotoru
             // İade tipindeki ya da negatif miktarlı satır iade sayılır.
             bool iade = tip == BelgeTipi.SatışİAdesi || s.Miktar < 0;
 
-            if (partiList.TryGetValue(urunId, out var alargaListe))
+            if (partiList.TryGetValue(urunId, out var partiler))
             {
-                if (!fifo.TryGetValue(urunId, out var sled)) fifo[urunId] = sled = new();
+                if (!fifo.TryGetValue(urunId, out var kuyruk)) fifo[urunId] = kuyruk = new();
                 int p = partiPos.GetValueOrDefault(urunId);
                 // Purchases are consumed into the queue only up to the sale's calendar day, and
                 // the per-product cursor keeps each purchase from being queued twice. Sales must
                 // therefore arrive in date order.
-                while (p < alargaListe!.Count && alargaListe[p].Tarih.Date <= s.Tarih.Date)
+                while (p < partiler!.Count && partiler[p].Tarih.Date <= s.Tarih.Date)
                 {
-                    var al = alargaListe[p];
+                    var al = partiler[p];
                     var m = birim.CarpanKatsayisiUygula(al.BirimCarpan);
                     var bakiye = al.Miktar * m;
                     // Purchases with a zero or negative converted quantity are skipped but still
                     // advance the cursor. Unit cost is net divided by converted quantity, e.g. net
                     // 120 over 10 × 12 = 120 units gives 1 per unit.
-                    if (bakiye > 0) sled.AddLast(new Parti { Kalan = bakiye, BirimNet = al.Net / bakiye });
+                    if (bakiye > 0) kuyruk.AddLast(new Parti { Kalan = bakiye, BirimNet = al.Net / bakiye });
                     p++;
                 }
                 partiPos[urunId] = p;
             }
             fifo.TryGetValue(urunId, out var bakiyeKutu);
 
-            var miktarCarpili = birim.CarpanKatsayisiUygula(s.BirimCarpan);
+            var katsayı = birim.CarpanKatsayisiUygula(s.BirimCarpan);
             var mutlakMiktar = Math.Abs(s.Miktar);
-            var teslimMik = mutlakMiktar * miktarCarpili;
+            var teslimMik = mutlakMiktar * katsayı;
             var tutar = new KdvliTutar(s.ToplamTutar - s.KdvTutari, s.ToplamTutar);
 
             decimal maliyetNet;
@@ -102,13 +102,13 @@ internal static class FifoMaliyetMotoru
                 if (bakiyeKutu is { Count: > 0 } b && teslimMik > 0)
                 {
                     // İade, en öndeki partinin birim maliyetiyle kuyruğun önüne geri eklenir.
-                    var son = b.First!.Value;
+                    var öndeki = b.First!.Value;
                     // The returned quantity takes the front batch's unit cost and is consumed
                     // first by the next sale.
-                    b.AddFirst(new Parti { Kalan = teslimMik, BirimNet = son.BirimNet });
+                    b.AddFirst(new Parti { Kalan = teslimMik, BirimNet = öndeki.BirimNet });
                     // The return is costed per original unit: with unit cost 1.5, multiplier 12
                     // and quantity 2, cost is 1.5 × 24 / 2 = 18.
-                    maliyetNet = mutlakMiktar > 0 ? son.BirimNet * teslimMik / mutlakMiktar : 0;
+                    maliyetNet = mutlakMiktar > 0 ? öndeki.BirimNet * teslimMik / mutlakMiktar : 0;
                     kaynak = MaliyetKaynak.Fifo;
                 }
                 else

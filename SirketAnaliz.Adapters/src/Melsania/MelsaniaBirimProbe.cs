@@ -21,14 +21,14 @@ internal static class MelsaniaBirimProbe
             """, commandTimeout: 60)
             .Select(r => (r.Tablo + "." + r.Ad).ToUpperInvariant()).ToHashSet();
 
-        var faturaBirimKol = kolonlar.Contains("TBL_FATURA_DETAY.BIRIMCARPAN");
+        var birimCarpanKolonVar = kolonlar.Contains("TBL_FATURA_DETAY.BIRIMCARPAN");
         // Satırın benzersiz kolonu: KALEMNO, yoksa ID.
-        var faturaBirimIdKol = kolonlar.Contains("TBL_FATURA_DETAY.KALEMNO") ? "KALEMNO"
+        var siraTiebreakKolon = kolonlar.Contains("TBL_FATURA_DETAY.KALEMNO") ? "KALEMNO"
             : kolonlar.Contains("TBL_FATURA_DETAY.ID")      ? "ID" : null;
         // Without the multiplier column no check is possible; the row identifier column is still
         // reported.
-        if (!faturaBirimKol)
-            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, false, faturaBirimIdKol,
+        if (!birimCarpanKolonVar)
+            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, false, siraTiebreakKolon,
                 "TBL_FATURA_DETAY.BIRIMCARPAN kolonu YOK → birim normalizasyonu yapılamaz; FIFO ham miktarla, rapor 'mutabakat'ta kalır.",
                 []);
 
@@ -46,7 +46,7 @@ internal static class MelsaniaBirimProbe
 
         // With no purchase lines the percentage below would divide by zero.
         if (toplam == 0)
-            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, true, faturaBirimIdKol,
+            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, true, siraTiebreakKolon,
                 "alış satırı yok → birim ölçülemedi.", dagilim);
 
         // Null multipliers arrive as 0 and, like 1, count as "no multiplier". Only other values
@@ -56,7 +56,7 @@ internal static class MelsaniaBirimProbe
         // Below 0.5% the multiplier is treated as noise: 4 out of 1000 lines gives 0.4%, which
         // means single unit.
         if (orani < 0.5)
-            return new BirimProbeSonuc(BirimDurum.TekBirim, true, faturaBirimIdKol,
+            return new BirimProbeSonuc(BirimDurum.TekBirim, true, siraTiebreakKolon,
                 $"BIRIMCARPAN pratikte hep 1 (≠1 oran %{orani:N2}) → "
                 + "normalizasyon gereksiz; ham miktar = ana birim.", dagilim);
 
@@ -93,23 +93,23 @@ internal static class MelsaniaBirimProbe
         if (ampirik.Count < 20)
         {
             // Yön kanıtlanamadı → ham miktar.
-            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, true, faturaBirimIdKol,
+            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, true, siraTiebreakKolon,
                 $"BIRIMCARPAN≠1 oran %{orani:N2} ama yön ampirik "
                 + $"doğrulanamadı (örnek {ampirik.Count} ürün < 20) → ham miktar, "
                 + $"rapor 'mutabakat'.", dagilim);
         }
 
         int evetSay = 0, hayirSay = 0, karar;
-        foreach (var (a1, s1, c1) in ampirik)
+        foreach (var (alisBirim, satisBirim, carpan) in ampirik)
         {
             // Products whose averages came out non-positive are skipped so the ratio and the
             // relative error never divide by zero.
-            if (s1 <= 0 || c1 <= 0) continue;
-            var oran = a1 / s1;
+            if (satisBirim <= 0 || carpan <= 0) continue;
+            var oran = alisBirim / satisBirim;
             // A product counts as "yes" when the purchase/sales price ratio sits within 25% of the
             // multiplier: multiplier 12, purchase 120, sales 10 gives ratio 12, a match. Ratio 11
             // is still a match, since 1/12 is under 0.25.
-            if (Math.Abs(oran - c1) / c1 < 0.25) evetSay++;
+            if (Math.Abs(oran - carpan) / carpan < 0.25) evetSay++;
             else if (Math.Abs(oran - 1) < 0.35) hayirSay++;
         }
         karar = evetSay + hayirSay;
@@ -117,16 +117,16 @@ internal static class MelsaniaBirimProbe
         // as contradictory. With 300 products, 150 decided ones are enough; skipped products still
         // count in the denominator.
         if (karar < ampirik.Count * 0.5)
-            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, true, faturaBirimIdKol,
+            return new BirimProbeSonuc(BirimDurum.Dogrulanamadi, true, siraTiebreakKolon,
                 $"BIRIMCARPAN≠1 ama yön çelişkili (net karar %{100d * karar / ampirik.Count:N0}) → ham miktar, rapor 'mutabakat'.",
                 dagilim);
         // Ties go to "no multiplier", so quantities are never multiplied without a clear majority.
         if (hayirSay >= evetSay)
-            return new BirimProbeSonuc(BirimDurum.TekBirim, true, faturaBirimIdKol,
+            return new BirimProbeSonuc(BirimDurum.TekBirim, true, siraTiebreakKolon,
                 $"BIRIMCARPAN≠1 görünüyor ama MIKTAR zaten ANA birim "
                 + $"(ampirik: {hayirSay}/{karar}) → katsayı uygulanmaz.", dagilim);
 
-        return new BirimProbeSonuc(BirimDurum.Dogrulandi, true, faturaBirimIdKol,
+        return new BirimProbeSonuc(BirimDurum.Dogrulandi, true, siraTiebreakKolon,
             $"BIRIMCARPAN≠1 oran %{orani:N2}; MIKTAR koli cinsinden "
             + $"(ampirik: {evetSay}/{karar}) → ana birim = MIKTAR×BIRIMCARPAN.", dagilim);
     }

@@ -55,7 +55,7 @@ public sealed class MelsaniaKanonikDelta : IKanonikDelta
         var alt = watermarkUtc == DateTime.MinValue ? SqlDateTimeMin : watermarkUtc - OverlapPenceresi;
         // Keeps the lower bound at or above 1900-01-01 even when a small watermark minus the
         // five-minute overlap would drop below the DATETIME range.
-        var ustSınır = alt < SqlDateTimeMin ? SqlDateTimeMin : alt;
+        var altSınır = alt < SqlDateTimeMin ? SqlDateTimeMin : alt;
 
         using var bağ = Bağlan(yıl);
 
@@ -66,7 +66,7 @@ public sealed class MelsaniaKanonikDelta : IKanonikDelta
             "FROM TBL_FATURA_MAIN\r\n" +
             "WHERE BELGETARIHI >= @yBas AND BELGETARIHI < @yBit\r\n" +
             "  AND COALESCE(CHANGEDATE, CREATEDATE) > @cd",
-            new { yBas, yBit = yBit.AddSeconds(1), cd = ustSınır }, commandTimeout: 120).ToList();
+            new { yBas, yBit = yBit.AddSeconds(1), cd = altSınır }, commandTimeout: 120).ToList();
 
         // With no changed documents the caller gets back its own watermark, except after a full
         // install (MinValue), where local DateTime.Now is returned so the next run does not start

@@ -56,13 +56,13 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
         var kalıp = new Regex("^" + Regex.Escape(_yılKalıbı).Replace(@"\{YIL}", @"(\d{4})") + "$", RegexOptions.IgnoreCase);
         // The reversed comparer keeps the years newest first, and the set drops duplicate names
         // that differ only in case.
-        var adaGöre = new SortedSet<int>(Comparer<int>.Create((a, b) => b.CompareTo(a)));
+        var yıllar = new SortedSet<int>(Comparer<int>.Create((a, b) => b.CompareTo(a)));
         foreach (var ad in adlar)
         {
             var e = kalıp.Match(ad);
-            if (e.Success && int.TryParse(e.Groups[1].Value, out var y)) adaGöre.Add(y);
+            if (e.Success && int.TryParse(e.Groups[1].Value, out var y)) yıllar.Add(y);
         }
-        return adaGöre.ToList();
+        return yıllar.ToList();
     }
 
     public IReadOnlyList<Magaza> Mağazalar()
@@ -334,7 +334,7 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
     private static (string Where, DynamicParameters P) Süz(VeriFiltre f, string a, bool hareketTipKolon = true)
     {
         var p = new DynamicParameters();
-        var c = new List<string>
+        var kosullar = new List<string>
         {
             $"{a}.BELGETARIHI >= @bas",
             $"{a}.BELGETARIHI < @bit",
@@ -346,16 +346,16 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
         p.Add("bit", f.Bitiş.Date.AddDays(1) > f.Bitiş ? f.Bitiş.Date.AddDays(1) : f.Bitiş); // inklüsif son gün
         if (hareketTipKolon)
         {
-            c.Add($"{a}.HAREKETTIPID IN @htipler");
+            kosullar.Add($"{a}.HAREKETTIPID IN @htipler");
             p.Add("htipler", HareketTipi.SatışVeİade);
         }
         if (f.MağazaIdleri is { Count: > 0 })
         {
-            c.Add($"{a}.DEPOID IN @depolar");
+            kosullar.Add($"{a}.DEPOID IN @depolar");
             p.Add("depolar", f.MağazaIdleri);
         }
         // At least the two date conditions are always present, so the text never ends up as a bare
         // WHERE.
-        return ("WHERE " + string.Join(" AND ", c), p);
+        return ("WHERE " + string.Join(" AND ", kosullar), p);
     }
 }
