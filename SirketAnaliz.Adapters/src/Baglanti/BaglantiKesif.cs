@@ -1,4 +1,3 @@
-using System.Data;
 using System.Text.RegularExpressions;
 using Dapper;
 

@@ -1,5 +1,3 @@
-using Microsoft.Data.SqlClient;
-
 namespace SirketAnaliz.Adapters.Baglanti;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Data.Common;
-using Dapper;
-using SirketAnaliz.Core.Ortak;
-
 namespace SirketAnaliz.Adapters.Melsania;
 
 /// <summary>

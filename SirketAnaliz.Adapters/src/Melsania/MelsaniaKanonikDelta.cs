@@ -2,7 +2,6 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using SirketAnaliz.Adapters.Baglanti;
 using SirketAnaliz.Core.Kanonik;
-using MaliyetKaynak = SirketAnaliz.Core.Kanonik.MaliyetKaynak;
 
 namespace SirketAnaliz.Adapters.Melsania;
 

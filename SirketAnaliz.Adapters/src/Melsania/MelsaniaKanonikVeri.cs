@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using SirketAnaliz.Adapters.Baglanti;
-using SirketAnaliz.Core;
 using SirketAnaliz.Core.Kanonik;
 
 namespace SirketAnaliz.Adapters.Melsania;
