@@ -21,7 +21,7 @@ internal sealed class FifoGirdiSatis
 }
 
 /// <summary>
-/// Ürün başına FIFO maliyet motoru — BRL-003 / BRL-025, Karar #C4 + #C5.
+/// Ürün başına FIFO maliyet motoru.
 /// **Saf** IReadOnlyList → List fonksiyon (IO yok, DB yok): alışlar satış
 /// tarihine kadar ürünün kuyruğuna eklenir, satışlar en eski partiden tüketir,
 /// iadeler kuyruğun önüne geri eklenir.

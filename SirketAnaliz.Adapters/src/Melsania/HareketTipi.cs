@@ -31,8 +31,8 @@ internal static class HareketTipi
         2 or 8 or 36 or 75 => BelgeTipi.Satış,
         4 or 10 or 37 => BelgeTipi.SatışİAdesi,
         1 or 7 => BelgeTipi.Alış,
-        87 => BelgeTipi.Üretim,
-        20 => BelgeTipi.Transfer,
+        Üretim => BelgeTipi.Üretim,
+        Transfer => BelgeTipi.Transfer,
         31 or 32 => BelgeTipi.Sayım,
         _ => BelgeTipi.Diğer,
     };

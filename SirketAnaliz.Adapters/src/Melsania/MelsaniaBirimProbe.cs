@@ -33,15 +33,14 @@ internal static class MelsaniaBirimProbe
                 []);
 
         // Katman 0a: alış satırlarında BIRIMCARPAN dağılımı.
-        var hamDagilim = c.Query<(decimal? Carpan, long Adet)>("""
+        var dagilim = c.Query<(decimal? Carpan, long Adet)>("""
             SELECT d.BIRIMCARPAN AS Carpan, COUNT_BIG(*) AS Adet
             FROM TBL_FATURA_DETAY d
             JOIN TBL_FATURA_MAIN m ON m.ID = d.BELGEID
             WHERE m.HAREKETTIPID IN @alis AND d.MIKTAR > 0
             GROUP BY d.BIRIMCARPAN ORDER BY Adet DESC
             """, new { alis = HareketTipi.Alış }, commandTimeout: 180)
-            .Select(r => (Carpan: r.Carpan ?? 0m, r.Adet)).ToList();
-        var dagilim = hamDagilim; // SQL NULL çarpan 0m olarak taşınır
+            .Select(r => (Carpan: r.Carpan ?? 0m, r.Adet)).ToList(); // SQL NULL çarpan 0m olarak taşınır
         var toplam = dagilim.Sum(x => x.Adet);
 
         // With no purchase lines the percentage below would divide by zero.
