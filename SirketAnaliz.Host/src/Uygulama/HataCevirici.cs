@@ -1,5 +1,3 @@
-using Microsoft.Data.SqlClient;
-
 namespace SirketAnaliz.Host.Uygulama;
 
 /// <summary>
@@ -19,7 +17,7 @@ public static class HataCevirici
         string m = e.Message ?? "";
         // This is only the runtime type's own short name, not its base types or namespace. A
         // derived type whose name lacks "Sql" skips the ERP branch.
-        string tago = e.GetType().Name;
+        string tipAdı = e.GetType().Name;
 
         // İşlem iptal edildi
         if (e is OperationCanceledException)
@@ -27,12 +25,12 @@ public static class HataCevirici
 
         // Disk / yer sorunu
         if (Iceriyor(m, "not enough space", "disk full", "yeterli yer", "IOException")
-            || (tago.Contains("IOException", StringComparison.OrdinalIgnoreCase) && Iceriyor(m, "space", "disk")))
+            || (tipAdı.Contains("IOException", StringComparison.OrdinalIgnoreCase) && Iceriyor(m, "space", "disk")))
             return new HataZarf("disk-dolu",
                 "Bilgisayarda yeterli boş alan yok. Yer açıp tekrar deneyin.");
 
         // ERP SQL Server kaynaklı (tip adı "Sql" içeriyorsa)
-        if (tago.Contains("Sql", StringComparison.OrdinalIgnoreCase))
+        if (tipAdı.Contains("Sql", StringComparison.OrdinalIgnoreCase))
         {
             // Within the SQL branch, the login check runs before the connection check. A message
             // containing both phrases is reported as a rejected login.
@@ -44,7 +42,7 @@ public static class HataCevirici
                     "transport-level", "Bağlantı kurulamadı"))
                 return new HataZarf("erp-baglanti-yok",
                     "ERP sunucusuna ulaşılamadı. Sunucu ve ağ (VPN/Tailscale) bağlantısını kontrol edin.",
-                    retry: true);
+                    TekrarDenenebilir: true);
 
             if (Iceriyor(m, "Cannot open database"))
                 return new HataZarf("erp-veritabani-yok",
@@ -58,15 +56,15 @@ public static class HataCevirici
                     HataTonu.Uyari, true);
 
             return new HataZarf("erp-hata",
-                "ERP veritabanı hatası. Bağlantıyı kontrol edip tekrar deneyin.", retry: true);
+                "ERP veritabanı hatası. Bağlantıyı kontrol edip tekrar deneyin.", TekrarDenenebilir: true);
         }
 
         // Genel zaman aşımı (Sql dışı)
-        if (tago.Contains("Timeout", StringComparison.OrdinalIgnoreCase) || Iceriyor(m, "timeout"))
+        if (tipAdı.Contains("Timeout", StringComparison.OrdinalIgnoreCase) || Iceriyor(m, "timeout"))
             return new HataZarf("zaman-asimi", "İşlem zaman aşımına uğradı. Lütfen tekrar deneyin.",
                 HataTonu.Uyari, true);
 
-        return new HataZarf("bilinmeyen", "Beklenmeyen bir sorun oldu. Yenileyip tekrar deneyin.", retry: true);
+        return new HataZarf("bilinmeyen", "Beklenmeyen bir sorun oldu. Yenileyip tekrar deneyin.", TekrarDenenebilir: true);
     }
 
     /// <summary>Yalnız düz metin.</summary>

@@ -1,6 +1,3 @@
-using System.Data.Common;
-using Microsoft.Data.SqlClient;
-
 namespace SirketAnaliz.Host.Uygulama;
 
 /// <summary>Hata mesajının tonu.</summary>

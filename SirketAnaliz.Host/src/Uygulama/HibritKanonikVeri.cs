@@ -51,8 +51,8 @@ public sealed class HibritKanonikVeri : IKanonikVeri
 		var sonuç = new List<T>();
 		// Results are appended in range order, so rows from earlier years come before later ones;
 		// nothing is deduplicated.
-		foreach (var akm in aralıklar)
-			sonuç.AddRange(oku(Kaynak(akm.BaşlangıÇ.Year), akm));
+		foreach (var aralık in aralıklar)
+			sonuç.AddRange(oku(Kaynak(aralık.BaşlangıÇ.Year), aralık));
 		return sonuç;
 	}
 
@@ -79,8 +79,8 @@ public sealed class HibritKanonikVeri : IKanonikVeri
     public IReadOnlyList<Satis> Satışlar(VeriFiltre f)
 	{
 		var sonuç = new List<Satis>();
-		foreach (var p in YilBolme.Bol(f))
-			sonuç.AddRange(Kaynak(p.BaşlangıÇ.Year).Satışlar(p));
+		foreach (var aralık in YilBolme.Bol(f))
+			sonuç.AddRange(Kaynak(aralık.BaşlangıÇ.Year).Satışlar(aralık));
 		return sonuç;
 	}
 

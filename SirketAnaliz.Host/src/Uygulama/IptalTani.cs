@@ -31,9 +31,9 @@ public static class IptalTani
         Y($"  İPTAL (geçersiz belge) TANISI — {yıl}  (SALT-OKUNUR)");
         Y("══════════════════════════════════════════════════════════════");
 
-        var k = new UygulamaKlasor();
-        IGizliDepo sırlar = GizliDepoFabrika.Oluştur(k.Sırlar);
-        var ayarlar = new AyarDeposu(k, sırlar);
+        var klasör = new UygulamaKlasor();
+        IGizliDepo sırlar = GizliDepoFabrika.Oluştur(klasör.Sırlar);
+        var ayarlar = new AyarDeposu(klasör, sırlar);
         // Exit codes: 2 means no connection, 1 means an SQL or other error, and 0 means the report
         // finished.
         if (!ayarlar.SqlBağlantısıVar) { Y("  ✖ Bağlantı yok."); return 2; }
@@ -106,7 +106,7 @@ WHERE TABLE_NAME = 'TBL_HAREKET_TIP' ORDER BY ORDINAL_POSITION").ToList();
                 // the later sections.
                 try
                 {
-                    var list = c.Query<(object? V, long Adet, decimal? Brut)>(
+                    var satırlar = c.Query<(object? V, long Adet, decimal? Brut)>(
                         $@"SELECT m.[{kol}] AS V, COUNT_BIG(*) AS Adet,
        SUM(m.TOPLAMTUTAR) AS Brut
 FROM TBL_FATURA_MAIN m
@@ -116,9 +116,9 @@ GROUP BY m.[{kol}]
 ORDER BY COUNT_BIG(*) DESC", dp, commandTimeout: 180).ToList();
                     // Only the 15 most frequent values are printed, and the rest are summed up in
                     // one line.
-                    foreach (var r in list.Take(15))
+                    foreach (var r in satırlar.Take(15))
                         Y($"      {kol}={r.V ?? "(null)",-14} {r.Adet,9:N0} belge  ₺{r.Brut ?? 0,18:N2}");
-                    if (list.Count > 15) Y($"      … (+{list.Count - 15} değer)");
+                    if (satırlar.Count > 15) Y($"      … (+{satırlar.Count - 15} değer)");
                 }
                 catch (Exception ex) { Y("      (okunamadı: " + ex.Message + ")"); }
             }
@@ -140,33 +140,33 @@ ORDER BY TABLE_NAME").ToList();
                 // an exact-name lookup. Missing tables are reported and skipped before any COUNT
                 // runs.
                 if (!tablolar.Any(x => x.Equals(t, StringComparison.OrdinalIgnoreCase))
-                    && !c.Query<string>($"SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @t",
+                    && !c.Query<string>("SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @t",
                             new { t }).Any())
                 { Y("      " + t + ": (tablo yok)"); continue; }
                 // Counts the whole table, not just the year, so the timeout is raised to 180
                 // seconds.
                 var sayı = c.QuerySingle<long>($"SELECT COUNT_BIG(*) FROM {t}", commandTimeout: 180);
-                var kl = c.Query<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS
+                var tabloKolonları = c.Query<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS
 WHERE TABLE_NAME = @t ORDER BY ORDINAL_POSITION", new { t }).ToList();
-                var ilgili = kl.Where(k => Regex.IsMatch(k, "IPTAL|STATU|DURUM|SILIN|GECERS|VOID|ACIKLAMA|TARIH|FISNO", RegexOptions.IgnoreCase)).ToList();
-                Y($"      {t}: {sayı:N0} satır · {kl.Count} kolon");
+                var ilgili = tabloKolonları.Where(k => Regex.IsMatch(k, "IPTAL|STATU|DURUM|SILIN|GECERS|VOID|ACIKLAMA|TARIH|FISNO", RegexOptions.IgnoreCase)).ToList();
+                Y($"      {t}: {sayı:N0} satır · {tabloKolonları.Count} kolon");
                 Y("        ilgili: " + (ilgili.Count == 0 ? "—" : string.Join(", ", ilgili)));
             }
             // açıklama tablosundan birkaç örnek
             try
             {
-                var tipler = c.Query<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS
+                var açıklamaKolonları = c.Query<string>(@"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS
 WHERE TABLE_NAME = 'TBL_POS_SATIR_IPTAL_ACIKLAMA'
 ORDER BY ORDINAL_POSITION").ToList();
                 // No columns means the table is absent, so no sample is read. Only the first six
                 // columns of each row are shown.
-                if (tipler.Count > 0)
+                if (açıklamaKolonları.Count > 0)
                 {
                     Y(); Y("      TBL_POS_SATIR_IPTAL_ACIKLAMA örnek (ilk 10):");
                     foreach (dynamic r in c.Query("SELECT TOP 10 * FROM TBL_POS_SATIR_IPTAL_ACIKLAMA"))
                     {
                         IDictionary<string, object> d = r;
-                        Y("        " + string.Join(" | ", tipler.Take(6).Select(k => k + "=" +
+                        Y("        " + string.Join(" | ", açıklamaKolonları.Take(6).Select(k => k + "=" +
                             (d.TryGetValue(k, out var v) && v != null ? v.ToString()!.Trim() : ""))));
                     }
                 }
@@ -186,7 +186,7 @@ ORDER BY ORDINAL_POSITION").ToList();
         {
             // The file name has minute resolution, so two runs in the same minute overwrite each
             // other. A failure to write the log leaves the return code at 0.
-            var yol = Path.Combine(k.GünlükKlasör, $"iptal-tani-{DateTime.Now:yyyyMMdd-HHmm}.log");
+            var yol = Path.Combine(klasör.GünlükKlasör, $"iptal-tani-{DateTime.Now:yyyyMMdd-HHmm}.log");
             File.WriteAllText(yol, sb.ToString());
             Console.WriteLine("  (log: " + yol + ")");
         }

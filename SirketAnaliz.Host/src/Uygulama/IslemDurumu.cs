@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Threading;
-
 namespace SirketAnaliz.Host.Uygulama;
 
 /// <summary>

@@ -23,11 +23,11 @@ public sealed class KanonikVeriOnbellek : IKanonikVeri
     private VeriOnbellek _önbellek;
     private string _dbKimlik;
 
-    public KanonikVeriOnbellek(IKanonikVeri iç, VeriOnbellek ob,
+    public KanonikVeriOnbellek(IKanonikVeri kaynak, VeriOnbellek önbellek,
                                string dbKimlik)
     {
-        _kaynak = iç;
-        _önbellek = ob;
+        _kaynak = kaynak;
+        _önbellek = önbellek;
         _dbKimlik = dbKimlik;
     }
 

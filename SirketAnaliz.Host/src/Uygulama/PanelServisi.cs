@@ -16,7 +16,7 @@ public static class PanelServisi
     public static Panel Hesapla(IKanonikVeri veri, VeriFiltre f, string dönemEtiket)
     {
         var kdvDahil = f.KdvDahil;
-        var sirketler = f.MağazaIdleri;
+        var mağazaIdleri = f.MağazaIdleri;
 
         // Zararına satış yalnız mutabakatı onaylanmışsa tutar olarak gösterilir ve kayba eklenir.
         var zararOnaylı = DogrulamaDurumu.Onaylı("panel-zararina");
@@ -51,7 +51,7 @@ public static class PanelServisi
         var hedefMarj = veri.Ürünler().Any(u => u.HedefKarYuzde > 0m);
         // Satılmayan ürün = stok durumunda elde stoğu olup seçili dönemde satırı bulunmayan ürün
         var satılanlar = veri.UrunAyOzeti(f).Where(o => o.SatisAdet > 0m).Select(o => o.UrunId).ToHashSet();
-        var olustok = veri.StokDurumu(sirketler).Count(d => !satılanlar.Contains(d.UrunId));
+        var olustok = veri.StokDurumu(mağazaIdleri).Count(d => !satılanlar.Contains(d.UrunId));
 
         // Without approval the amount and trend are null but the count of loss-making rows is
         // still shown.
@@ -60,7 +60,7 @@ public static class PanelServisi
                 maliyetsizAdet > 0 ? $"Maliyetsiz ürün: {maliyetsizAdet:N0} (hesap dışı)" : null,
                 zararAy.Select(v => Math.Round(v, 2)).ToArray(), "2")
             : new Kalem("zararina", "Zararına satış", null, zararli, "mutabakat",
-                $"Maliyet alış faturalarından türetiliyor — doğrulanıyor" + (maliyetsizAdet > 0 ? $" · maliyetsiz ürün: {maliyetsizAdet:N0}" : ""), null, "2");
+                "Maliyet alış faturalarından türetiliyor — doğrulanıyor" + (maliyetsizAdet > 0 ? $" · maliyetsiz ürün: {maliyetsizAdet:N0}" : ""), null, "2");
 
         var kalemler = new List<Kalem>
         {

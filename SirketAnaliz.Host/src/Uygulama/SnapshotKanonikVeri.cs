@@ -86,7 +86,7 @@ public sealed class SnapshotKanonikVeri : IKanonikVeri
     {
         // Ham alış kalemlerinden miktar-ağırlıklı birim maliyet; ay filtresiz
         // toplam (maliyet zamansız).
-        var agg = Dene(d =>
+        var toplamlar = Dene(d =>
         {
             var o = new Dictionary<int, (decimal T, decimal M)>();
             foreach (var k in d.AlisKalemleri(null))
@@ -99,8 +99,8 @@ public sealed class SnapshotKanonikVeri : IKanonikVeri
             }
             return o;
         });
-        var harita = new Dictionary<int, decimal>(agg.Count);
-        foreach (var (id, (T, M)) in agg)
+        var harita = new Dictionary<int, decimal>(toplamlar.Count);
+        foreach (var (id, (T, M)) in toplamlar)
         {
             // Products whose totals are not positive get no entry, and callers must handle the
             // missing key; the average is rounded to 4 decimal places.

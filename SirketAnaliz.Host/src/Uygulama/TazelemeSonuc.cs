@@ -11,8 +11,8 @@ public sealed record TazelemeSonuc(
     // Başarı olayında null.
     string? SebepKodu = null)
 {
-    public static TazelemeSonuc Ok(string kademe, int s, int sat, int a, string mesaj)
-        => new(true, kademe, s, sat, a, mesaj);
+    public static TazelemeSonuc Ok(string kademe, int satışSayı, int satırSayı, int alışSayı, string mesaj)
+        => new(true, kademe, satışSayı, satırSayı, alışSayı, mesaj);
 
     /// <summary>
     /// Failures always get stage "-" and zero counts; only failures carry a reason code.

@@ -45,12 +45,12 @@ public sealed class SnapshotTests : IDisposable
         var önce = _o.SnapshotAl(Yıl);
         var sql = _o.Al<AyarDeposu>().Güncel.Sql;
         sql.Veritabani = "BASKA";
-        Assert.Equal(1, _o.Yönetici.EslesmeyenSnapshotlariSil());
+        Assert.Equal(1, _o.Yönetici.EslesmeyenSnapshotlariArsivle());
         Assert.Empty(_o.Yönetici.MevcutYıllar());
         Assert.Single(Directory.GetFiles(_o.Yönetici.ArsivKlasor, "*.db"));
 
         sql.Veritabani = $"MELSANIA{Yıl}";
-        Assert.Equal(0, _o.Yönetici.EslesmeyenSnapshotlariSil());
+        Assert.Equal(0, _o.Yönetici.EslesmeyenSnapshotlariArsivle());
         Assert.Equal([Yıl], _o.Yönetici.MevcutYıllar());
         Assert.Equal(önce.Meta, _o.Yönetici.Durum(Yıl).Meta);
         Assert.Empty(Directory.GetFiles(_o.Yönetici.ArsivKlasor, "*.db"));
