@@ -1,5 +1,4 @@
 using SirketAnaliz.Core.Kanonik;
-using SirketAnaliz.Core.Snapshot;
 
 namespace SirketAnaliz.Host.Uygulama;
 

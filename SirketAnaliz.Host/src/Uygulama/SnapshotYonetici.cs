@@ -13,7 +13,7 @@ namespace SirketAnaliz.Host.Uygulama;
 /// <remarks>
 /// <list type="bullet">
 /// <item>Yıllar ERP+sunucu+DB'ye göre ayrık (<see cref="DosyaYolu"/>) — başka veritabanının
-/// snapshot'ı karışmaz; <see cref="EslesmeyenSnapshotlariSil"/> bağlantı değişince arşive alır.</item>
+/// snapshot'ı karışmaz; <see cref="EslesmeyenSnapshotlariArsivle"/> bağlantı değişince arşive alır.</item>
 /// <item>Snapshot alımı <b>atomik</b>: önce <c>.yazim.tmp</c>'ye yaz, <see cref="AtomikDosya.Taşı"/>
 /// ile tek seferde terfi ettir — crash ortasında bozuk snapshot kalmaz, eski snapshot korunur.
 /// Yarım kalan <c>.yazim.tmp</c> dosyaları açılışta ve sonraki alımda silinir.</item>
@@ -74,20 +74,20 @@ public sealed class SnapshotYonetici
     public SnapshotDurum Durum(int yil)
     {
         var dosya = DosyaYolu(yil);
-        var var = File.Exists(dosya);
-        long? boyut = var ? new FileInfo(dosya).Length : null;
+        var dosyaVar = File.Exists(dosya);
+        long? boyut = dosyaVar ? new FileInfo(dosya).Length : null;
         SnapshotMeta? meta = null;
         var şemaUyumsuz = false;
-        if (var)
+        if (dosyaVar)
         {
             try
             {
                 using var depo = SqliteSnapshotDepo.AcSaltOkunur(dosya);
                 meta = depo.MetaOku();
-                if (meta != null && meta.SemaSurum != 4)
+                if (meta != null && meta.SemaSurum != SqliteSnapshotDepo.SemaSurum)
                 {
                     şemaUyumsuz = true;
-                    _gunluk?.Uyari("snapshot", $"Şema sürümü uyumsuz (dosya {meta.SemaSurum}, kod {4}) → tazeleme gerekli: {dosya}");
+                    _gunluk?.Uyari("snapshot", $"Şema sürümü uyumsuz (dosya {meta.SemaSurum}, kod {SqliteSnapshotDepo.SemaSurum}) → tazeleme gerekli: {dosya}");
                 }
             }
             catch (Exception ex)
@@ -110,7 +110,7 @@ public sealed class SnapshotYonetici
             bayat = yas > EskimisGünEşik;
         }
         return new SnapshotDurum(
-            Var: var,
+            Var: dosyaVar,
             Bozuk: şemaUyumsuz,
             BoyutBayt: boyut,
             Meta: meta,
@@ -216,7 +216,7 @@ public sealed class SnapshotYonetici
             depo.OzetleriHesapla();
             Adım(durum, "", 97);
             depo.MetaYaz(new SnapshotMeta(
-                4,
+                SqliteSnapshotDepo.SemaSurum,
                 _ayar.Güncel.Erp ?? "melsania",
                 // sunucu+DB: farklı bir DB'ye işaret ederse şova semantik uyarı verebilelim
                 _ayar.Güncel.Sql.Sunucu + "/" + _ayar.Güncel.Sql.Veritabani,
@@ -267,13 +267,13 @@ public sealed class SnapshotYonetici
             try { TumDosyalariSil(yazim); temizlenen++; } catch { }
         }
         // -wal/-shm ile .db eşleşmiyorsa (önceki tur yarım kalmış) — sahipsizi sil
-        foreach (var sahi in Directory.EnumerateFiles(KokKlasor, "*-wal")
+        foreach (var yanDosya in Directory.EnumerateFiles(KokKlasor, "*-wal")
             .Concat(Directory.EnumerateFiles(KokKlasor, "*-shm")))
         {
-            var baz = sahi[..^4]; // -wal/-shm kaldır
+            var baz = yanDosya[..^4]; // -wal/-shm kaldır
             if (!File.Exists(baz))
             {
-                try { File.Delete(sahi); } catch { }
+                try { File.Delete(yanDosya); } catch { }
             }
         }
         if (temizlenen > 0) _gunluk?.Bilgi("snapshot", $"{temizlenen} orphan .yazim.tmp temizlendi.");
@@ -282,7 +282,7 @@ public sealed class SnapshotYonetici
     /// <summary>Farklı bağlantı/DB'nin snapshot dosyalarını arşive taşı (hard-delete yerine,
     /// geri-alınabilir) ve arşivdeki bu bağlantıya ait snapshot'ları geri yükle — A→B→A dönüşünde önceki geçmiş
     /// kaybolmaz. Arşivlenen dosya sayısını döner.</summary>
-    public int EslesmeyenSnapshotlariSil()
+    public int EslesmeyenSnapshotlariArsivle()
     {
         if (!Directory.Exists(KokKlasor)) return 0;
         var erp = (_ayar.Güncel.Erp ?? "melsania").Trim().ToLowerInvariant();
@@ -361,8 +361,8 @@ public sealed class SnapshotYonetici
             Directory.CreateDirectory(KokKlasor);
             var kok = Path.GetPathRoot(Path.GetFullPath(KokKlasor));
             if (string.IsNullOrEmpty(kok)) return null;
-            var sü = new DriveInfo(kok);
-            var bosBayt = sü.AvailableFreeSpace;
+            var sürücü = new DriveInfo(kok);
+            var bosBayt = sürücü.AvailableFreeSpace;
 
             var tahmini = TahminiYilBoyutuBayt();
             var uyarıBayt = (long)(tahmini * 2.5) + 200L * 1024 * 1024; // tmp + final + 200 MB pay
@@ -388,13 +388,13 @@ public sealed class SnapshotYonetici
     {
         try
         {
-            if (!Directory.Exists(KokKlasor)) return 300L * 1024 * 1024;
+            if (!Directory.Exists(KokKlasor)) return SnapshotKuyruk.TahminiMbYil * 1024L * 1024;
             long en = 0;
             foreach (var f in Directory.EnumerateFiles(KokKlasor, "*.db"))
                 en = Math.Max(en, new FileInfo(f).Length);
-            return en > 0 ? en : 300L * 1024 * 1024;
+            return en > 0 ? en : SnapshotKuyruk.TahminiMbYil * 1024L * 1024;
         }
-        catch { return 300L * 1024 * 1024; }
+        catch { return SnapshotKuyruk.TahminiMbYil * 1024L * 1024; }
     }
 
     /// <summary>Dostça hata metni üretir.</summary>

@@ -1,7 +1,6 @@
 using System.Globalization;
 using SirketAnaliz.Adapters.Snapshot;
 using SirketAnaliz.Core.Kanonik;
-using SirketAnaliz.Core.Snapshot;
 
 namespace SirketAnaliz.Host.Uygulama;
 
@@ -96,14 +95,14 @@ public sealed class TazelemeServisi
                 "Tam tazeleme sürüyor — bitince delta gelecek.");
 
         var canliVeDelta = _saglayici.CanliVeDelta();
-        // Both a null tuple and a tuple with a null Item2 take the full-refresh path below. Item1
+        // Both a null tuple and a tuple with a null Delta take the full-refresh path below. Tam
         // may still be usable for that path.
-        if (canliVeDelta is not { Item2: { } delta } || delta == null)
+        if (canliVeDelta is not { Delta: { } delta })
         {
             // ERP delta desteklemiyor → otomatik tam tazelemeye düş.
             _gunluk?.Bilgi("tazeleme",
                 $"Delta yok (ERP desteklemiyor) → tam tazeleme tetiklendi (yıl={yıl}).");
-            var canliVeri = canliVeDelta?.Item1;
+            var canliVeri = canliVeDelta?.Tam;
             if (canliVeri == null)
                 return TazelemeSonuc.Hata("ayar_eksik", "Canlı bağlantı kurulamadı.");
             // The full refresh is reported as kademe "C" with zero counts, because nothing has
@@ -245,7 +244,7 @@ public sealed class TazelemeServisi
             return TazelemeSonuc.Hata("calisiyor", "Tam tazeleme sürüyor.");
 
         var canliVeDelta = _saglayici.CanliVeDelta();
-        if (canliVeDelta is not { Item2: { } delta } || delta == null)
+        if (canliVeDelta is not { Delta: { } delta })
             return TazelemeSonuc.Hata("delta_yok",
                 "Adaptör parmak izi süpürmesini desteklemiyor.");
 
@@ -253,23 +252,23 @@ public sealed class TazelemeServisi
         // Pencere: bugüne göre son N gün, ama yıla sığacak şekilde kırpılır.
         var bugun = DateTime.Today;
         // The window runs from 30 days before today to today, clipped to the target year. For a
-        // past year, bugun becomes Dec 31 while penAl0 stays 30 days before today. The window is
+        // past year, bugun becomes Dec 31 while pencereBaşı stays 30 days before today. The window is
         // therefore empty, and skipped, unless today is within the first 30 days of the following
         // year.
-        var penAl0 = bugun.AddDays(-KademeBPencereGün);
+        var pencereBaşı = bugun.AddDays(-KademeBPencereGün);
         var yılBaşı = new DateTime(yıl, 1, 1);
         var yılSonu = new DateTime(yıl, 12, 31);
-        if (penAl0 < yılBaşı) penAl0 = yılBaşı;
+        if (pencereBaşı < yılBaşı) pencereBaşı = yılBaşı;
         if (bugun > yılSonu) bugun = yılSonu;
-        if (penAl0 > bugun)
+        if (pencereBaşı > bugun)
             return TazelemeSonuc.Ok("B", 0, 0, 0, "Yıl penceresi geçmiş — atlandı.");
 
         var baslangic = DateTime.UtcNow;
 
-        IReadOnlyList<SatisParmakIzi> erpBaş, yerBaş;
+        IReadOnlyList<SatisParmakIzi> erpİzleri, yerelİzler;
         try
         {
-            erpBaş = delta.SatışParmakİzleri(penAl0, bugun);
+            erpİzleri = delta.SatışParmakİzleri(pencereBaşı, bugun);
         }
         catch (Exception e)
         {
@@ -278,22 +277,22 @@ public sealed class TazelemeServisi
             return TazelemeSonuc.Hata("erp_hata", DostHata(e));
         }
 
-        using (var okuyu = SqliteSnapshotDepo.AcSaltOkunur(dosya))
+        using (var okuma = SqliteSnapshotDepo.AcSaltOkunur(dosya))
         {
-            yerBaş = okuyu.SatisParmakIzleri(penAl0, bugun);
+            yerelİzler = okuma.SatisParmakIzleri(pencereBaşı, bugun);
         }
 
         // ToDictionary throws on a duplicate Id. The outer catch in KademeBYur then reports it as
         // "beklenmedik".
-        var erpMap = erpBaş.ToDictionary(x => x.Id, x => x.Hash);
-        var yerMap = yerBaş.ToDictionary(x => x.Id, x => x.Hash);
+        var erpMap = erpİzleri.ToDictionary(x => x.Id, x => x.Hash);
+        var yerMap = yerelİzler.ToDictionary(x => x.Id, x => x.Hash);
 
         var farkli = new List<long>();
         foreach (var (id, hash) in erpMap)
         {
             // An Id counts as different if it is missing locally (new) or if its hash differs
             // (changed).
-            if (!yerMap.TryGetValue(id, out var hashv) || hashv != hash)
+            if (!yerMap.TryGetValue(id, out var yerelHash) || yerelHash != hash)
                 farkli.Add(id);
         }
         // Ids that exist locally within the window but are absent from the ERP list are deleted.
@@ -377,7 +376,7 @@ public sealed class TazelemeServisi
 
         var geçenSn = (DateTime.UtcNow - baslangic).TotalSeconds;
         _gunluk?.Bilgi("tazeleme",
-            $"Kademe B tamam (yıl={yıl}, pencere {penAl0:yyyy-MM-dd}→{bugun:yyyy-MM-dd}, " +
+            $"Kademe B tamam (yıl={yıl}, pencere {pencereBaşı:yyyy-MM-dd}→{bugun:yyyy-MM-dd}, " +
             $"güncel/eklendi={güncellendi}, silindi={silindi}, süre={geçenSn:F1}sn).");
         // Only the update count goes into the first count slot. Deletions appear only in the
         // message text.

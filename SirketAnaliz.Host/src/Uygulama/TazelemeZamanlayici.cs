@@ -33,7 +33,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
     private readonly SnapshotKuyruk _kuyruk;
     private readonly Gunluk? _gunluk;
     internal int _ardArdaHataA; // exponential backoff
-    private int _sonGorulanYil;
+    private int _sonGorulenYil;
     private bool _bozukTarandi;
 
     /// <summary>Son zamanlanmış tazelemelerin anı (UTC).</summary>
@@ -41,7 +41,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
     internal DateTime _sonB = DateTime.MinValue;
     internal DateTime _kuyrukSonDeneme = DateTime.MinValue;
     /// <summary>Bu process'te eski-şema/bozuk olduğu zaten denenmiş yıllar — her tikte yeniden
-    /// denenmez (sonsuz yeniden-çekim döngüsü önlenir (A15)).</summary>
+    /// denenmez (sonsuz yeniden-çekim döngüsü önlenir).</summary>
     private readonly HashSet<int> _bozukDenenen = new();
 
     public TazelemeZamanlayici(
@@ -90,13 +90,13 @@ public sealed class TazelemeZamanlayici : BackgroundService
 
             // The service's last refresh time is preferred, falling back to the snapshot's
             // taken-at time; with neither known, no startup refresh is started.
-            var sonSon = _tazeleme.Durum(yıl).SonTazelemeUtc ?? d.Meta?.AlindiUtc;
-            if (sonSon == null) return;
-            if (DateTime.UtcNow - sonSon.Value >= AçılışYaşEşik)
+            var sonTazeleme = _tazeleme.Durum(yıl).SonTazelemeUtc ?? d.Meta?.AlindiUtc;
+            if (sonTazeleme == null) return;
+            if (DateTime.UtcNow - sonTazeleme.Value >= AçılışYaşEşik)
             {
                 _gunluk?.Bilgi("tazeleme",
-                    $"Açılış: snapshot {(int)(DateTime.UtcNow - sonSon.Value).TotalMinutes} dk eski " +
-                    $"→ Kademe A başlatılıyor.");
+                    $"Açılış: snapshot {(int)(DateTime.UtcNow - sonTazeleme.Value).TotalMinutes} dk eski " +
+                    "→ Kademe A başlatılıyor.");
                 // Fire-and-forget, so startup is not held up by a refresh; setting _sonA
                 // afterwards keeps the first tick from starting tier A again right away.
                 _ = Task.Run(() =>
@@ -120,10 +120,10 @@ public sealed class TazelemeZamanlayici : BackgroundService
     {
         try
         {
-            string y = SonGorulenYilDosyasi;
+            string yol = SonGorulenYilDosyasi;
             // Anything missing, unparsable or not above 2000 reads as 0, meaning "unknown", which
             // makes the year-rollover step skip rather than refetch from a bad year.
-            return File.Exists(y) && int.TryParse(File.ReadAllText(y).Trim(), out int yil) && yil > 2000 ? yil : 0;
+            return File.Exists(yol) && int.TryParse(File.ReadAllText(yol).Trim(), out int yil) && yil > 2000 ? yil : 0;
         }
         catch { return 0; }
     }
@@ -144,17 +144,17 @@ public sealed class TazelemeZamanlayici : BackgroundService
         if (_saglayici.CanliVeDelta() == null) return; // ERP hazır değil — tazeleme anlamsız (kalıcı 0 kayıt önlenir)
         int yıl = DateTime.Today.Year;
 
-        // --- YIL DÖNÜMÜ (P01-20) -----------------------------------------
+        // --- YIL DÖNÜMÜ -----------------------------------------
         // Geçen yıl(lar)ın final snapshot'ı, yaşından bağımsız olarak alınır.
         // Son görülen yıl süreçler ve yeniden başlatmalar arasında kalıcı olsun diye DOSYADA TUTULUR:
-        if (_sonGorulanYil == 0) _sonGorulanYil = SonGorulenYilOku();
+        if (_sonGorulenYil == 0) _sonGorulenYil = SonGorulenYilOku();
         // Each year from the last seen one up to, but not including, the current one is taken
         // again, e.g. last seen 2023 and now 2025 takes 2023 and 2024.
-        if (_sonGorulanYil > 0 && yıl > _sonGorulanYil)
+        if (_sonGorulenYil > 0 && yıl > _sonGorulenYil)
         {
             var kaynak = _saglayici.CanliVeDelta();
             if (kaynak == null) return; // ERP erişilemez — yıl dönümü tik'i başarısız sayılır, bir sonraki tikte tekrar dene
-            for (int geçmiş = _sonGorulanYil; geçmiş < yıl; geçmiş++)
+            for (int geçmiş = _sonGorulenYil; geçmiş < yıl; geçmiş++)
             {
                 _gunluk?.Bilgi("tazeleme", $"Yıl dönümü: {geçmiş} için son tam tazeleme (yıl={yıl}).");
                 _snapshot.Al(geçmiş, kaynak.Value.Tam);
@@ -162,7 +162,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
         }
         // Written only after the rollover loop has run; an early return above leaves the stored
         // year unchanged, so the rollover is retried on the next tick.
-        if (_sonGorulanYil != yıl) { _sonGorulanYil = yıl; SonGorulenYilYaz(yıl); }
+        if (_sonGorulenYil != yıl) { _sonGorulenYil = yıl; SonGorulenYilYaz(yıl); }
 
         // Eski şemalı / bozuk geçmiş yıl snapshot'ları — bir kez tara ve kuyruğa al
         if (!_bozukTarandi)
@@ -184,7 +184,7 @@ public sealed class TazelemeZamanlayici : BackgroundService
 
         var snap = _snapshot.Durum(yıl);
         if (!snap.Var) return;
-        // A15: eski/bozuk snapshot, kullanıcı tazele'ye basmasa da TAMİR edilir
+        // Eski/bozuk snapshot, kullanıcı tazele'ye basmasa da TAMİR edilir
         if (snap.Bozuk)
         {
             // HashSet.Add returns false for a year already tried, so each broken current-year
@@ -192,27 +192,27 @@ public sealed class TazelemeZamanlayici : BackgroundService
             // ERP is then unreachable.
             if (_bozukDenenen.Add(yıl) && !snap.Calisiyor)
             {
-                var kb = _saglayici.CanliVeDelta();
-                if (kb != null) // ERP erişilemez — bir sonraki tikte tekrar dene
+                var kaynak = _saglayici.CanliVeDelta();
+                if (kaynak != null) // ERP erişilemez — bir sonraki tikte tekrar dene
                 {
                     _gunluk?.Bilgi("tazeleme",
                         $"Snapshot okunamıyor (eski şema/bozuk, yıl={yıl}) → otomatik yeniden çekiliyor.");
-                    _snapshot.Al(yıl, kb.Value.Tam);
+                    _snapshot.Al(yıl, kaynak.Value.Tam);
                 }
             }
             return;
         }
         // Only one tier may run at a time; while one is active, no other tier and no queue work
         // starts.
-        if (_tazeleme.AktifKademe != null) return; // A-D kesinlikle seri (vizyon §2.5)
+        if (_tazeleme.AktifKademe != null) return; // A-D kesinlikle seri
 
         // Önce zaman/yaş kademeleri — kuyruk o zaman geçmesin diye öncelik düşük
         if (snap.Calisiyor) return; // diğer tazeleme çalışıyor
         var şimdi = DateTime.UtcNow;
 
         // Kademe A: ardışık hatalarda aralık üstel olarak uzar (en çok 60 dk)
-        var hotGecerli = _ardArdaHataA == 0 ? KademeAPeriyot : TimeSpan.FromMinutes(Math.Min(60, 10 * Math.Pow(2, _ardArdaHataA - 1)));
-        if (şimdi - _sonA >= hotGecerli)
+        var kademeAAralık = _ardArdaHataA == 0 ? KademeAPeriyot : TimeSpan.FromMinutes(Math.Min(60, 10 * Math.Pow(2, _ardArdaHataA - 1)));
+        if (şimdi - _sonA >= kademeAAralık)
         {
             // Set before the run starts, so later ticks do not start a second tier A while this
             // one is still in progress.
@@ -254,30 +254,30 @@ public sealed class TazelemeZamanlayici : BackgroundService
             return; // aynı tikte kuyrukla karışmayalım
         }
 
-        // --- GEÇMİŞ YIL KUYRUĞU (P1-19) -----------------------
+        // --- GEÇMİŞ YIL KUYRUĞU -----------------------
         // Buraya kadar gelindi = bugünkü yıl zaten taze; geçmiş yıl kuyruğu işlenir.
         if (şimdi - _kuyrukSonDeneme < KuyrukNefes) return;
-        KuyrukIşle();
+        Kuyrukİşle();
     }
 
-    private void KuyrukIşle()
+    private void Kuyrukİşle()
     {
         var öğe = _kuyruk.SonrakiYil();
         if (öğe == null) return;
         int hedef = öğe.Value;
 
         // Bugünkü yıl Kademe A tarafından yoğun kullanılıyorsa bekle (aynı kaynak/yarışma)
-        var bugün = _snapshot.Durum(DateTime.Today.Year);
+        var bugünküDurum = _snapshot.Durum(DateTime.Today.Year);
         // Queue work waits while the current year's snapshot is being taken, so the two fetches do
         // not compete for the same source.
-        if (bugün.Calisiyor) return;
+        if (bugünküDurum.Calisiyor) return;
 
-        var aktif = _snapshot.Durum(hedef);
+        var hedefDurum = _snapshot.Durum(hedef);
         // A valid snapshot for the target year already exists, so the entry is closed as
         // successful without fetching again.
-        if (aktif.Var && !aktif.Bozuk)
+        if (hedefDurum.Var && !hedefDurum.Bozuk)
         {
-            // Hedef yılın geçerli snapshot'ı zaten var — öğe tamamlandı sayılır (P1-27).
+            // Hedef yılın geçerli snapshot'ı zaten var — öğe tamamlandı sayılır.
             _kuyruk.TamamlandiOlarakIsaretle(hedef, true, null);
             return;
         }

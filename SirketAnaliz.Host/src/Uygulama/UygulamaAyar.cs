@@ -61,7 +61,7 @@ public sealed class UygulamaAyar
         }
     }
 
-    /// <summary>Dosyaya yazar — atomik (A16): çökmede ayar dosyası kısmi/boş kalmaz.</summary>
+    /// <summary>Dosyaya yazar — atomik: çökmede ayar dosyası kısmi/boş kalmaz.</summary>
     public void Kaydet(string yol)
     {
         // Writes the whole object, including defaults that were never changed, so every property

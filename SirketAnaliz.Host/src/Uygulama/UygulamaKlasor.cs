@@ -1,10 +1,8 @@
-using System.IO;
-
 namespace SirketAnaliz.Host.Uygulama;
 
 /// <summary>
 /// Yerel uygulama verisi: <c>%LOCALAPPDATA%\SirketAnaliz</c> ya da <c>SIRKETANALIZ_APPDATA</c> ortam
-/// değişkeninin gösterdiği klasör. İlk açılışta eski roaming klasörü buraya taşınır (P1-24).
+/// değişkeninin gösterdiği klasör. İlk açılışta eski roaming klasörü buraya taşınır.
 /// </summary>
 public sealed class UygulamaKlasor
 {
@@ -22,10 +20,10 @@ public sealed class UygulamaKlasor
 
     public UygulamaKlasor()
     {
-        string? geçici = Environment.GetEnvironmentVariable("SIRKETANALIZ_APPDATA");
+        string? ortamKökü = Environment.GetEnvironmentVariable("SIRKETANALIZ_APPDATA");
         // An empty variable counts as unset and falls back to the local app data folder.
-        Kök = (geçici is { Length: > 0 })
-            ? geçici
+        Kök = (ortamKökü is { Length: > 0 })
+            ? ortamKökü
             : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "SirketAnaliz");
