@@ -30,7 +30,7 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
     {
         string? db = null;
         if (_yıllıkDb && f is not null)
-            db = _yılKalıbı.Replace("{YIL}", f.BaşlangıÇ.Year.ToString());
+            db = _yılKalıbı.Replace("{YIL}", f.Başlangıç.Year.ToString());
         return SqlBaglanti.KurIptalli(_bilgi, db);
     }
 
@@ -84,7 +84,7 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
 
     public IReadOnlyList<SatisSatiri> SatışSatırları(VeriFiltre filtre)
     {
-        var yilBaş = new DateTime(filtre.BaşlangıÇ.Year, 1, 1);
+        var yilBaş = new DateTime(filtre.Başlangıç.Year, 1, 1);
         // FIFO kuyruğu yıl başından kurulur; periyot sonu gün sonuna yuvarlanır.
         var periyotBit = filtre.Bitiş.Date.AddDays(1) > filtre.Bitiş ? filtre.Bitiş.Date.AddDays(1) : filtre.Bitiş;
 
@@ -125,7 +125,7 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
         // periodEnd) and in the chosen stores are returned. An empty or null store list means all
         // stores.
         return FifoMaliyetMotoru.Hesapla(alislar, satislarHam, p,
-            s => s.Tarih >= filtre.BaşlangıÇ && s.Tarih < periyotBit
+            s => s.Tarih >= filtre.Başlangıç && s.Tarih < periyotBit
                  && (magazalar is null || magazalar.Count == 0 || magazalar.Contains(s.MağazaId)));
     }
 
@@ -338,7 +338,7 @@ public sealed class MelsaniaKanonikVeri : IKanonikVeri
             $"{a}.BELGETARIHI >= @bas",
             $"{a}.BELGETARIHI < @bit",
         };
-        p.Add("bas", f.BaşlangıÇ);
+        p.Add("bas", f.Başlangıç);
         // Rounds the end up to the next midnight so the whole last day counts under the exclusive
         // "<" bound. Example: an end of 2024-03-31 14:00 becomes 2024-04-01 00:00. An end already
         // at midnight also moves one day on, because Date.AddDays(1) is always later.

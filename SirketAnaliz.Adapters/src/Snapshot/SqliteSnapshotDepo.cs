@@ -406,7 +406,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
                cmd.Parameters["$t"].Value = TarihYaz(k.Tarih);
                cmd.Parameters["$ks"].Value = (object?)k.KasiyerId ?? DBNull.Value;
                cmd.Parameters["$bt"].Value = (int)k.BelgeTipi;
-               cmd.Parameters["$h"].Value = k.ToplamTutar.HariÇ;
+               cmd.Parameters["$h"].Value = k.ToplamTutar.Hariç;
                cmd.Parameters["$d"].Value = k.ToplamTutar.Dahil;
            });
 
@@ -444,7 +444,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
                cmd.Parameters["$bt"].Value = (int)k.BelgeTipi;
                cmd.Parameters["$mk"].Value = k.Miktar;
                cmd.Parameters["$bf"].Value = k.BirimFiyat;
-               cmd.Parameters["$sh"].Value = k.SatırTutar.HariÇ;
+               cmd.Parameters["$sh"].Value = k.SatırTutar.Hariç;
                cmd.Parameters["$sd"].Value = k.SatırTutar.Dahil;
                cmd.Parameters["$bm"].Value = k.BirimMaliyet;
                cmd.Parameters["$i"].Value = k.İndirimTutar;
@@ -539,7 +539,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
                 cmd.Parameters["$t"].Value = TarihYaz(k.Tarih);
                 cmd.Parameters["$ks"].Value = (object?)k.KasiyerId ?? DBNull.Value;
                 cmd.Parameters["$bt"].Value = (int)k.BelgeTipi;
-                cmd.Parameters["$h"].Value = k.ToplamTutar.HariÇ;
+                cmd.Parameters["$h"].Value = k.ToplamTutar.Hariç;
                 cmd.Parameters["$d"].Value = k.ToplamTutar.Dahil;
             });
 
@@ -611,7 +611,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
             cmd.Parameters["$bt"].Value = (int)k.BelgeTipi;
             cmd.Parameters["$mk"].Value = k.Miktar;
             cmd.Parameters["$bf"].Value = k.BirimFiyat;
-            cmd.Parameters["$sh"].Value = k.SatırTutar.HariÇ;
+            cmd.Parameters["$sh"].Value = k.SatırTutar.Hariç;
             cmd.Parameters["$sd"].Value = k.SatırTutar.Dahil;
             cmd.Parameters["$bm"].Value = k.BirimMaliyet;
             cmd.Parameters["$i"].Value = k.İndirimTutar;
@@ -1140,7 +1140,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
         var kosullar = new List<string> { "tarih >= $bas", "tarih <  $bit" };
         var parametreler = new List<(string, object)>
         {
-            ("$bas", TarihYaz(f.BaşlangıÇ)),
+            ("$bas", TarihYaz(f.Başlangıç)),
             ("$bit", TarihYaz(BitisUstSinir(f.Bitiş))),
         };
 
@@ -1164,7 +1164,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
 
         var parametreler = new List<(string, object)>
         {
-            ("$bas", TarihYaz(f.BaşlangıÇ)),
+            ("$bas", TarihYaz(f.Başlangıç)),
             ("$bit", TarihYaz(BitisUstSinir(f.Bitiş))),
         };
         return ("WHERE tarih >= $bas AND tarih < $bit", parametreler);
@@ -1363,7 +1363,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
         // Summaries are filtered by month, not by day, using year*100+month. March 2024 becomes
         // 202403, so any filter date in March includes the whole of March.
         var kosullar = new List<string> { "(yil*100+ay) >= $bas", "(yil*100+ay) <= $bit" };
-        cmd.Parameters.AddWithValue("$bas", f.BaşlangıÇ.Year * 100 + f.BaşlangıÇ.Month);
+        cmd.Parameters.AddWithValue("$bas", f.Başlangıç.Year * 100 + f.Başlangıç.Month);
         cmd.Parameters.AddWithValue("$bit", f.Bitiş.Year * 100 + f.Bitiş.Month);
 
         // An empty or null store list leaves out the store condition, so every store in the month
@@ -1413,7 +1413,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
     {
         using var cmd = _baglanti.CreateCommand();
         var kosullar = new List<string> { "(yil*100+ay) >= $bas", "(yil*100+ay) <= $bit" };
-        cmd.Parameters.AddWithValue("$bas", f.BaşlangıÇ.Year * 100 + f.BaşlangıÇ.Month);
+        cmd.Parameters.AddWithValue("$bas", f.Başlangıç.Year * 100 + f.Başlangıç.Month);
         cmd.Parameters.AddWithValue("$bit", f.Bitiş.Year * 100 + f.Bitiş.Month);
 
         if (f.MağazaIdleri is { Count: > 0 })
@@ -1470,7 +1470,7 @@ public sealed class SqliteSnapshotDepo : ISnapshotDepo, IDisposable
             WHERE (yil*100+ay) >= $bas AND (yil*100+ay) <= $bit
             ORDER BY yil, ay, urun_id
             """;
-        cmd.Parameters.AddWithValue("$bas", f.BaşlangıÇ.Year * 100 + f.BaşlangıÇ.Month);
+        cmd.Parameters.AddWithValue("$bas", f.Başlangıç.Year * 100 + f.Başlangıç.Month);
         cmd.Parameters.AddWithValue("$bit", f.Bitiş.Year * 100 + f.Bitiş.Month);
 
         using var r = cmd.ExecuteReader();

@@ -29,8 +29,8 @@ public sealed record SatisSatiri(
     public bool MaliyetGuvenilir => MaliyetKaynagi is MaliyetKaynak.Fifo or MaliyetKaynak.Alis;
 
     /// <summary>Güvenilir maliyetli satışta maliyetin KDV hariç satır tutarını aştığı kısım; yoksa 0.</summary>
-    public decimal ZararTutar => BelgeTipi == BelgeTipi.Satış && MaliyetGuvenilir && SatırTutar.HariÇ < MaliyetTutar
-        ? MaliyetTutar - SatırTutar.HariÇ : 0m;
+    public decimal ZararTutar => BelgeTipi == BelgeTipi.Satış && MaliyetGuvenilir && SatırTutar.Hariç < MaliyetTutar
+        ? MaliyetTutar - SatırTutar.Hariç : 0m;
 
     public bool ZararlıSatış => ZararTutar > 0;
 }

@@ -32,10 +32,10 @@ public static class OzetHesap
                 // units' worth of amount adds 3 to the return totals either way.
                 var iade = g.Where(s => s.BelgeTipi == BelgeTipi.SatışİAdesi).ToList();
                 decimal satMif = sat.Sum(s => s.Miktar);
-                decimal satH = sat.Sum(s => s.SatırTutar.HariÇ);
+                decimal satH = sat.Sum(s => s.SatırTutar.Hariç);
                 decimal satD = sat.Sum(s => s.SatırTutar.Dahil);
                 decimal adMif = iade.Sum(s => Math.Abs(s.Miktar));
-                decimal adH = iade.Sum(s => Math.Abs(s.SatırTutar.HariÇ));
+                decimal adH = iade.Sum(s => Math.Abs(s.SatırTutar.Hariç));
                 decimal adD = iade.Sum(s => Math.Abs(s.SatırTutar.Dahil));
                 // Discount, loss and the unreliable-cost count cover sales lines only; returns
                 // never contribute to them.
@@ -69,10 +69,10 @@ public static class OzetHesap
                 var sat = g.Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
                 var iade = g.Where(s => s.BelgeTipi == BelgeTipi.SatışİAdesi).ToList();
                 decimal satMif = sat.Sum(s => s.Miktar);
-                decimal satH = sat.Sum(s => s.SatırTutar.HariÇ);
+                decimal satH = sat.Sum(s => s.SatırTutar.Hariç);
                 decimal satD = sat.Sum(s => s.SatırTutar.Dahil);
                 decimal adMif = iade.Sum(s => Math.Abs(s.Miktar));
-                decimal adH = iade.Sum(s => Math.Abs(s.SatırTutar.HariÇ));
+                decimal adH = iade.Sum(s => Math.Abs(s.SatırTutar.Hariç));
                 decimal adD = iade.Sum(s => Math.Abs(s.SatırTutar.Dahil));
                 var guv = sat.Where(s => s.MaliyetGuvenilir);
                 // Cost sums only lines with reliable cost, so it can understate; guvenli is false
@@ -95,7 +95,7 @@ public static class OzetHesap
             .Where(s => s.BelgeTipi == BelgeTipi.Satış)
             .GroupBy(s => (s.UrunId, s.Tarih.Year, s.Tarih.Month))
             .ToDictionary(g => g.Key,
-                g => (Miktar: g.Sum(s => s.Miktar), H: g.Sum(s => s.SatırTutar.HariÇ), D: g.Sum(s => s.SatırTutar.Dahil)));
+                g => (Miktar: g.Sum(s => s.Miktar), H: g.Sum(s => s.SatırTutar.Hariç), D: g.Sum(s => s.SatırTutar.Dahil)));
         // Purchase amount is quantity times unit net price excluding VAT, e.g. 4 × 12.50 = 50.00.
         var alisOzet = veri.AlışKalemleri(filtre)
             .GroupBy(a => (a.UrunId, a.Tarih.Year, a.Tarih.Month))

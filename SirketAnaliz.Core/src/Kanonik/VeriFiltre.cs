@@ -4,7 +4,7 @@ namespace SirketAnaliz.Core.Kanonik;
 /// Record equality compares MağazaIdleri by list reference, not by contents; it may be null.
 /// </summary>
 public sealed record VeriFiltre(
-    DateTime BaşlangıÇ,
+    DateTime Başlangıç,
     DateTime Bitiş,
     IReadOnlyList<int>? MağazaIdleri = null,
     bool KdvDahil = false);

@@ -11,7 +11,7 @@ public static class YilBolme
     public static IEnumerable<VeriFiltre> Bol(VeriFiltre f)
     {
         // Reversed bounds are swapped, so a reversed range yields the same slices.
-        var (bas, bit) = (f.BaşlangıÇ, f.Bitiş);
+        var (bas, bit) = (f.Başlangıç, f.Bitiş);
         if (bit < bas) (bas, bit) = (bit, bas);
         for (int y = bas.Year; y <= bit.Year; y++)
         {
@@ -28,7 +28,7 @@ public static class YilBolme
     /// </summary>
     public static IEnumerable<int> Yıllar(VeriFiltre f)
     {
-        var (bas, bit) = (f.BaşlangıÇ, f.Bitiş);
+        var (bas, bit) = (f.Başlangıç, f.Bitiş);
         if (bit < bas) (bas, bit) = (bit, bas);
         for (int y = bas.Year; y <= bit.Year; y++) yield return y;
     }

@@ -32,7 +32,7 @@ public sealed class KarsilastirmaliDonem : IRapor
         var kdv = f.KdvDahil;
         // Each bound of the second period defaults on its own to the matching bound of period 1,
         // one year earlier. Leaving only bit2 empty shifts just the end date.
-        var bas2 = Parametre.Tarih(p.GetValueOrDefault("bas2")) ?? f.BaşlangıÇ.AddYears(-1);
+        var bas2 = Parametre.Tarih(p.GetValueOrDefault("bas2")) ?? f.Başlangıç.AddYears(-1);
         var bit2 = Parametre.Tarih(p.GetValueOrDefault("bit2")) ?? f.Bitiş.AddYears(-1);
         // Period 2 reuses period 1's stores and VAT setting, so the two periods differ only by
         // date range.

@@ -34,7 +34,7 @@ public sealed class MagazaKorlugu : IRapor
         var aktifId = aktif.Select(m => m.Id).ToHashSet();
         var ürün = veri.Ürünler().ToDictionary(u => u.Id);
 
-        var ff = new VeriFiltre(f.BaşlangıÇ, f.Bitiş, null, kdv);
+        var ff = new VeriFiltre(f.Başlangıç, f.Bitiş, null, kdv);
         // Only rows with positive sales quantity from active stores count, so a store whose
         // returns outweigh its sales in the period is treated as non-selling.
         var kör = veri.UrunMagazaAyOzeti(ff)

@@ -54,7 +54,7 @@ public sealed class MarjHedefAlti : IRapor
             .Select(g =>
             {
                 var p = ürünler[g.Key];
-                var ciro = g.Sum(s => s.SatırTutar.HariÇ);
+                var ciro = g.Sum(s => s.SatırTutar.Hariç);
                 var maliyet = g.Sum(s => s.MaliyetTutar);
                 // The margin is markup on cost, not on revenue. For example, revenue 120 and cost
                 // 100 give (120 − 100) / 100 × 100 = 20%. With a 30% target, the missing profit is

@@ -31,7 +31,7 @@ public sealed class SatisHizi : IRapor
         decimal eşik = Parametre.Sayı(p.GetValueOrDefault("esik")) ?? 1m;
         // Both ends of the period count, so 1 to 31 March gives 31 days. The floor of 1 keeps the
         // rate division from hitting zero when the end comes before the start.
-        int gün = Math.Max(1, (int)Math.Round((filtre.Bitiş.Date - filtre.BaşlangıÇ.Date).TotalDays) + 1);
+        int gün = Math.Max(1, (int)Math.Round((filtre.Bitiş.Date - filtre.Başlangıç.Date).TotalDays) + 1);
 
         var ürün = veri.Ürünler().ToDictionary(u => u.Id);
         // Stock rows are summed per product across the selected stores, giving one stock figure

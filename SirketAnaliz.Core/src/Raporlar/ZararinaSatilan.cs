@@ -54,14 +54,14 @@ public sealed class ZararinaSatilan : IRapor
         // cost; selling at cost is not a loss. With a net sale of 80 and a cost of 100, the loss
         // is 20.
         var kalemler = satışlar
-            .Where(s => s.MaliyetGuvenilir && s.SatırTutar.HariÇ < s.MaliyetTutar)
+            .Where(s => s.MaliyetGuvenilir && s.SatırTutar.Hariç < s.MaliyetTutar)
             .Select(s =>
             {
                 // A product missing from the list leaves ü null, and the line is kept with
                 // fallbacks. Its code then becomes the product ID text, and that text is also its
                 // key in the chart grouping.
                 ürünler.TryGetValue(s.UrunId, out var ü);
-                var satis = s.SatırTutar.HariÇ;
+                var satis = s.SatırTutar.Hariç;
                 return new
                 {
                     Kod = ü?.Kod ?? s.UrunId.ToString(),

@@ -242,8 +242,8 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             var filtre = Parametre.Filtre(AyiCb);
             var donemSecim = DonemHesap.Ayrıştır(donem);
             string donemEtik = donemSecim == DonemSecim.Ozel
-                ? filtre.BaşlangıÇ.ToString("yyyy-MM-dd") + " → " + filtre.Bitiş.ToString("yyyy-MM-dd")
-                : DonemHesap.KısaEtiket(donemSecim) + " (" + filtre.BaşlangıÇ.ToString("yyyy-MM") + " → " + filtre.Bitiş.ToString("yyyy-MM") + ")";
+                ? filtre.Başlangıç.ToString("yyyy-MM-dd") + " → " + filtre.Bitiş.ToString("yyyy-MM-dd")
+                : DonemHesap.KısaEtiket(donemSecim) + " (" + filtre.Başlangıç.ToString("yyyy-MM") + " → " + filtre.Bitiş.ToString("yyyy-MM") + ")";
 
             var panel = PanelServisi.Hesapla(veri, filtre, donemEtik);
 

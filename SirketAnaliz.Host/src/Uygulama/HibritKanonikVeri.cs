@@ -46,13 +46,13 @@ public sealed class HibritKanonikVeri : IKanonikVeri
 		// passed through as the narrowed filter.
 		var aralıklar = YilBolme.Bol(f).ToList();
 		if (aralıklar.Count == 1)
-			return oku(Kaynak(aralıklar[0].BaşlangıÇ.Year), aralıklar[0]).ToList();
+			return oku(Kaynak(aralıklar[0].Başlangıç.Year), aralıklar[0]).ToList();
 
 		var sonuç = new List<T>();
 		// Results are appended in range order, so rows from earlier years come before later ones;
 		// nothing is deduplicated.
 		foreach (var aralık in aralıklar)
-			sonuç.AddRange(oku(Kaynak(aralık.BaşlangıÇ.Year), aralık));
+			sonuç.AddRange(oku(Kaynak(aralık.Başlangıç.Year), aralık));
 		return sonuç;
 	}
 
@@ -80,7 +80,7 @@ public sealed class HibritKanonikVeri : IKanonikVeri
 	{
 		var sonuç = new List<Satis>();
 		foreach (var aralık in YilBolme.Bol(f))
-			sonuç.AddRange(Kaynak(aralık.BaşlangıÇ.Year).Satışlar(aralık));
+			sonuç.AddRange(Kaynak(aralık.Başlangıç.Year).Satışlar(aralık));
 		return sonuç;
 	}
 

@@ -42,7 +42,7 @@ public sealed class KanonikVeriOnbellek : IKanonikVeri
             ? string.Join(",", f.MağazaIdleri.OrderBy(x => x)) : "*";
         // Time of day is dropped: two filters on the same days but different hours hit the same
         // entry.
-        return $"{_dbKimlik}|{ad}|{f.BaşlangıÇ:yyyyMMdd}-{f.Bitiş:yyyyMMdd}|{mag}";
+        return $"{_dbKimlik}|{ad}|{f.Başlangıç:yyyyMMdd}-{f.Bitiş:yyyyMMdd}|{mag}";
     }
 
     public IReadOnlyList<SatisSatiri> SatışSatırları(VeriFiltre f)

@@ -36,7 +36,7 @@ public static class PanelServisi
         var kayip = zararOnaylı ? zarar + iskonto + iade : iskonto + iade;
 
         // Aylık trend dizileri
-        var aySayısı = Math.Max(1, (f.Bitiş.Year - f.BaşlangıÇ.Year) * 12 + (f.Bitiş.Month - f.BaşlangıÇ.Month) + 1);
+        var aySayısı = Math.Max(1, (f.Bitiş.Year - f.Başlangıç.Year) * 12 + (f.Bitiş.Month - f.Başlangıç.Month) + 1);
         var zararAy = new decimal[aySayısı];
         var kayipAy = new decimal[aySayısı];
         foreach (var o in ozetler)
@@ -81,7 +81,7 @@ public static class PanelServisi
     {
         // Months outside the filter range are clamped into the first or last bucket rather than
         // dropped, so totals still match the trend sums.
-        var i = (yıl - f.BaşlangıÇ.Year) * 12 + (ay - f.BaşlangıÇ.Month);
+        var i = (yıl - f.Başlangıç.Year) * 12 + (ay - f.Başlangıç.Month);
         return Math.Clamp(i, 0, aySayısı - 1);
     }
 

@@ -115,7 +115,7 @@ public sealed class SnapshotKanonikVeri : IKanonikVeri
     // Ay-hizalı isteklerde snapshot'ın ÖNCEDEN HESAPLI özet tablolarından okur;
     // aksi halde (gün aralığı gibi ince filtre) ham satırlardan hesaplanır.
     private static bool AyHizali(VeriFiltre f)
-        => f.BaşlangıÇ == new DateTime(f.BaşlangıÇ.Year, f.BaşlangıÇ.Month, 1)
+        => f.Başlangıç == new DateTime(f.Başlangıç.Year, f.Başlangıç.Month, 1)
         && f.Bitiş.Date == new DateTime(f.Bitiş.Year, f.Bitiş.Month, DateTime.DaysInMonth(f.Bitiş.Year, f.Bitiş.Month));
 
     /// <summary>

@@ -30,8 +30,8 @@ public class MelsaniaKanonikVeriTests : IClassFixture<SqlDuzenek>
         Assert.Equal(new Dictionary<int, decimal> { [101] = 110m, [102] = 50m }, _veri.UrunMaliyetHaritasi());
 
         Assert.Equal([(1, 2, 17m, 1760m, 0m, 10m, 50m, 1, 0, 1L), (1, 3, 0m, 0m, 40m, 0m, 0m, 0, 0, 0L), (2, 3, 13m, 1280m, 0m, 0m, 0m, 0, 2, 1L)],
-            _veri.MagazaAyOzeti(Yıl2025).Select(o => (o.MagazaId, o.Ay, o.SatisAdet, o.Satis.HariÇ,
-                o.Iade.HariÇ, o.IskontoTlHaric, o.ZararTlHaric, o.ZararliSatir, o.MaliyetsizSatir, o.SatisBelgeSayisi)));
+            _veri.MagazaAyOzeti(Yıl2025).Select(o => (o.MagazaId, o.Ay, o.SatisAdet, o.Satis.Hariç,
+                o.Iade.Hariç, o.IskontoTlHaric, o.ZararTlHaric, o.ZararliSatir, o.MaliyetsizSatir, o.SatisBelgeSayisi)));
         Assert.Equal([(101, 1, 0m, 1000m), (102, 1, 0m, 1000m), (101, 2, 12m, 1200m), (102, 2, 5m, 0m), (101, 3, 10m, 0m), (103, 3, 3m, 0m)],
             _veri.UrunAyOzeti(Yıl2025).Select(o => (o.UrunId, o.Ay, o.SatisAdet, o.AlisNetTlHaric)));
         Assert.Equal([2], _veri.SatışSatırları(Yıl2025 with { MağazaIdleri = [2] }).Select(s => s.MağazaId).Distinct());

@@ -23,23 +23,23 @@ public class DonemKurallariTests
     public void Ters_aralik_yer_degistirir_cok_uzun_ters_aralik_uc_aya_doner()
     {
         var f = Parametre.Filtre(new Dictionary<string, object?> { ["bas"] = "2026-03-31", ["bit"] = "2026-01-01" });
-        Assert.Equal((new DateTime(2026, 1, 1), new DateTime(2026, 3, 31)), (f.BaşlangıÇ, f.Bitiş));
+        Assert.Equal((new DateTime(2026, 1, 1), new DateTime(2026, 3, 31)), (f.Başlangıç, f.Bitiş));
 
         var uzun = Parametre.Filtre(new Dictionary<string, object?> { ["bas"] = "2026-03-31", ["bit"] = "2020-01-01" });
-        Assert.Equal(DonemHesap.TamAylar(3, DateTime.Today), (uzun.BaşlangıÇ, uzun.Bitiş));
+        Assert.Equal(DonemHesap.TamAylar(3, DateTime.Today), (uzun.Başlangıç, uzun.Bitiş));
     }
 
     [Fact]
     public void Ozel_aralik_verilen_gunleri_alir_sinirsiz_ozel_uc_ay_tek_sinir_on_ayari_ezer()
     {
         var özel = Parametre.Filtre(new Dictionary<string, object?> { ["donem"] = "ozel", ["bas"] = "2026-01-05T14:30:00", ["bit"] = new DateTime(2026, 2, 10, 9, 0, 0) });
-        Assert.Equal((new DateTime(2026, 1, 5), new DateTime(2026, 2, 10)), (özel.BaşlangıÇ, özel.Bitiş));
+        Assert.Equal((new DateTime(2026, 1, 5), new DateTime(2026, 2, 10)), (özel.Başlangıç, özel.Bitiş));
 
         var sınırsız = Parametre.Filtre(new Dictionary<string, object?> { ["donem"] = "özel" });
-        Assert.Equal(DonemHesap.TamAylar(3, DateTime.Today), (sınırsız.BaşlangıÇ, sınırsız.Bitiş));
+        Assert.Equal(DonemHesap.TamAylar(3, DateTime.Today), (sınırsız.Başlangıç, sınırsız.Bitiş));
 
         var tek = Parametre.Filtre(new Dictionary<string, object?> { ["donem"] = "son6", ["bas"] = "2020-03-01" });
-        Assert.Equal((new DateTime(2020, 3, 1), DonemHesap.TamAylar(6, DateTime.Today).Bit), (tek.BaşlangıÇ, tek.Bitiş));
+        Assert.Equal((new DateTime(2020, 3, 1), DonemHesap.TamAylar(6, DateTime.Today).Bit), (tek.Başlangıç, tek.Bitiş));
     }
 
     [Fact]

@@ -40,9 +40,9 @@ public sealed class TazelemeTests : IDisposable
         Assert.True(d.SonTazelemeUtc > alındı);
 
         var veri = Snapshot();
-        Assert.Equal([(10L, 1760m), (11L, 1180m), (12L, 40m), (13L, 100m)], veri.Satışlar(YılBoyu).OrderBy(s => s.Id).Select(s => (s.Id, s.ToplamTutar.HariÇ)));
+        Assert.Equal([(10L, 1760m), (11L, 1180m), (12L, 40m), (13L, 100m)], veri.Satışlar(YılBoyu).OrderBy(s => s.Id).Select(s => (s.Id, s.ToplamTutar.Hariç)));
         Assert.Equal([101], veri.SatışSatırları(YılBoyu).Where(s => s.SatisId == 11).Select(s => s.UrunId));
-        Assert.Equal([(3, 1250m), (4, 100m)], veri.MagazaAyOzeti(YılBoyu).Where(o => o.MagazaId == 2).Select(o => (o.Ay, o.Satis.HariÇ)));
+        Assert.Equal([(3, 1250m), (4, 100m)], veri.MagazaAyOzeti(YılBoyu).Where(o => o.MagazaId == 2).Select(o => (o.Ay, o.Satis.Hariç)));
     }
 
     [Fact]
@@ -72,7 +72,7 @@ public sealed class TazelemeTests : IDisposable
         Assert.InRange(DateTime.UtcNow - d.SonKademeBUtc!.Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
 
         var veri = Snapshot();
-        Assert.Equal([(21L, 300m)], veri.Satışlar(YılBoyu).Where(s => s.Id >= 20).Select(s => (s.Id, s.ToplamTutar.HariÇ)));
+        Assert.Equal([(21L, 300m)], veri.Satışlar(YılBoyu).Where(s => s.Id >= 20).Select(s => (s.Id, s.ToplamTutar.Hariç)));
         Assert.Equal([3m], veri.SatışSatırları(YılBoyu).Where(s => s.SatisId >= 20).Select(s => s.Miktar));
         Assert.Equal(0, taz.KademeBYur(Yıl).SatışSayı);
     }

@@ -14,8 +14,8 @@ public sealed class KarsilastirmaliDonemDogrulayici : IRaporDogrulayici
     public string Ad => "Karşılaştırmalı dönem";
 
     static decimal Kanonik(IReadOnlyList<Satis> bel)
-        => bel.Where(x => x.BelgeTipi == BelgeTipi.Satış).Sum(x => x.ToplamTutar.HariÇ)
-         - bel.Where(x => x.BelgeTipi == BelgeTipi.SatışİAdesi).Sum(x => x.ToplamTutar.HariÇ);
+        => bel.Where(x => x.BelgeTipi == BelgeTipi.Satış).Sum(x => x.ToplamTutar.Hariç)
+         - bel.Where(x => x.BelgeTipi == BelgeTipi.SatışİAdesi).Sum(x => x.ToplamTutar.Hariç);
 
     public DogrulamaSonuc Çalıştır(SqlConnection c, int yıl, IKanonikVeri v, MelsaniaGercek g)
     {

@@ -40,7 +40,7 @@ public sealed class MarjDogrulayici : IRaporDogrulayici
             .Select(g => {
                 // Margin is markup over cost, not over sales: net 150, cost 100 gives (150 − 100)
                 // / 100 × 100 = 50%.
-                decimal n = g.Sum(s => s.SatırTutar.HariÇ),
+                decimal n = g.Sum(s => s.SatırTutar.Hariç),
                         m = g.Sum(s => s.MaliyetTutar),
                         mg = m > 0 ? (n - m) / m * 100m : 0m;
                 // Safe lookup, since the filter above only lets through products present in

@@ -47,7 +47,7 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
         var filtreSat = new VeriFiltre(bas, new DateTime(yıl, 12, 31), null, false);
         IReadOnlyList<SatisSatiri> tum = veri.SatışSatırları(filtreSat);
         var satış = tum.Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
-        decimal satirNet = satış.Sum(s => s.SatırTutar.HariÇ);
+        decimal satirNet = satış.Sum(s => s.SatırTutar.Hariç);
 
         // (i) satış pipeline'ı DB net toplamını kuruşu kuruşuna tutmalı.
         bool satisKapi = Math.Abs(satNet - satirNet) < 0.01m;
@@ -103,7 +103,7 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
             // Our profit counts only reliable-cost lines, so partial and costless lines lower it
             // compared with Melsania.
             decimal bizim = satış.Where(s => s.MaliyetGuvenilir)
-                .Sum(s => s.SatırTutar.HariÇ - s.MaliyetTutar);
+                .Sum(s => s.SatırTutar.Hariç - s.MaliyetTutar);
             // sapma = |fark| / |Melsania|; Melsania kârı sıfırsa %100 sayılır
             double sapma = bKâr == 0 ? 100
                 : (double)(Math.Abs(bizim - bKâr) / Math.Abs(bKâr)) * 100;
