@@ -64,7 +64,7 @@ internal static class FifoMaliyetMotoru
             var urunId = s.UrunId;
             var tip = HareketTipi.Çöz(s.HareketTipId);
             // İade tipindeki ya da negatif miktarlı satır iade sayılır.
-            bool iade = tip == BelgeTipi.SatışİAdesi || s.Miktar < 0;
+            bool iade = tip == BelgeTipi.Satışİadesi || s.Miktar < 0;
 
             if (partiList.TryGetValue(urunId, out var partiler))
             {

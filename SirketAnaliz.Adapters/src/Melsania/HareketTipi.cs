@@ -29,7 +29,7 @@ internal static class HareketTipi
     public static BelgeTipi Çöz(int hareketTipId) => hareketTipId switch
     {
         2 or 8 or 36 or 75 => BelgeTipi.Satış,
-        4 or 10 or 37 => BelgeTipi.SatışİAdesi,
+        4 or 10 or 37 => BelgeTipi.Satışİadesi,
         1 or 7 => BelgeTipi.Alış,
         Üretim => BelgeTipi.Üretim,
         Transfer => BelgeTipi.Transfer,

@@ -29,7 +29,7 @@ public static class FifoKanonik
         {
             int uid = satir.UrunId;
             // A negative quantity is treated as a return even when the document type says sale.
-            bool iade = satir.BelgeTipi == BelgeTipi.SatışİAdesi || satir.Miktar < 0;
+            bool iade = satir.BelgeTipi == BelgeTipi.Satışİadesi || satir.Miktar < 0;
 
             if (alışParti.TryGetValue(uid, out var alisListe))
             {

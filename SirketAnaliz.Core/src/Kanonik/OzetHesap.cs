@@ -30,7 +30,7 @@ public static class OzetHesap
                 var sat = g.Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
                 // Return lines are summed as absolute values, so a return stored as -3 units or -3
                 // units' worth of amount adds 3 to the return totals either way.
-                var iade = g.Where(s => s.BelgeTipi == BelgeTipi.SatışİAdesi).ToList();
+                var iade = g.Where(s => s.BelgeTipi == BelgeTipi.Satışİadesi).ToList();
                 decimal satMif = sat.Sum(s => s.Miktar);
                 decimal satH = sat.Sum(s => s.SatırTutar.Hariç);
                 decimal satD = sat.Sum(s => s.SatırTutar.Dahil);
@@ -67,7 +67,7 @@ public static class OzetHesap
             .Select(g =>
             {
                 var sat = g.Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
-                var iade = g.Where(s => s.BelgeTipi == BelgeTipi.SatışİAdesi).ToList();
+                var iade = g.Where(s => s.BelgeTipi == BelgeTipi.Satışİadesi).ToList();
                 decimal satMif = sat.Sum(s => s.Miktar);
                 decimal satH = sat.Sum(s => s.SatırTutar.Hariç);
                 decimal satD = sat.Sum(s => s.SatırTutar.Dahil);

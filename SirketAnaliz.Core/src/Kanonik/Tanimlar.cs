@@ -6,7 +6,7 @@ public enum BelgeTipi
     /// <summary>
     /// Order of members fixes their numeric values; inserting one shifts stored values.
     /// </summary>
-    Satış, SatışİAdesi, Alış, Üretim, Sayım, Transfer, Diğer
+    Satış, Satışİadesi, Alış, Üretim, Sayım, Transfer, Diğer
 }
 
 /// <summary>Maliyet kaynağı etiketi.</summary>

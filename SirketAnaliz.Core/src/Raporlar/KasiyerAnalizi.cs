@@ -22,7 +22,7 @@ public sealed class KasiyerAnalizi : IRapor
         var liste = veri.Satışlar(f).GroupBy(b => b.KasiyerId ?? 0).Select(g =>
         {
             var sat = g.Where(x => x.BelgeTipi == BelgeTipi.Satış).ToList();
-            var iad = g.Where(x => x.BelgeTipi == BelgeTipi.SatışİAdesi).ToList();
+            var iad = g.Where(x => x.BelgeTipi == BelgeTipi.Satışİadesi).ToList();
             // Net turnover subtracts returns from sales, both using the VAT-inclusive or exclusive
             // amount chosen by the filter.
             var ciro = sat.Sum(x => x.ToplamTutar.Seç(kdv)) - iad.Sum(x => x.ToplamTutar.Seç(kdv));

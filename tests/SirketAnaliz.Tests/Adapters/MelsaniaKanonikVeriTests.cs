@@ -21,7 +21,7 @@ public class MelsaniaKanonikVeriTests : IClassFixture<SqlDuzenek>
         Assert.Equal((null, false, null), (_veri.Urun(102).HedefKarYuzde, _veri.Urun(102).Tartılı, _veri.Ürünler().Single(u => u.Id == 104).GrupAd));
 
         Assert.Equal([(10L, BelgeTipi.Satış, 11, new KdvliTutar(1760, 1956)), (11L, BelgeTipi.Satış, 12, new KdvliTutar(1280, 1408)),
-            (12L, BelgeTipi.SatışİAdesi, 11, new KdvliTutar(40, 48))],
+            (12L, BelgeTipi.Satışİadesi, 11, new KdvliTutar(40, 48))],
             _veri.Satışlar(Yıl2025).OrderBy(s => s.Id).Select(s => (s.Id, s.BelgeTipi, s.KasiyerId!.Value, s.ToplamTutar)));
         Assert.Equal([(101, 100m), (101, 120m), (102, 50m)], _veri.AlışKalemleri(Yıl2025).Select(a => (a.UrunId, a.BirimNetHariç)));
         Assert.Equal([(104, BelgeTipi.Üretim, true), (101, BelgeTipi.Alış, true), (101, BelgeTipi.Satış, false)],
@@ -45,7 +45,7 @@ public class MelsaniaKanonikVeriTests : IClassFixture<SqlDuzenek>
         Assert.Equal((MaliyetKaynak.Fifo, 250m, 50m), (satırlar[(10, 102)].MaliyetKaynagi, satırlar[(10, 102)].MaliyetTutar, satırlar[(10, 102)].ZararTutar));
         Assert.Equal((MaliyetKaynak.KismiFifo, 96m, false), (satırlar[(11, 101)].MaliyetKaynagi, satırlar[(11, 101)].BirimMaliyet, satırlar[(11, 101)].MaliyetGuvenilir));
         Assert.Equal((MaliyetKaynak.Yok, 0m), (satırlar[(11, 103)].MaliyetKaynagi, satırlar[(11, 103)].BirimMaliyet));
-        Assert.Equal((BelgeTipi.SatışİAdesi, MaliyetKaynak.Fifo, 50m), (satırlar[(12, 102)].BelgeTipi, satırlar[(12, 102)].MaliyetKaynagi, satırlar[(12, 102)].BirimMaliyet));
+        Assert.Equal((BelgeTipi.Satışİadesi, MaliyetKaynak.Fifo, 50m), (satırlar[(12, 102)].BelgeTipi, satırlar[(12, 102)].MaliyetKaynagi, satırlar[(12, 102)].BirimMaliyet));
 
         // Dönem Mart'tan başlasa da kuyruk yıl başından kurulur: Şubat satışı stoğu tüketmiş sayılır.
         var mart = _veri.SatışSatırları(new VeriFiltre(new(2025, 3, 1), new(2025, 3, 31)));

@@ -15,7 +15,7 @@ public sealed class KarsilastirmaliDonemDogrulayici : IRaporDogrulayici
 
     static decimal Kanonik(IReadOnlyList<Satis> bel)
         => bel.Where(x => x.BelgeTipi == BelgeTipi.Satış).Sum(x => x.ToplamTutar.Hariç)
-         - bel.Where(x => x.BelgeTipi == BelgeTipi.SatışİAdesi).Sum(x => x.ToplamTutar.Hariç);
+         - bel.Where(x => x.BelgeTipi == BelgeTipi.Satışİadesi).Sum(x => x.ToplamTutar.Hariç);
 
     public DogrulamaSonuc Çalıştır(SqlConnection c, int yıl, IKanonikVeri v, MelsaniaGercek g)
     {

@@ -16,7 +16,7 @@ public sealed class KasiyerDogrulayici : IRaporDogrulayici
         var bel = v.Satışlar(f);
         decimal toplamMotor = bel.GroupBy(x => x.KasiyerId.GetValueOrDefault())
                                  .Sum(grp => grp.Where(x => x.BelgeTipi == BelgeTipi.Satış).Sum(x => x.ToplamTutar.Hariç)
-                                           - grp.Where(x => x.BelgeTipi == BelgeTipi.SatışİAdesi).Sum(x => x.ToplamTutar.Hariç));
+                                           - grp.Where(x => x.BelgeTipi == BelgeTipi.Satışİadesi).Sum(x => x.ToplamTutar.Hariç));
         decimal toplamHam = Ham.MainNet(c, HamTip.Satış, a, b) - Ham.MainNet(c, HamTip.İade, a, b);
         var ccKapi = Tut("DB-içi çapraz-kontrol (Σ kasiyer net = toplam net)", toplamMotor, toplamHam, "₺");
         long kasiyerSayı = bel.Select(x => x.KasiyerId.GetValueOrDefault()).Distinct().Count();
