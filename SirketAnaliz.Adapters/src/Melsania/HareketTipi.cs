@@ -13,7 +13,7 @@ internal static class HareketTipi
     /// These arrays must stay in step with the switch below, which does not read them.
     /// </summary>
     public static readonly int[] Satış = { 2, 8, 36, 75 };
-    public static readonly int[] SatışİAdesi = { 4, 37, 10 };
+    public static readonly int[] Satışİadesi = { 4, 37, 10 };
     public static readonly int[] Alış = { 1, 7 };
     public const int Üretim = 87;
     public const int Transfer = 20;
@@ -21,7 +21,7 @@ internal static class HareketTipi
     /// <summary>
     /// Sales codes come first, then return codes, and the array is built once at type load.
     /// </summary>
-    public static readonly int[] SatışVeİade = [.. Satış, .. SatışİAdesi];
+    public static readonly int[] SatışVeİade = [.. Satış, .. Satışİadesi];
 
     /// <summary>
     /// Codes outside the listed sets map to unknown rather than failing.

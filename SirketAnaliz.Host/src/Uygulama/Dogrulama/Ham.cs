@@ -16,7 +16,7 @@ public static class Ham
     private const string Başlık = "FROM TBL_FATURA_MAIN m\r\n" +
         "WHERE m.HAREKETTIPID IN @htip AND m.BELGETARIHI >= @bas AND m.BELGETARIHI < @bit";
 
-    private static int[] Kodlar(HamTip t) => t == HamTip.Satış ? HareketTipi.Satış : HareketTipi.SatışİAdesi;
+    private static int[] Kodlar(HamTip t) => t == HamTip.Satış ? HareketTipi.Satış : HareketTipi.Satışİadesi;
 
     /// <summary>Belge satırları: Σ MIKTAR ve Σ INDIRIMTUTARI (satır iskontosu).</summary>
     public static (decimal Miktar, decimal Iskonto) Detay(SqlConnection c, HamTip tip, DateTime bas, DateTime bit)
