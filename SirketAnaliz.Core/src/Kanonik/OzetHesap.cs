@@ -18,7 +18,7 @@ public static class OzetHesap
     {
         var satirlar = veri.SatışSatırları(filtre);
         // Mağaza × ay başına satış belgesi sayısı.
-        var belgeSayıAd = veri.Satışlar(filtre)
+        var belgeSayısı = veri.Satışlar(filtre)
                               .Where(b => b.BelgeTipi == BelgeTipi.Satış)
                               .GroupBy(b => (b.MağazaId, b.Tarih.Year, b.Tarih.Month))
                               .ToDictionary(g => g.Key, g => g.LongCount());
@@ -31,12 +31,12 @@ public static class OzetHesap
                 // Return lines are summed as absolute values, so a return stored as -3 units or -3
                 // units' worth of amount adds 3 to the return totals either way.
                 var iade = g.Where(s => s.BelgeTipi == BelgeTipi.Satışİadesi).ToList();
-                decimal satMif = sat.Sum(s => s.Miktar);
+                decimal satMiktar = sat.Sum(s => s.Miktar);
                 decimal satH = sat.Sum(s => s.SatırTutar.Hariç);
                 decimal satD = sat.Sum(s => s.SatırTutar.Dahil);
-                decimal adMif = iade.Sum(s => Math.Abs(s.Miktar));
-                decimal adH = iade.Sum(s => Math.Abs(s.SatırTutar.Hariç));
-                decimal adD = iade.Sum(s => Math.Abs(s.SatırTutar.Dahil));
+                decimal iadeMiktar = iade.Sum(s => Math.Abs(s.Miktar));
+                decimal iadeH = iade.Sum(s => Math.Abs(s.SatırTutar.Hariç));
+                decimal iadeD = iade.Sum(s => Math.Abs(s.SatırTutar.Dahil));
                 // Discount, loss and the unreliable-cost count cover sales lines only; returns
                 // never contribute to them.
                 decimal indirim = sat.Sum(s => s.İndirimTutar);
@@ -45,10 +45,10 @@ public static class OzetHesap
                 int guvUyari = sat.Count(s => !s.MaliyetGuvenilir);
                 // Document count comes from the receipt-level data, not from lines; a store-month
                 // with no sales documents gets 0.
-                long belge = belgeSayıAd.TryGetValue(g.Key, out var b) ? b : 0L;
+                long belge = belgeSayısı.TryGetValue(g.Key, out var b) ? b : 0L;
                 return new MagazaAyOzet(g.Key.MağazaId, g.Key.Year, g.Key.Month,
-                    satMif, new KdvliTutar(satH, satD),
-                    adMif, new KdvliTutar(adH, adD),
+                    satMiktar, new KdvliTutar(satH, satD),
+                    iadeMiktar, new KdvliTutar(iadeH, iadeD),
                     indirim, zararTutar,
                     zarar.Count, guvUyari,
                     belge);
@@ -68,12 +68,12 @@ public static class OzetHesap
             {
                 var sat = g.Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
                 var iade = g.Where(s => s.BelgeTipi == BelgeTipi.Satışİadesi).ToList();
-                decimal satMif = sat.Sum(s => s.Miktar);
+                decimal satMiktar = sat.Sum(s => s.Miktar);
                 decimal satH = sat.Sum(s => s.SatırTutar.Hariç);
                 decimal satD = sat.Sum(s => s.SatırTutar.Dahil);
-                decimal adMif = iade.Sum(s => Math.Abs(s.Miktar));
-                decimal adH = iade.Sum(s => Math.Abs(s.SatırTutar.Hariç));
-                decimal adD = iade.Sum(s => Math.Abs(s.SatırTutar.Dahil));
+                decimal iadeMiktar = iade.Sum(s => Math.Abs(s.Miktar));
+                decimal iadeH = iade.Sum(s => Math.Abs(s.SatırTutar.Hariç));
+                decimal iadeD = iade.Sum(s => Math.Abs(s.SatırTutar.Dahil));
                 var guv = sat.Where(s => s.MaliyetGuvenilir);
                 // Cost sums only lines with reliable cost, so it can understate; guvenli is false
                 // as soon as one sales line is unreliable, and true for a group with no sales
@@ -82,8 +82,8 @@ public static class OzetHesap
                 bool guvenli = sat.All(s => s.MaliyetGuvenilir);
                 decimal indirim = sat.Sum(s => s.İndirimTutar);
                 return new UrunMagazaAyOzet(g.Key.UrunId, g.Key.MağazaId, g.Key.Year, g.Key.Month,
-                    satMif, new KdvliTutar(satH, satD),
-                    adMif, new KdvliTutar(adH, adD),
+                    satMiktar, new KdvliTutar(satH, satD),
+                    iadeMiktar, new KdvliTutar(iadeH, iadeD),
                     maliyet, guvenli, indirim);
             })
             .OrderBy(o => o.Yil).ThenBy(o => o.Ay).ThenBy(o => o.UrunId).ThenBy(o => o.MagazaId).ToList();

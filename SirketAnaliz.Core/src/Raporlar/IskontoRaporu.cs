@@ -29,14 +29,14 @@ public sealed class IskontoRaporu : IRapor
         var mağaza = veri.Mağazalar().ToDictionary(m => m.Id, m => m.Ad);
 
         // İskontolu satır olan ürün-mağaza özetleri.
-        var satırlar = veri.UrunMagazaAyOzeti(f).Where(o => o.IskontoTlHaric != 0).ToList();
+        var iskontoluÖzetler = veri.UrunMagazaAyOzeti(f).Where(o => o.IskontoTlHaric != 0).ToList();
         // Rows with zero discount were filtered out above, so this total equals the discount over
         // all rows for the filter.
-        var toplam = satırlar.Sum(o => o.IskontoTlHaric);
+        var toplam = iskontoluÖzetler.Sum(o => o.IskontoTlHaric);
 
         // One row per product, with discount and quantity summed over every store and month in the
         // filter, sorted largest discount first.
-        var grup = satırlar.GroupBy(o => o.UrunId).Select(g =>
+        var grup = iskontoluÖzetler.GroupBy(o => o.UrunId).Select(g =>
         {
             // A product missing from the catalogue still gets a row, using its Id as the code and
             // a placeholder name.
@@ -54,7 +54,7 @@ public sealed class IskontoRaporu : IRapor
 
         // Only the first six store names are listed, and a trailing ellipsis marks more. For
         // example, nine stores show six names plus " …".
-        var satirlar = grup.Select(x => (IReadOnlyDictionary<string, object?>)RaporYardimci.Satir(
+        var satirlar = grup.Select(x => RaporYardimci.Satir(
             ("kod", x.Kod), ("ad", x.Ad), ("iskonto", TrBicim.Para(Math.Round(x.Iskonto, 2))),
             ("adet", TrBicim.Sayı(Math.Round(x.Adet, 2))),
             ("magaza", string.Join(", ", x.Mğz.Take(6)) + (x.Mğz.Count > 6 ? " …" : "")))).ToList();

@@ -39,16 +39,16 @@ public sealed class KarsilastirmaliDonem : IRapor
         var f2 = new VeriFiltre(bas2, bit2, f.MağazaIdleri, kdv);
 
         var ürün = veri.Ürünler().ToDictionary(u => u.Id);
-        (decimal ciro, long belge, Dictionary<string, decimal> grp) pt(VeriFiltre f2)
+        (decimal ciro, long belge, Dictionary<string, decimal> grp) DönemÖzeti(VeriFiltre filtre)
         {
-            var m = veri.MagazaAyOzeti(f2);
+            var m = veri.MagazaAyOzeti(filtre);
             // Net sales are sales minus returns, both in the chosen VAT basis. The group values
             // below use the same formula so they stay comparable.
             decimal ciro = m.Sum(o => o.Satis.Seç(kdv) - o.Iade.Seç(kdv));
             long belge = m.Sum(o => o.SatisBelgeSayisi);
             // Products that are not in the catalogue, or that have no group name, are pooled under
             // "—".
-            var grp = veri.UrunMagazaAyOzeti(f2).GroupBy(o =>
+            var grp = veri.UrunMagazaAyOzeti(filtre).GroupBy(o =>
                 ürün.TryGetValue(o.UrunId, out var u) ? u.GrupAd ?? "—" : "—")
               .ToDictionary(g => g.Key, g => g.Sum(o => o.Satis.Seç(kdv) - o.Iade.Seç(kdv)));
             return (ciro, belge, grp);
@@ -56,33 +56,33 @@ public sealed class KarsilastirmaliDonem : IRapor
         // Percentage change against the old value. Old 200 and new 150 gives -25. Dividing by
         // Math.Abs keeps the sign meaning growth: old -100 and new -50 gives +50. With a zero base
         // the result is 100 if there is any new value, otherwise 0.
-        decimal gc(decimal yeni, decimal eski) => eski == 0 ? (yeni == 0 ? 0 : 100)
+        decimal DeğişimYüzdesi(decimal yeni, decimal eski) => eski == 0 ? (yeni == 0 ? 0 : 100)
             : (yeni - eski) / Math.Abs(eski) * 100m;
 
-        var d1 = pt(f); var d2 = pt(f2);
+        var d1 = DönemÖzeti(f); var d2 = DönemÖzeti(f2);
         // The union keeps groups that exist in only one period, with 0 in the missing period.
-        var groups = d1.grp.Keys.Union(d2.grp.Keys)
+        var gruplar = d1.grp.Keys.Union(d2.grp.Keys)
             .Select(g =>
             {
                 d1.grp.TryGetValue(g, out var a); d2.grp.TryGetValue(g, out var b);
-                return new { Grup = g, D1 = a, D2 = b, Δ = gc(a, b) };
+                return new { Grup = g, D1 = a, D2 = b, Δ = DeğişimYüzdesi(a, b) };
             }).OrderByDescending(x => x.D1).ToList();
 
-        var satirlar = groups.Select(x => (IReadOnlyDictionary<string, object?>)RaporYardimci.Satir(
+        var satirlar = gruplar.Select(x => RaporYardimci.Satir(
             ("grup", x.Grup),
             ("d1", TrBicim.Para(Math.Round(x.D1, 2))), ("d2", TrBicim.Para(Math.Round(x.D2, 2))),
             ("degisim", TrBicim.Yüzde(Math.Round(x.Δ, 1))))).ToList();
 
         // The chart ranks groups by the size of their change, so large drops appear as well as
         // large gains.
-        var grafik = RaporYardimci.IlkNGrafik(groups.OrderByDescending(x => Math.Abs(x.Δ)),
+        var grafik = RaporYardimci.IlkNGrafik(gruplar.OrderByDescending(x => Math.Abs(x.Δ)),
             10, "grup", x => x.Grup, "degisim", x => Math.Round(x.Δ, 1));
 
         var özet = new[]
         {
             new OzetKart("Dönem 1 net ciro", TrBicim.Para(Math.Round(d1.ciro, 2))),
             new OzetKart("Dönem 2 net ciro", TrBicim.Para(Math.Round(d2.ciro, 2))),
-            new OzetKart("Değişim", TrBicim.Yüzde(Math.Round(gc(d1.ciro, d2.ciro), 1)),
+            new OzetKart("Değişim", TrBicim.Yüzde(Math.Round(DeğişimYüzdesi(d1.ciro, d2.ciro), 1)),
                 Vurgu: d1.ciro >= d2.ciro ? "iyi" : "hata"),
             new OzetKart("Dönem 1 belge", TrBicim.Sayı(d1.belge)),
             new OzetKart("Tutar", kdv ? "KDV dahil" : "KDV hariç"),

@@ -19,9 +19,9 @@ public sealed class KasapFire : IRapor
 
     public RaporSonuc Çalıştır(IKanonikVeri veri, IReadOnlyDictionary<string, object?> p)
     {
-        var b = Parametre.Filtre(p);
+        var filtre = Parametre.Filtre(p);
         var ürün = veri.Ürünler().ToDictionary(u => u.Id);
-        var dönüşüm = veri.StokHareketleri(b).Where(h => h.BelgeTipi == BelgeTipi.Üretim).ToList();
+        var dönüşüm = veri.StokHareketleri(filtre).Where(h => h.BelgeTipi == BelgeTipi.Üretim).ToList();
         // With no production movements in the range, a single-column result with a warning card
         // and no chart is returned instead of an empty table.
         if (dönüşüm.Count == 0)

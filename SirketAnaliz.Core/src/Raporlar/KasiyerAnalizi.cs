@@ -16,7 +16,7 @@ public sealed class KasiyerAnalizi : IRapor
     {
         var f = Parametre.Filtre(p);
         var kdv = f.KdvDahil;
-        var ad = veri.Kasiyerler().ToDictionary(k => k.Id, k => k.Ad);
+        var adlar = veri.Kasiyerler().ToDictionary(k => k.Id, k => k.Ad);
         // Receipts with no cashier are grouped under key 0 and, without a matching name, shown as
         // "#0".
         var liste = veri.Satışlar(f).GroupBy(b => b.KasiyerId ?? 0).Select(g =>
@@ -29,7 +29,7 @@ public sealed class KasiyerAnalizi : IRapor
             // Average basket divides net turnover by sales receipts only, so returns lower it;
             // e.g. 1,000 sales minus 100 returns over 9 receipts gives 100. A cashier with only
             // returns gets basket 0 and negative turnover.
-            return (ad: ad.GetValueOrDefault(g.Key, $"#{g.Key}"), ciro, belge: sat.Count,
+            return (ad: adlar.GetValueOrDefault(g.Key, $"#{g.Key}"), ciro, belge: sat.Count,
                     iade: iad.Sum(x => x.ToplamTutar.Seç(kdv)), iadeBelge: iad.Count,
                     sepet: sat.Count > 0 ? ciro / sat.Count : 0m);
         }).OrderByDescending(x => x.ciro).ToList();

@@ -34,10 +34,10 @@ public sealed class MagazaKorlugu : IRapor
         var aktifId = aktif.Select(m => m.Id).ToHashSet();
         var ürün = veri.Ürünler().ToDictionary(u => u.Id);
 
-        var ff = new VeriFiltre(f.Başlangıç, f.Bitiş, null, kdv);
+        var zincirFiltre = new VeriFiltre(f.Başlangıç, f.Bitiş, null, kdv);
         // Only rows with positive sales quantity from active stores count, so a store whose
         // returns outweigh its sales in the period is treated as non-selling.
-        var kör = veri.UrunMagazaAyOzeti(ff)
+        var kör = veri.UrunMagazaAyOzeti(zincirFiltre)
             .Where(o => o.SatisAdet > 0 && aktifId.Contains(o.MagazaId))   // iade-net<0 = noise, mağaza-körlüğü sayılmaz
             .ToList()
             .GroupBy(o => o.UrunId)
@@ -50,8 +50,8 @@ public sealed class MagazaKorlugu : IRapor
                 var körMağ = aktif.Where(m => !satanMğ.Contains(m.Id)).Select(m => m.Ad).ToList();
                 // A product missing from the catalogue still appears, keyed by its id with a
                 // placeholder name.
-                bool var = ürün.TryGetValue(g.Key, out var u);
-                return new { UrunId = g.Key, Kod = var ? u!.Kod : g.Key.ToString(), Ad = u?.Ad ?? "(ürün)", Adet = zinAdet,
+                bool bulundu = ürün.TryGetValue(g.Key, out var u);
+                return new { UrunId = g.Key, Kod = bulundu ? u!.Kod : g.Key.ToString(), Ad = u?.Ad ?? "(ürün)", Adet = zinAdet,
                     Ciro = g.Sum(o => o.Satis.Seç(kdv) - o.Iade.Seç(kdv)),
                     SatanMğ = satanMğ.Count, KörMğ = körMağ };
             })
@@ -65,7 +65,7 @@ public sealed class MagazaKorlugu : IRapor
             ("kormagaza", string.Join(", ", x.KörMğ.Take(8)) + (x.KörMğ.Count > 8 ? " …" : "")))).ToList();
 
         var grafik = RaporYardimci.IlkNGrafik(kör, 10,
-            "urun", x => (object)x.Ad, "kor", x => x.KörMğ.Count);
+            "urun", x => x.Ad, "kor", x => x.KörMğ.Count);
 
         var kolonlar = new[]
         {

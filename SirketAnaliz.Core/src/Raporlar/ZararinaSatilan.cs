@@ -100,7 +100,7 @@ public sealed class ZararinaSatilan : IRapor
 
         // The top 10 is taken from the per-product totals, so one product with many small loss
         // lines can outrank a single large line.
-        var tablo = RaporYardimci.IlkNGrafik(ürünBazlı, n: 10,
+        var grafik = RaporYardimci.IlkNGrafik(ürünBazlı, n: 10,
             xAnahtar: "urun",  x: g => g.Ad,
             yAnahtar: "zarar",      y: g => g.Zarar);
 
@@ -127,7 +127,7 @@ public sealed class ZararinaSatilan : IRapor
                 new RaporKolon("zarar",  "ZARAR",       KolonTipi.Para, Yer: KolonYer.Sağ, Renk: KolonRenk.Kayıp),
             },
             tabloSatirlari, kartlar,
-            Grafik: new GrafikSpec(GrafikTipi.Çubuk, "urun", "zarar", tablo),
+            Grafik: new GrafikSpec(GrafikTipi.Çubuk, "urun", "zarar", grafik),
             Hero: new HeroSpec(toplamZarar, İşaret.Kayıp,
                 Alt: $"{kalemler.Count} kalem · toplam kayıp", Birim: "TL"),
             null,
