@@ -22,7 +22,7 @@ public sealed record RaporParametre(
 /// Bir raporun UI listesinde görünen meta verisi. <see cref="Tier"/> raporun
 /// hangi lisans seviyesine ait olduğunu belirtir.
 /// </summary>
-/// <param name="Id">Benzersiz anahtar (örn. "faz0.cari_bakiye").</param>
+/// <param name="Id">Benzersiz anahtar (örn. "cari_bakiye").</param>
 /// <param name="Ad">UI'da görünen Türkçe başlık (örn. "Cari Bakiye Listesi").</param>
 /// <param name="Kategori">Sidebar gruplaması (örn. "Cari", "Stok").</param>
 /// <param name="Tier">Lisans seviyesi.</param>

@@ -112,7 +112,7 @@ public sealed class MarjHedefAlti : IRapor
         // The list is already sorted by loss, so the chart shows the 10 largest losses.
         var grafik = RaporYardimci.IlkNGrafik(hedef, 10,
             "urun", x => x.Ad,
-            "kayip", x => (object?)Math.Round(x.KayıpTl, 2));
+            "kayip", x => Math.Round(x.KayıpTl, 2));
 
         return new RaporSonuc(
             Kolonlar:

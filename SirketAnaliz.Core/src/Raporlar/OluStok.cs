@@ -50,9 +50,9 @@ public sealed class OluStok : IRapor
                 satılan.TryGetValue(g.Key, out var adet);
                 // A product missing from the catalogue still appears, with its id as the code and
                 // a placeholder name.
-                var d = ürün.TryGetValue(g.Key, out var u) ? u : null;
-                return (Kod: d != null ? d.Kod : g.Key.ToString(), Ad: d?.Ad ?? "(ürün)",
-                    Grup: d?.GrupAd ?? "—", Stok: stok, SatAdet: adet);
+                ürün.TryGetValue(g.Key, out var u);
+                return (Kod: u != null ? u.Kod : g.Key.ToString(), Ad: u?.Ad ?? "(ürün)",
+                    Grup: u?.GrupAd ?? "—", Stok: stok, SatAdet: adet);
             })
             .Where(x => x.Stok > 0 && x.SatAdet <= eşik)
             .OrderByDescending(x => x.Stok)
@@ -67,7 +67,7 @@ public sealed class OluStok : IRapor
         // The rows are ordered by stock, so the chart shows the 12 products with the most stock.
         var grafik = RaporYardimci.IlkNGrafik(satırlar, 12,
             "urun", x => x.Ad,
-            "stok", x => (object?)Math.Round(x.Stok, 2));
+            "stok", x => Math.Round(x.Stok, 2));
 
         return new RaporSonuc(
             Kolonlar:

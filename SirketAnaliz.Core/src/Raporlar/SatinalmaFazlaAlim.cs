@@ -4,11 +4,11 @@ using SirketAnaliz.Core.Raporlama;
 
 namespace SirketAnaliz.Core.Raporlar;
 
-/// <summary>§5.12 / Rapor 11 — Satınalma fazla alımı: dönemde alınan &gt; dönemde satılan × kat
+/// <summary>Rapor 11 — Satınalma fazla alımı: dönemde alınan &gt; dönemde satılan × kat
 /// (eşik parametri) → aşırı alınan ürünler, depoda çürüyen sermaye. Kasa/para — sert filtre.</summary>
 public sealed class SatinalmaFazlaAlim : IRapor
 {
-    /// <summary>Rapor metadata'sı — Satış Hızı/valör gibi aynı iskelet (§2).</summary>
+    /// <summary>Rapor metadata'sı — Satış Hızı/valör gibi aynı iskelet.</summary>
     public RaporMetadata Metadata { get; } = new(
         Id: "11",
         Ad: "Satınalma fazla alım",

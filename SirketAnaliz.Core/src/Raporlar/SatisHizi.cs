@@ -8,7 +8,7 @@ namespace SirketAnaliz.Core.Raporlar;
 /// Stok kaynağı TBL_STOK_MAIN.BAKIYE bir genel toplamdır.</summary>
 public sealed class SatisHizi : IRapor
 {
-    /// <summary>Rapor metadata'sı (§2).</summary>
+    /// <summary>Rapor metadata'sı.</summary>
     public RaporMetadata Metadata { get; } = new(
         Id: "1",
         Ad: "Satış hızı / valör",
