@@ -185,7 +185,7 @@ public static class Program
         new SatisHiziDogrulayici(), new ZararinaDogrulayici(), new MarjDogrulayici(), new KarsilastirmaliDonemDogrulayici(),
         new EskiYilDogrulayici(), new IskontoDogrulayici(), new IptalKontrolDogrulayici(), new KasiyerDogrulayici(),
         new KasapDogrulayici(), new SatinalmaFazlaDogrulayici(), new AlisFiyatiDogrulayici(),
-        new MagazaKorlugutuDogrulayici(), new OluStokDogrulayici(),
+        new MagazaKorluguDogrulayici(), new OluStokDogrulayici(),
     ];
 
     /// <summary>
