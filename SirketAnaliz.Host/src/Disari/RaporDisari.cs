@@ -1,11 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using ClosedXML.Excel;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using SirketAnaliz.Core.Raporlama;
 
 namespace SirketAnaliz.Host.Disari;
@@ -152,7 +147,7 @@ public static class RaporDisari
         }
         r++;
 
-        var hdrRow = r;
+        var başlıkSatırı = r;
         for (var k = 0; k < s.Kolonlar.Count; k++)
         {
             var c = ws.Cell(r, k + 1);
@@ -177,7 +172,7 @@ public static class RaporDisari
         }
 
         // Filtrelenebilir başlık + otomatik sütun genişliği
-        ws.Range(hdrRow, 1, Math.Max(hdrRow, r - 1), s.Kolonlar.Count).SetAutoFilter();
+        ws.Range(başlıkSatırı, 1, Math.Max(başlıkSatırı, r - 1), s.Kolonlar.Count).SetAutoFilter();
         // Fitting widths to content scans every cell, so above 5000 rows a fixed width of 22 is
         // used instead.
         if (s.Satırlar.Count <= 5000)
@@ -186,11 +181,11 @@ public static class RaporDisari
             ws.Columns(1, s.Kolonlar.Count).Width = 22;                     // büyük dosyada hızlı, sabit genişlik
 
         // Bilgi sekmesi: dosya kendi kimliğini taşır
-        var ws2 = wb.AddWorksheet("Bilgi");
-        ws2.Cell(1, 1).Value = "Kaynak"; ws2.Cell(1, 2).Value = kaynak ?? "";
+        var bilgiSayfasi = wb.AddWorksheet("Bilgi");
+        bilgiSayfasi.Cell(1, 1).Value = "Kaynak"; bilgiSayfasi.Cell(1, 2).Value = kaynak ?? "";
         // This uses the same format as the PDF footer, but it is a separate clock read.
-        ws2.Cell(2, 1).Value = "Üretildi"; ws2.Cell(2, 2).Value = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-        ws2.Cell(3, 1).Value = "Üreten"; ws2.Cell(3, 2).Value = "Şirket Analiz";
+        bilgiSayfasi.Cell(2, 1).Value = "Üretildi"; bilgiSayfasi.Cell(2, 2).Value = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
+        bilgiSayfasi.Cell(3, 1).Value = "Üreten"; bilgiSayfasi.Cell(3, 2).Value = "Şirket Analiz";
 
         using var ms = new MemoryStream();
         wb.SaveAs(ms);

@@ -83,14 +83,14 @@ public sealed class DukkanAnahtarcisi
         // The fast path returns the stored public key without checking that the private key exists
         // or matches.
         if (!string.IsNullOrEmpty(açık))
-            return açık!;
+            return açık;
 
-        NoiseAnahtarCifti secapti = StatikAnahtariSagla();
+        NoiseAnahtarCifti cift = StatikAnahtariSagla();
         // Only the public half is needed here, so the private copy is cleared straight after
         // generation.
         System.Security.Cryptography.CryptographicOperations
-            .ZeroMemory(secapti.Ozel);
-        return secapti.AcikB64Url;
+            .ZeroMemory(cift.Ozel);
+        return cift.AcikB64Url;
     }
 
     private static string Base64Url(byte[] b)

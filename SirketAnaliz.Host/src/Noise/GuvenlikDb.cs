@@ -44,11 +44,11 @@ public sealed class GuvenlikDb
     {
         using SqliteConnection c = Ac();
 
-        using SqliteCommand op = c.CreateCommand();
+        using SqliteCommand komut = c.CreateCommand();
         // The fingerprint is indexed but not unique, so the same phone key can appear in several
         // rows, for example after a revocation and re-pairing. Times are stored as INTEGER, and
         // the unit is fixed by the writers.
-        op.CommandText = """
+        komut.CommandText = """
             CREATE TABLE IF NOT EXISTS yetkili_cihazlar (
                 cihaz_id          INTEGER PRIMARY KEY,
                 pub_telefon_b64   TEXT    NOT NULL,
@@ -76,6 +76,6 @@ public sealed class GuvenlikDb
                 olusturma         INTEGER NOT NULL
             );
             """;
-        op.ExecuteNonQuery();
+        komut.ExecuteNonQuery();
     }
 }

@@ -4,9 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.SignalR.Client;
-using SirketAnaliz.Core.Kanonik;
 using SirketAnaliz.Core.Raporlama;
-using SirketAnaliz.Host;
 using SirketAnaliz.Host.Eslesme;
 using SirketAnaliz.Host.Noise;
 using SirketAnaliz.Licensing;
@@ -238,8 +236,8 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             if (veri is null) return new { hata = neden ?? "veri sağlayıcı hazır değil" };
 
             string? donem = yuk.TryGetProperty("donem", out var dm) ? dm.GetString() : null;
-            var AyiCb = new Dictionary<string, object?> { ["donem"] = donem, ["bas"] = MetinAl(yuk, "bas"), ["bit"] = MetinAl(yuk, "bit"), ["kdv"] = null };
-            var filtre = Parametre.Filtre(AyiCb);
+            var parametreler = new Dictionary<string, object?> { ["donem"] = donem, ["bas"] = MetinAl(yuk, "bas"), ["bit"] = MetinAl(yuk, "bit"), ["kdv"] = null };
+            var filtre = Parametre.Filtre(parametreler);
             var donemSecim = DonemHesap.Ayrıştır(donem);
             string donemEtik = donemSecim == DonemSecim.Ozel
                 ? filtre.Başlangıç.ToString("yyyy-MM-dd") + " → " + filtre.Bitiş.ToString("yyyy-MM-dd")
@@ -262,8 +260,8 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
                 return new { hata = "rapor id verilmedi" };
 
             using var scope = _hizmet.CreateScope();
-            var adder = scope.ServiceProvider.GetRequiredService<RaporRegistry>();
-            var motor = adder.Bul(id);
+            var kayit = scope.ServiceProvider.GetRequiredService<RaporRegistry>();
+            var motor = kayit.Bul(id);
             if (motor is null) return new { hata = "'" + id + "' adlı rapor yok." };
             var kanonik = scope.ServiceProvider.GetRequiredService<KanonikVeriSaglayici>();
             var veri = kanonik.Olustur(out var neden);
@@ -324,12 +322,12 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         try { m1 = B64Coz(m1B64); }
         catch { return new { hata = "m1-bicim" }; }
 
-        var sunucuAnahtar = _hizmet.GetRequiredService<DukkanAnahtarcisi>();
+        var anahtarci = _hizmet.GetRequiredService<DukkanAnahtarcisi>();
         var allowlist = _hizmet.GetRequiredService<YerelAllowlistDepo>();
 
         var responder = new NoiseIKResponder();
         byte[] m2;
-        var statikAnahtar = sunucuAnahtar.StatikAnahtariSagla();
+        var statikAnahtar = anahtarci.StatikAnahtariSagla();
         try
         {
             responder.Baslat(statikAnahtar.Ozel, null);
@@ -353,8 +351,8 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             return new { hata = "cihaz-yetkisiz" };
         }
 
-        if (_oturumlar.TryRemove(cihazId.Value, out var disOp))
-            disOp.Dispose();
+        if (_oturumlar.TryRemove(cihazId.Value, out var eskiOturum))
+            eskiOturum.Dispose();
         _oturumlar[cihazId.Value] = responder;
 
         return new { m2 = B64UrlKodla(m2) };
@@ -371,9 +369,9 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         try { cozulmus = responder.Coz(B64Coz(veriB64)); }
         catch
         {
-            if (_oturumlar.TryRemove(cihazId!.Value, out var bozoturum))
+            if (_oturumlar.TryRemove(cihazId.Value, out var bozukOturum))
             {
-                bozoturum.Dispose();
+                bozukOturum.Dispose();
             }
             return new { hata = "sifre-cozulemedi" };
         }
@@ -420,31 +418,31 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         if (hub is null || hub.State != HubConnectionState.Connected)
             throw new InvalidOperationException("Aktarıcı bağlı değil.");
 
-        var ozen = await hub.InvokeAsync<JsonElement>("EslesmeBaslat");
-        var ok = ozen.GetProperty("ok").GetBoolean();
+        var cevap = await hub.InvokeAsync<JsonElement>("EslesmeBaslat");
+        var ok = cevap.GetProperty("ok").GetBoolean();
         if (!ok)
         {
-            var kod = ozen.TryGetProperty("kod", out var k) ? k.GetString() : "bilinmiyor";
+            var kod = cevap.TryGetProperty("kod", out var k) ? k.GetString() : "bilinmiyor";
             return new PairBaslatYanit(false, kod, null);
         }
 
-        var blokzaman = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var kodKisa = ozen.GetProperty("kod_kisa").GetString()!;
+        var blokZamani = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var kodKisa = cevap.GetProperty("kod_kisa").GetString()!;
         var ozet = new PairBaslatOzet(
-            OturumId: ozen.GetProperty("oturum_id").GetInt64(),
+            OturumId: cevap.GetProperty("oturum_id").GetInt64(),
             KodKisa: kodKisa,
-            KodGizliB64Url: ozen.GetProperty("kod_gizli_b64").GetString()!,
-            PubDukkanB64: ozen.GetProperty("pub_dukkan_b64").GetString()!,
-            ExpiresInSn: ozen.GetProperty("expires_in_sn").GetInt32(),
-            BlokZamani: blokzaman,
+            KodGizliB64Url: cevap.GetProperty("kod_gizli_b64").GetString()!,
+            PubDukkanB64: cevap.GetProperty("pub_dukkan_b64").GetString()!,
+            ExpiresInSn: cevap.GetProperty("expires_in_sn").GetInt32(),
+            BlokZamani: blokZamani,
             LicenseId: onHazirlik.LicenseId,
             LicenseMachineId: onHazirlik.LicenseMachineId,
             ShopId: onHazirlik.ShopId);
 
-        var prologue = new Eslesme.EslesmePrologue(
+        var prologue = new EslesmePrologue(
             onHazirlik.LicenseId, onHazirlik.LicenseMachineId, onHazirlik.ShopId,
-            onHazirlik.ShopName, onHazirlik.InstallId, kodKisa, blokzaman);
-        var yonetici = _hizmet.GetRequiredService<Eslesme.PairOturumYoneticisi>();
+            onHazirlik.ShopName, onHazirlik.InstallId, kodKisa, blokZamani);
+        var yonetici = _hizmet.GetRequiredService<PairOturumYoneticisi>();
         yonetici.Baslat(ozet.OturumId, ozet.KodKisa, ozet.KodGizliB64Url, ozet.PubDukkanB64,
             ozet.ExpiresInSn, prologue, onHazirlik.ShopName,
             onHazirlik.InstallId);
@@ -462,7 +460,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             var m1B64 = zarf.GetProperty("m1_b64").GetString()!;
             var m1 = Base64Url.DecodeFromChars(m1B64.AsSpan());
 
-            var yonetici = _hizmet.GetRequiredService<Eslesme.PairOturumYoneticisi>();
+            var yonetici = _hizmet.GetRequiredService<PairOturumYoneticisi>();
             var m2 = yonetici.M2Hazirla(oturumId, m1);
             if (m2 is null)
             {
@@ -490,7 +488,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             var m3B64 = zarf.GetProperty("m3_b64").GetString()!;
             var m3 = Base64Url.DecodeFromChars(m3B64.AsSpan());
 
-            var yonetici = _hizmet.GetRequiredService<Eslesme.PairOturumYoneticisi>();
+            var yonetici = _hizmet.GetRequiredService<PairOturumYoneticisi>();
             var basarili = yonetici.M3Tamamla(oturumId, m3);
             if (!basarili)
             {
@@ -511,7 +509,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         try
         {
             var oturumId = zarf.GetProperty("oturum_id").GetInt64();
-            var yonetici = _hizmet.GetRequiredService<Eslesme.PairOturumYoneticisi>();
+            var yonetici = _hizmet.GetRequiredService<PairOturumYoneticisi>();
             yonetici.Tamamlandi(oturumId);
             _gunluk.Bilgi("eslesme", $"Eşleşme tamamlandı (oturum {oturumId}).");
         }
@@ -528,8 +526,8 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         try
         {
             var cihazId = zarf.GetProperty("cihaz_id").GetInt64();
-            var yonetici = _hizmet.GetRequiredService<YerelAllowlistDepo>();
-            yonetici.Iptal(cihazId, "kullanici-self-revoke");
+            var allowlist = _hizmet.GetRequiredService<YerelAllowlistDepo>();
+            allowlist.Iptal(cihazId, "kullanici-self-revoke");
             _gunluk.Bilgi("eslesme", $"Cihaz {cihazId} 'kullanici-self-revoke' ile yerel allowlist'te iptal edildi.");
         }
         catch (Exception e)
@@ -547,15 +545,15 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
         if (hub is null || hub.State != HubConnectionState.Connected)
             return new PairOnaylaYanit(false, "aktarici-yok", null);
 
-        var yonetici = _hizmet.GetRequiredService<Eslesme.PairOturumYoneticisi>();
+        var yonetici = _hizmet.GetRequiredService<PairOturumYoneticisi>();
         var onay = yonetici.OnayParametreleriOku(oturumId);
         if (onay is null)
             return new PairOnaylaYanit(false, "asama-uyumsuz", null);
 
-        JsonElement ozen;
+        JsonElement cevap;
         try
         {
-            ozen = await hub.InvokeAsync<JsonElement>(
+            cevap = await hub.InvokeAsync<JsonElement>(
                 "EslesmeOnayla", oturumId, onay.HHex, onay.PubTelefonB64Url, takmaAd, platform);
         }
         catch (Exception e)
@@ -564,14 +562,14 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
             return new PairOnaylaYanit(false, "relay-hata", null);
         }
 
-        var ok = ozen.GetProperty("ok").GetBoolean();
+        var ok = cevap.GetProperty("ok").GetBoolean();
         if (!ok)
         {
-            var kod = ozen.TryGetProperty("kod", out var k) ? k.GetString() : "bilinmiyor";
+            var kod = cevap.TryGetProperty("kod", out var k) ? k.GetString() : "bilinmiyor";
             return new PairOnaylaYanit(false, kod, null);
         }
 
-        var cihazId = ozen.GetProperty("cihaz_id").GetInt64();
+        var cihazId = cevap.GetProperty("cihaz_id").GetInt64();
 
         var sonuc = yonetici.OnaylaTamamla(oturumId, cihazId, takmaAd, platform);
         if (!sonuc.Eklendi)
@@ -586,7 +584,7 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
     /// <summary>Eşleşme oturumunu yerelde iptal eder ve bağlıysa aktarıcıya bildirir.</summary>
     public async Task<bool> PairIptal(long oturumId)
     {
-        var yonetici = _hizmet.GetRequiredService<Eslesme.PairOturumYoneticisi>();
+        var yonetici = _hizmet.GetRequiredService<PairOturumYoneticisi>();
         yonetici.Iptal("kullanici");
 
         try
@@ -607,8 +605,8 @@ public sealed class AktariciIstemciGuvenli : IHostedService, IAsyncDisposable
 
         try
         {
-            var ozen = await hub.InvokeAsync<JsonElement>("CihazCikar", cihazId);
-            return ozen.TryGetProperty("ok", out var o) && o.GetBoolean();
+            var cevap = await hub.InvokeAsync<JsonElement>("CihazCikar", cihazId);
+            return cevap.TryGetProperty("ok", out var o) && o.GetBoolean();
         }
         catch (Exception e)
         {

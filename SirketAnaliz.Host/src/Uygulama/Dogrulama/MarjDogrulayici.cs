@@ -14,7 +14,7 @@ public sealed class MarjDogrulayici : IRaporDogrulayici
     public DogrulamaSonuc Çalıştır(SqlConnection c, int yıl, IKanonikVeri veri,
         MelsaniaGercek gerçek)
     {
-        var filtr = new VeriFiltre(new DateTime(yıl, 1, 1), new DateTime(yıl, 12, 31),
+        var filtre = new VeriFiltre(new DateTime(yıl, 1, 1), new DateTime(yıl, 12, 31),
             null, false);
 
         // (1) DB-içi deterministik tutarlılık — STOK_MAIN.KARYUZDE doluluk
@@ -23,7 +23,7 @@ public sealed class MarjDogrulayici : IRaporDogrulayici
         // Null or non-positive targets count as unset, so both this count and hedefMap skip such
         // products.
         int hedefliÜrün = ürünler.Count(u => u.HedefKarYuzde is > 0);
-        var satışSatırları = veri.SatışSatırları(filtr)
+        var satışSatırları = veri.SatışSatırları(filtre)
             .Where(s => s.BelgeTipi == BelgeTipi.Satış).ToList();
         // Hedef-altı hesaplama kümesi
         var hedefMap = ürünler.Where(u => u.HedefKarYuzde is > 0)
