@@ -1,6 +1,3 @@
-using Dapper;
-using Microsoft.Data.Sqlite;
-
 namespace SirketAnaliz.Host.Eslesme;
 /// <summary>
 /// The pairing stages in order; IptalEdildi and Hata are the two exits besides Tamamlandi.

@@ -20,7 +20,7 @@ public sealed class SatisHiziDogrulayici : IRaporDogrulayici
         var veri = new KapiSonuc(true, "veri-yeterlilik",
             "satış hızı deterministik; 'stokta kalma günü' TBL_STOK_MAIN.BAKIYE genel + birim belirsiz → Kapı 3'e kadar TAHMİNİ (sahte kesinlik yok)");
         var k3 = Kapı3Açık();
-        string sınıf = !ccKapi.Geçti ? ("tutarsiz") : k3.Geçti ? ("ok") : ("mutabakat");
+        string sınıf = !ccKapi.Geçti ? "tutarsiz" : k3.Geçti ? "ok" : "mutabakat";
         return new DogrulamaSonuc(RaporId, Ad, yıl, ccKapi, veri, k3, sınıf);
     }
 }
@@ -41,7 +41,7 @@ public sealed class OluStokDogrulayici : IRaporDogrulayici
         var veri = new KapiSonuc(true, "veri-yeterlilik",
             "ölü = stok kümesi − satılan küme (deterministik). 'Bağlı TL' iddia EDİLMEZ — TBL_STOK_MAIN.BAKIYE birimi Kapı 3'te doğrulanır");
         var k3 = Kapı3Açık();
-        string sınıf = !ccKapi.Geçti ? ("tutarsiz") : k3.Geçti ? ("ok") : ("mutabakat");
+        string sınıf = !ccKapi.Geçti ? "tutarsiz" : k3.Geçti ? "ok" : "mutabakat";
         return new DogrulamaSonuc(RaporId, Ad, yıl, ccKapi, veri, k3, sınıf);
     }
 }
@@ -62,7 +62,7 @@ public sealed class IskontoDogrulayici : IRaporDogrulayici
         var veri = new KapiSonuc(true, "veri-yeterlilik",
             ham < 1m ? $"satır iskontosu ≈ ₺{ham:N2} — GERÇEK bulgu (uydurma yok)" : $"satır iskontosu ₺{ham:N2}");
         var k3 = Kapı3Açık();
-        string sınıf = !ccKapi.Geçti ? ("tutarsiz") : k3.Geçti ? ("ok") : ("mutabakat");
+        string sınıf = !ccKapi.Geçti ? "tutarsiz" : k3.Geçti ? "ok" : "mutabakat";
         return new DogrulamaSonuc(RaporId, Ad, yıl, ccKapi, veri, k3, sınıf);
     }
 }

@@ -5,8 +5,8 @@ using SirketAnaliz.Core.Kanonik;
 namespace SirketAnaliz.Host.Uygulama.Dogrulama;
 
 /// <summary>Rapor 8 — iptal edilen ürün (kayıp/hata analizi).</summary>
-/// <remarks>plan §5-R8: veri YAPISAL YOK → rapor KURULMUYOR + kanıt
-/// (dürüst intikal kalıbı, rapor 4 ile AYNI). docs/04: gün-sonu öncesi iptal
+/// <remarks>Veri YAPISAL YOK → rapor KURULMUYOR + kanıt
+/// (dürüst intikal kalıbı, rapor 4 ile AYNI). Gün-sonu öncesi iptal
 /// DB'de yok — kaynakta filtrelenmiş; ciromuzu iptal kirletmiyor. DB keşfi:
 /// iptal/void benzeri kolonlar isimle taranır (0 adet = bulunamadı).</remarks>
 public sealed class IptalKontrolDogrulayici : IRaporDogrulayici

@@ -34,9 +34,9 @@ public sealed class KarsilastirmaliDonemDogrulayici : IRaporDogrulayici
                 ? $"karşılaştırma dönemi (yıl {yıl - 1}) {satisDonem0:N0} satış belgesi"
                 : $"yıl {yıl - 1} verisi yok → karşılaştırma yapılamaz");
         var k3 = Kapı3Açık();
-        string sınıf = !veri.Geçti ? ("veri-yok")
-                     : !ccKapi.Geçti ? ("tutarsiz")
-                     : k3.Geçti ? ("ok") : ("mutabakat");
+        string sınıf = !veri.Geçti ? "veri-yok"
+                     : !ccKapi.Geçti ? "tutarsiz"
+                     : k3.Geçti ? "ok" : "mutabakat";
         return new DogrulamaSonuc(RaporId, Ad, yıl, ccKapi, veri, k3, sınıf);
     }
 }

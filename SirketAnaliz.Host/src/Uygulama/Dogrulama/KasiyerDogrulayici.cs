@@ -23,9 +23,9 @@ public sealed class KasiyerDogrulayici : IRaporDogrulayici
         var veri = new KapiSonuc(kasiyerSayı > 0, "veri-yeterlilik",
             $"{kasiyerSayı:N0} ayrı kasiyer (CREATEUSERID) · TBL_USER_MAIN eşleme");
         var k3 = Kapı3Açık();
-        string sınıf = !veri.Geçti ? ("veri-yok")
-                     : !ccKapi.Geçti ? ("tutarsiz")
-                     : k3.Geçti ? ("ok") : ("mutabakat");
+        string sınıf = !veri.Geçti ? "veri-yok"
+                     : !ccKapi.Geçti ? "tutarsiz"
+                     : k3.Geçti ? "ok" : "mutabakat";
         return new DogrulamaSonuc(RaporId, Ad, yıl, ccKapi, veri, k3, sınıf);
     }
 }

@@ -1,20 +1,17 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
+using SirketAnaliz.Adapters.Melsania;
 using SirketAnaliz.Core.Kanonik;
 
 namespace SirketAnaliz.Host.Uygulama.Dogrulama;
 
-/// <summary>SD-2 = "Zararına satılan (FIFO)" doğrulayıcısı. Üç kapı üretir:
+/// <summary>"Zararına satılan (FIFO)" doğrulayıcısı. Üç kapı üretir:
 /// DB-içi deterministik invaryantlar, veri-yeterlilik / FIFO kapsamı ve
 /// Melsania kâr ekranı mutabakatı.</summary>
 public sealed class ZararinaDogrulayici : IRaporDogrulayici
 {
     public string RaporId => "2";
     public string Ad => "Zararına satılan (FIFO)";
-
-    /// <summary>Satış ve alış sayılan hareket tipleri.</summary>
-    private static readonly int[] Satış = { 2, 8, 36, 75 };
-    private static readonly int[] Alış = { 1, 7 };
 
     public DogrulamaSonuc Çalıştır(SqlConnection c, int yıl, IKanonikVeri veri,
         MelsaniaGercek? gerçek)
@@ -36,7 +33,7 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
                WHERE m.HAREKETTIPID IN @alis
                  AND m.BELGETARIHI >= @bas AND m.BELGETARIHI < @bit
                  AND d.MIKTAR > 0 AND (d.TOPLAMTUTAR - d.KDVTUTARI) > 0) AS AlisNet
-            """, new { sat = Satış, alis = Alış, bas, bit }, commandTimeout: 240);
+            """, new { sat = HareketTipi.Satış, alis = HareketTipi.Alış, bas, bit }, commandTimeout: 240);
         // SUM over no rows gives NULL, so an empty year becomes 0 rather than failing the
         // comparisons below.
         decimal satNet = satNetDb.GetValueOrDefault();
@@ -60,9 +57,9 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
         int maliyetsiz = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.Yok);
         // Every line is expected to fall into exactly one of reliable, partial or costless; if a
         // line falls into two groups or none, the count check below fails.
-        int kisismi = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.KismiFifo);
+        int kismi = satış.Count(s => s.MaliyetKaynagi == MaliyetKaynak.KismiFifo);
         int guvenilir = satış.Count(s => s.MaliyetGuvenilir);
-        bool kalemKapi = guvenilir + kisismi + maliyetsiz == satış.Count;
+        bool kalemKapi = guvenilir + kismi + maliyetsiz == satış.Count;
 
         // Gate (ii) allows a 0.01 slack, so FIFO cost may exceed purchase net by at most one
         // kuruş.
@@ -90,7 +87,7 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
         var yeterlilik = new KapiSonuc(yeterli, "veri-yeterlilik / FIFO kapsam",
             !yeterli ? "bu DB/yılda satış satırı YOK → veri-yok"
             : $"FIFO güvenilir satır %{guvenYuzde:N1} " +
-              $"({guvenilir:N0}/{satış.Count:N0}) · kısmî {kisismi:N0} · " +
+              $"({guvenilir:N0}/{satış.Count:N0}) · kısmî {kismi:N0} · " +
               $"maliyetsiz {maliyetsiz:N0} · maliyetli ürün {maliyetliUrunGuv:N0}/{maliyetliUrun:N0}. " +
               "Düşük kapsam = yıllık-DB açılış stoğu (plan A.4#7) — dürüst, rapor 'mutabakat'ta kalır.");
 
@@ -109,9 +106,9 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
                 : (double)(Math.Abs(bizim - bKâr) / Math.Abs(bKâr)) * 100;
             // The bound is inclusive. Example: Melsania 10,000 and ours 10,500 gives 5.00 % and
             // passes, while 10,501 fails.
-            bool Geçti = sapma <= 5.0;
-            mutabakat = new KapiSonuc(Geçti, "Melsania kâr ekranı mutabakatı",
-                Geçti ? $"FIFO brüt kâr Melsania'la tuttu (sapma %{sapma:N2})"
+            bool geçti = sapma <= 5.0;
+            mutabakat = new KapiSonuc(geçti, "Melsania kâr ekranı mutabakatı",
+                geçti ? $"FIFO brüt kâr Melsania'la tuttu (sapma %{sapma:N2})"
                       : $"sapma %{sapma:N2} > %5 — kapsam mı yöntem mi ayrıştır",
                 Beklenen: bKâr, Bulunan: Math.Round(bizim, 2), SapmaYüzde: sapma);
         }
@@ -123,8 +120,8 @@ public sealed class ZararinaDogrulayici : IRaporDogrulayici
 
         // Order of precedence: no data first, then invariant failure, then reconciliation. So an
         // inconsistent year never reports "mutabakat".
-        string id = yeterli == false ? "veri-yok" : !inv ? "tutarsiz"
+        string sınıf = yeterli == false ? "veri-yok" : !inv ? "tutarsiz"
             : mutabakat.Geçti ? "ok" : "mutabakat";
-        return new DogrulamaSonuc(RaporId, Ad, yıl, invariant, yeterlilik, mutabakat, id);
+        return new DogrulamaSonuc(RaporId, Ad, yıl, invariant, yeterlilik, mutabakat, sınıf);
     }
 }
