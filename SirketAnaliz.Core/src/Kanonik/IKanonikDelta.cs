@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace SirketAnaliz.Core.Kanonik;
 
 /// <summary>Değişen kayıtların okunması — yıl bazlı delta sorguları.</summary>

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace SirketAnaliz.Core.Kanonik;
 
 /// <summary>Motorların dayandığı tek satış okuma arayüzü.

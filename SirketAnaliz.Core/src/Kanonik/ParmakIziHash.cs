@@ -1,5 +1,3 @@
-using System;
-
 namespace SirketAnaliz.Core.Kanonik;
 
 /// <summary>Kanonik 64-bit parmak izi hash'i (FNV-1a): tarih, mağaza ve KDV hariç/dahil tutar.</summary>

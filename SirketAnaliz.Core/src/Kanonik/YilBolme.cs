@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace SirketAnaliz.Core.Kanonik;
 
 /// <summary>Çok-yıllık aralığın yıl kesitlerine bölünmesi — depo-bağımsız.</summary>

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace SirketAnaliz.Core.Ortak;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System;
-using System.Threading;
-
 namespace SirketAnaliz.Core.Ortak;
 
 public static class IptalKaynak

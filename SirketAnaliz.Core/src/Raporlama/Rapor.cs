@@ -1,6 +1,5 @@
 namespace SirketAnaliz.Core.Raporlama;
 
-using System.Collections.Generic;
 using SirketAnaliz.Core.Kanonik;
 
 /// <summary>

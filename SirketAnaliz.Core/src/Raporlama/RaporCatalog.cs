@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace SirketAnaliz.Core.Raporlama;
 
 /// <summary>

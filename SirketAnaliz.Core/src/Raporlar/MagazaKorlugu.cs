@@ -1,9 +1,6 @@
 using SirketAnaliz.Core.Kanonik;
 using SirketAnaliz.Core.Ortak;
 using SirketAnaliz.Core.Raporlama;
-using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace SirketAnaliz.Core.Raporlar;
 

@@ -1,7 +1,5 @@
 namespace SirketAnaliz.Core.Snapshot;
 
-using System;
-using System.Collections.Generic;
 using SirketAnaliz.Core.Kanonik;
 
 /// <summary>Snapshot deposu: kanonik veri yazılır/okunur; özet tabloları depoda hesaplanır.</summary>
